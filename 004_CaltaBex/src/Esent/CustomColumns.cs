@@ -1,0 +1,5 @@
+namespace CaltaBex.Esent {
+    using System.Data.Common;
+    using Microsoft.Isam.Esent.Interop;
+    using CaltaBex.Server;
+}

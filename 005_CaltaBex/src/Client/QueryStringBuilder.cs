@@ -1,0 +1,46 @@
+namespace CaltaBex.Client
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Text;
+
+    public static class QueryStringBuilder
+    {
+        /// <summary>
+        /// Arguments are read as name/value pairs. An entry containing '=' is copied whole and
+        /// takes no value. Only values are escaped. Example: ("a", "x y", "b=1") gives
+        /// "a=x%20y&amp;b=1".
+        /// </summary>
+        public static string BuildQuery(params String[] data)
+        {
+            var sb = new StringBuilder();
+            for (var e = ((IEnumerable<String>)data).GetEnumerator(); e.MoveNext(); )
+            {
+                var name = e.Current;
+                if (!String.IsNullOrWhiteSpace(name))
+                {
+                    if (sb.Length > 0)
+                    {
+                        sb.Append('&');
+                    }
+
+                    // A blank value is still consumed, so later entries keep their name/value
+                    // positions.
+                    if (name.Contains("="))
+                    {
+                        sb.Append(name);
+                    }
+                    else if (e.MoveNext() && !String.IsNullOrWhiteSpace(e.Current))
+                    {
+                        var value = e.Current;
+                        sb.Append(name);
+                        sb.Append('=');
+                        sb.Append(Uri.EscapeDataString(value));
+                    }
+                }
+            }
+
+            return sb.ToString();
+        }
+    }
+}
