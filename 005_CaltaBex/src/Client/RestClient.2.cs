@@ -558,7 +558,7 @@ namespace CaltaBex.Client
                     // values; duplicate keys cannot occur because they come from a dictionary.
                     var arr = kvp.Value as JArray;
 
-                    ex.Data.Add(kvp.Key, arr == null ? kvp.Value : arr.Values<object>().ToArray());
+                    ex.Data.Add(kvp.Key, arr == null ? kvp.Value : arr.ToObject<object[]>());
                 }
             }
 

@@ -32,7 +32,7 @@ namespace CaltaBex.Linq
             return _candidates;
         }
 
-        protected override Expression Visit(Expression expression)
+        public override Expression Visit(Expression expression)
         {
             if (expression != null)
             {

@@ -88,7 +88,7 @@ namespace CaltaBex.Linq
                 return Visit(exp);
             }
 
-            protected override Expression Visit(Expression exp)
+            public override Expression Visit(Expression exp)
             {
                 if (exp == null)
                 {
