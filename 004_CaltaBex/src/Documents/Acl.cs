@@ -75,6 +75,8 @@ namespace CaltaBex.Documents
 			if ((operations & Operations.Update) != 0) list.Add(Operations.Update);
 			if ((operations & Operations.Delete) != 0) list.Add(Operations.Delete);
 			if ((operations & Operations.Query) != 0) list.Add(Operations.Query);
+			if ((operations & Operations.Manage) != 0) list.Add(Operations.Manage);
+			if ((operations & Operations.SetStatus) != 0) list.Add(Operations.SetStatus);
 			return list.ToArray();
 		}
 

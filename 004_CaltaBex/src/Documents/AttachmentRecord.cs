@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using CaltaBex.Esent;
-using CaltaBex.Esent.Column;
+using static CaltaBex.Esent.Column;
 
 namespace CaltaBex.Documents
 {

@@ -46,15 +46,14 @@ namespace CaltaBex.Documents
 				var result = 0;
 				using (var c = _connection.Open<DocumentRecord>(_tableName))
 				{
-					// Only version 1 records are counted, giving one per document; the loop stops
-					// at the first unreadable record rather than skipping it, so the result is a
-					// count up to that point.
+					// Only version 1 records are counted, giving one per document; records the
+					// user may not read are skipped.
 					using (var k = c.FilterBetween("ixid", "", 1, "z", 1))
 					{
 						while (k.MoveNext())
 						{
 							if (!_session.PermissionsResolver.Can(Operations.Read, k.Current))
-								break;
+								continue;
 							if (k.Current.Version == 1 && !k.Current.IsTemporary())
 								result++;
 						}

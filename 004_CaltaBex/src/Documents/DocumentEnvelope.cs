@@ -15,7 +15,7 @@ namespace CaltaBex.Documents {
         /// <param name="cvt">Value conversion. If null, the resulting value will be null.</param>
         /// <typeparam name="T"></typeparam>
         /// <returns></returns>
-        public static IDocumentEnvelope<TO> AsUntyped<T, TO>(IDocumentEnvelope<T> envelope, Converter<T, TO> cvt) {
+        public static IDocumentEnvelope<TO> AsUntyped<T, TO>(this IDocumentEnvelope<T> envelope, Converter<T, TO> cvt) {
             // With a null converter the envelope keeps all metadata but Value becomes default(TO).
             return DocumentEnvelopeImpl<T>.Wrap(envelope, cvt);
         }
@@ -99,8 +99,6 @@ namespace CaltaBex.Documents {
 
             public static IDocumentEnvelope<TO> Wrap<TO>(IDocumentEnvelope<T> envelope, Converter<T, TO> cvt) {
                 Bookmark bk = GetBookmark(envelope);
-                // EffectiveOps is not copied below, so a wrapped envelope has the default
-                // operations value.
                 var value = cvt == null ? default(TO) : cvt(envelope.Value);
                 return new DocumentEnvelopeImpl<TO> {
                     Id = envelope.Id,
@@ -110,6 +108,7 @@ namespace CaltaBex.Documents {
                     Modified = envelope.Modified,
                     ModifiedBy = envelope.ModifiedBy,
                     Comment = envelope.Comment ?? String.Empty,
+                    EffectiveOps = envelope.EffectiveOps,
                     Attachments = envelope.Attachments,
                     Value = value,
                     Bookmark = bk

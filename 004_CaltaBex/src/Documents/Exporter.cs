@@ -129,15 +129,15 @@ namespace CaltaBex.Documents
 
                         serializer.Serialize(writer, new
                         {
-                            id = docInfo.Id,
-                            ver = docInfo.Version,
-                            comment = docInfo.Comment,
-                            created = docInfo.Created,
-                            createdBy = docInfo.CreatedBy,
-                            modified = docInfo.Modified,
-                            modifiedBy = docInfo.ModifiedBy,
-                            acl = aces,
-                            doc = docInfo.Value
+                            Id = docInfo.Id,
+                            Version = docInfo.Version,
+                            Comment = docInfo.Comment,
+                            Created = docInfo.Created,
+                            CreatedBy = docInfo.CreatedBy,
+                            Modified = docInfo.Modified,
+                            ModifiedBy = docInfo.ModifiedBy,
+                            Permissions = aces,
+                            Value = docInfo.Value
                         });
                     });
 

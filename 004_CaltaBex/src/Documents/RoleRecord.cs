@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using CaltaBex.Common;
 using CaltaBex.Esent;
-using CaltaBex.Esent.Column;
+using static CaltaBex.Esent.Column;
 
 namespace CaltaBex.Documents
 {

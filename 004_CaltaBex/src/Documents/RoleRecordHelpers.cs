@@ -13,7 +13,7 @@ namespace CaltaBex.Documents
         /// </summary>
         public static int CreateUserRole(this IConnection connection, string userRoleName)
         {
-            var role = new RoleRecord(0, userRoleName, new string[0], new Operations[0], RoleType.UserRoleName, new int[0]);
+            var role = new RoleRecord(0, userRoleName, new string[0], new Operations[0], (int)RoleType.UserRoleName, new int[0]);
 
             using (var cur = connection.OpenForUpdate<RoleRecord>())
             {

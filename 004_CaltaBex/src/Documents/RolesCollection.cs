@@ -2,8 +2,7 @@ using System;
 using System.Linq;
 using CaltaBex.Common;
 using CaltaBex.Esent;
-using CaltaBex.Esent.Column;
-using CaltaBex.Esent.Impl;
+using static CaltaBex.Esent.Column;
 using Newtonsoft.Json.Linq;
 
 namespace CaltaBex.Documents {

@@ -121,7 +121,7 @@ namespace CaltaBex.Documents
                             roleRecord = Connection.FindRoleById(a.e.Role)
                         })
                         .Where(a => a.roleRecord != null && a.roleRecord.Type != RoleType.UserRoleName)
-                        .Select(a => a.a.a);
+                        .Select(a => a.a);
 
                     // The new owner entry is appended after the kept entries before the list is
                     // split back into stored form.

@@ -3,7 +3,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using CaltaBex.Common;
 using CaltaBex.Esent;
-using CaltaBex.Esent.Column;
+using static CaltaBex.Esent.Column;
 
 namespace CaltaBex.Documents
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using CaltaBex.Common;
 using CaltaBex.Esent;
-using CaltaBex.Esent.Column;
+using static CaltaBex.Esent.Column;
 using CaltaBex.Esent.Impl;
 using Newtonsoft.Json.Linq;
 using System.IO;

@@ -25,7 +25,7 @@ namespace CaltaBex.Documents
             _store = store;
             _currentUser = user ?? Users.Anonymous;
 
-            _personalRole = GetUserRole(user);
+            _personalRole = GetUserRole(_currentUser);
             _roles = new Lazy<Role[]>(ResolveUserRoles);
         }
 
@@ -134,7 +134,7 @@ namespace CaltaBex.Documents
                 roles = roles.Concat(new[] {"Everyone"}).ToArray();
             }
 
-            var result = _store.PermissionsResolver.Find(roles);
+            System.Collections.Generic.IEnumerable<Role> result = _store.PermissionsResolver.Find(roles);
             if (_personalRole != null)
             {
                 result = result.Concat(new[] {_personalRole});
