@@ -136,5 +136,170 @@ namespace Tests.Documents
             Assert.Equal(new[] { 2, 4 }, CaltaBex.Impl.PatchImpl.ApplyPatch(patched, JObject.Parse("{\"$pop\":{\"list\":-1}}"))["list"].Values<int>());
             Assert.Equal(1, doc.Value<int>("a"));
         }
+
+        [Fact]
+        public void RolesAndAccessListsDecideWhoMayDoWhat()
+        {
+            using (var engine = Build())
+            {
+                var ann = Users.Create("ann", "ann-key", null, new[] { "Editors" });
+                var bob = Users.Create("bob", "bob-key", null, new string[0]);
+                DocumentId secret;
+                using (var admin = engine.OpenSession(Users.LocalAdmin))
+                {
+                    admin.GetCollection<Role>().Add(new Role("Editors", new Permission("notes", Operations.Read | Operations.Create)));
+                    secret = admin.Insert(new Note { Title = "secret" });
+                    admin.ApplyChanges();
+                    Assert.Equal(new[] { "Administrator", "Anonymous", "Editors", "Everyone" },
+                        admin.GetCollection<Role>().Scan().Select(r => r.Value.Name).Where(n => !n.StartsWith(Role.UserRolePrefix)).OrderBy(n => n));
+                    Assert.Throws<AccessDeniedException>(() => admin.GetCollection<Role>().Remove("2"));
+                }
+                using (var session = engine.OpenSession(ann))
+                {
+                    var own = session.Insert(new Note { Title = "mine" });
+                    session.ApplyChanges();
+                    Assert.Equal(new[] { "mine", "secret" }, session.GetCollection<Note>().Scan().Select(e => e.Value.Title).OrderBy(t => t));
+                    Assert.Equal(new[] { ann.UserRole() }, session.GetCollection<Note>().RetrieveAcl(own).Select(e => e.Role));
+                    Assert.Equal(Operations.All, session.GetCollection<Note>().RetrieveAcl(own).Single().Operations);
+                }
+                using (var session = engine.OpenSession(bob))
+                {
+                    Assert.Empty(session.GetCollection<Note>().Scan());
+                    Assert.Equal(0, session.GetCollection<Note>().Count);
+                    Assert.Throws<AccessDeniedException>(() => session.Insert(new Note { Title = "no" }));
+                    Assert.Throws<AccessDeniedException>(() => session.GetCollection<Note>().RetrieveAcl(secret));
+                    Assert.Throws<AccessDeniedException>(() => session.GetCollection<Note>().ReplaceAcl(secret, new AccessControlEntry[0]));
+                }
+                using (var admin = engine.OpenSession(Users.LocalAdmin))
+                {
+                    admin.GetCollection<Note>().ReplaceAcl(secret, new[] { new AccessControlEntry(bob.UserRole(), Operations.Read) });
+                    admin.ApplyChanges();
+                }
+                using (var session = engine.OpenSession(bob))
+                {
+                    var notes = session.GetCollection<Note>();
+                    Assert.Equal(Operations.Read, notes.Get(secret).EffectiveOps);
+                    Assert.Equal(1, notes.Count);
+                    Assert.Throws<AccessDeniedException>(() => notes.Update(secret, new Note { Title = "changed" }));
+                }
+            }
+        }
+
+        [Fact]
+        public void TriggersRunAroundEveryChange()
+        {
+            var log = new System.Collections.Generic.List<string>();
+            using (var engine = Build(b => b.WithTriggers(t =>
+            {
+                t.BeforeInsert<Note>(a => log.Add("before insert " + a.New.Value.Value<string>("Title")));
+                t.AfterInsert<Note>(a => log.Add("after insert"));
+                t.BeforeUpdate<Note>(a => log.Add("before update " + a.Old.Value.Value<string>("Title") + ">" + a.New.Value.Value<string>("Title")));
+                t.AfterUpdate<Note>(a => log.Add("after update"));
+                // The owner's own entry stays beside the new one.
+                t.BeforeAclUpdate<Note>(a => log.Add("before acl " + a.NewAcl.Length));
+                t.AfterAclUpdate<Note>(a => log.Add("after acl"));
+                t.BeforeDelete<Note>(a =>
+                {
+                    if (a.Old.Value.Value<string>("Title") == "kept") throw new InvalidOperationException("kept");
+                    log.Add("before delete");
+                });
+                t.AfterDelete<Note>(a => log.Add("after delete"));
+            })))
+            using (var session = engine.OpenSession(Users.LocalAdmin))
+            {
+                var notes = session.GetCollection<Note>();
+                var id = notes.Add(new Note { Title = "a" });
+                notes.Update(id, new Note { Title = "b" });
+                notes.ReplaceAcl(id, new[] { new AccessControlEntry("Everyone", Operations.Read) });
+                notes.Remove(id);
+                var kept = notes.Add(new Note { Title = "kept" });
+                Assert.Throws<InvalidOperationException>(() => notes.Remove(kept));
+                Assert.NotNull(notes.Get(kept));
+                Assert.Equal(new[] { "before insert a", "after insert", "before update a>b", "after update", "before acl 2", "after acl",
+                    "before delete", "after delete", "before insert kept", "after insert" }, log);
+            }
+        }
+
+        [Fact]
+        public void SystemDataHoldsTheDatabaseVersion()
+        {
+            using (var engine = Build())
+            {
+                using (var root = engine.OpenSession<IRootSession>(Users.LocalAdmin))
+                {
+                    Assert.Null(root.DbVersion());
+                    Assert.Equal("false", root.SysData(SysValue.Maintenance));
+                    root.SetDbVersion(4);
+                    root.SetDbVersion(5);
+                    root.ApplyChanges();
+                }
+                var joe = Users.Create("joe", "joe", null, new string[0]);
+                using (var session = engine.OpenSession(joe))
+                {
+                    Assert.Equal(5, session.DbVersion());
+                    Assert.ThrowsAny<CaltaBexException>(() => session.GetCollection<SystemData>().Update("1", new SystemData(SysValue.Maintenance, "true", null)));
+                }
+            }
+        }
+
+        [Fact]
+        public void ExportedDataImportsIntoAnotherStore()
+        {
+            byte[] json, zip;
+            DocumentId id;
+            using (var engine = Build())
+            using (var root = engine.OpenSession<IRootSession>(Users.LocalAdmin))
+            {
+                id = root.GetCollection<Note>().Add(new Note { Title = "first", Tags = new[] { "t" } }, s => s.WriteByte(7), "c1");
+                root.GetCollection<Note>().Update(id, new Note { Title = "second" }, "c2", true);
+                root.ApplyChanges();
+                using (var output = new MemoryStream()) { root.Export(output, new ExportOptions()); json = output.ToArray(); }
+                using (var output = new MemoryStream()) { root.Export(output, new ExportOptions { Zip = true }); zip = output.ToArray(); }
+            }
+            foreach (var export in new[] { new { Data = json, Zip = false }, new { Data = zip, Zip = true } })
+            {
+                Dispose();
+                using (var engine = Build())
+                using (var root = engine.OpenSession<IRootSession>(Users.LocalAdmin))
+                {
+                    root.Import(new MemoryStream(export.Data), new ImportOptions { Zip = export.Zip });
+                    root.ApplyChanges();
+                    var notes = root.GetCollection<Note>();
+                    Assert.Equal(new[] { "second", "first" }, notes.GetRevisions(id).Select(r => r.Value.Title));
+                    Assert.Equal("c1", notes.Get(id, 1).Comment);
+                    using (var content = notes.OpenContentRead(notes.Get(id, 1))) Assert.Equal(7, content.ReadByte());
+                }
+            }
+            using (var engine = Build())
+            using (var root = engine.OpenSession<IRootSession>(Users.LocalAdmin))
+            {
+                var mapper = root.Import(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("{\"content\":{\"notes\":[{\"Id\":\"$n1\",\"Value\":{\"Title\":\"mapped\"}}]}}")), new ImportOptions());
+                root.ApplyChanges();
+                Assert.Equal(new[] { "n1" }, mapper.MappedIds("notes"));
+                Assert.Equal("mapped", root.GetCollection<Note>().Get(mapper.MapId("$n1", "notes")).Value.Title);
+            }
+        }
+
+        [Fact]
+        public void TemporaryDocumentsExpire()
+        {
+            DocumentId temp;
+            using (var engine = Build(b => b.TemporaryExpirationPeriod = 60000))
+            using (var session = engine.OpenSession(Users.LocalAdmin))
+            {
+                temp = session.GetCollection<Note>().Add(new Note { Title = "temp" }, null, null, DocumentStatus.Temporary);
+                session.Insert(new Note { Title = "stays" });
+                session.ApplyChanges();
+                Assert.Equal(new[] { "stays" }, session.GetCollection<Note>().Scan().Select(e => e.Value.Title));
+                Assert.Equal("temp", session.GetCollection<Note>().Get(temp).Value.Title);
+            }
+            // The daemon removes what has expired when the store closes and when it opens.
+            using (var engine = Build(b => b.TemporaryExpirationPeriod = 60000))
+            using (var session = engine.OpenSession(Users.LocalAdmin))
+            {
+                Assert.Null(session.GetCollection<Note>().Get(temp));
+                Assert.Equal(1, session.GetCollection<Note>().Count);
+            }
+        }
     }
 }
