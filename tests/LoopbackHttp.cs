@@ -18,10 +18,7 @@ namespace Tests
 
         public LoopbackHttp(Func<HttpListenerRequest, Tuple<int, string>> answer)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = FreePort();
             _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
             _listener.Start();
             _thread = new Thread(() =>
@@ -42,6 +39,15 @@ namespace Tests
                 }
             }) { IsBackground = true };
             _thread.Start();
+        }
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public int Port { get; }

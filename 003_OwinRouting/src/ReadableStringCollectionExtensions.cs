@@ -13,14 +13,13 @@ namespace Owin.Routing
             // Keys compare case-insensitively, so "ID" and "id" land under one name.
             NameValueCollection nvc = new NameValueCollection(StringComparer.InvariantCultureIgnoreCase);
 
-            // Get returns every value of a key already comma-joined, so the later Join over a
-            // string only re-joins its characters with commas.
+            // Get returns every value of a key already comma-joined.
             var query = from p in collection
                         select new KeyValuePair<string, string>(p.Key, collection.Get(p.Key));
 
             foreach (var p in query)
             {
-                nvc.Add(p.Key, String.Join(",", p.Value));
+                nvc.Add(p.Key, p.Value);
             }
             return nvc;
         }
