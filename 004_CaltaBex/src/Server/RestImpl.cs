@@ -29,6 +29,37 @@ namespace CaltaBex.Server
             app.Route("collections")
                 .Get(ctx => ctx.WriteJson(ctx.GetDocumentStore().GetCollections()));
 
+            // The whole store as a JSON or zip stream, and back; a zip is told by its first bytes.
+            app.Route("export")
+                .Post(ctx =>
+                {
+                    var options = ctx.ReadJObject() ?? new JObject();
+                    ctx.Response.ContentType = "application/octet-stream";
+                    ctx.OpenDocumentSession<IRootSession, object>(root =>
+                    {
+                        root.Export(ctx.Response.Body, new ExportOptions
+                        {
+                            Include = options["include"].IfNotNull(t => t.ToObject<HashSet<string>>()),
+                            Exclude = options["exclude"].IfNotNull(t => t.ToObject<HashSet<string>>()),
+                            Zip = options.Value<bool?>("zip") ?? false,
+                        });
+                        return null;
+                    });
+                    return Task.FromResult(0);
+                });
+
+            app.Route("import")
+                .Post(ctx =>
+                {
+                    using (var input = new PeekableStream(ctx.Request.Body))
+                    {
+                        var zip = input.Peek(0) == 'P' && input.Peek(1) == 'K';
+                        ctx.OpenDocumentSession<IRootSession, object>(root => root.Import(input, new ImportOptions { Zip = zip }));
+                    }
+                    ctx.Response.StatusCode = 204;
+                    return Task.FromResult(0);
+                });
+
             app.Route("{collection}")
                 .Get(async ctx =>
                 {
@@ -609,6 +640,14 @@ namespace CaltaBex.Server
 
         private static async Task DeleteDocument(IOwinContext ctx)
         {
+            var selector = ctx.Request.Query["selector"];
+            if (!string.IsNullOrEmpty(selector))
+            {
+                var deleted = ctx.OpenDocumentSession(session => session.GetCollection(ctx.GetRouteValue("collection")).Remove(JObject.Parse(selector)));
+                await ctx.WriteJson(new { deleted });
+                return;
+            }
+
             var ids = GetIds(ctx);
             if (ids.Length == 0)
             {

@@ -114,7 +114,7 @@ namespace CaltaBex.Client
 		public IEnumerable<AccessControlEntry> RetrieveAcl(DocumentId id)
 			=>
 				(_store.Client.Get($"{Name}/{id}/permissions")
-					.Value<JArray>("Permissions") ?? new JArray())
+					.Value<JArray>("value") ?? new JArray())
 					.Values<JObject>()
 					.Select(t => AccessControlEntry.FromJson(t)).ToArray();
 

@@ -49,9 +49,8 @@ namespace CaltaBex.Client
 
         public string[] GetCollections()
         {
-            // An empty path lists collections; a response that is not an array yields an empty
-            // list.
-            JArray array = Client.Get(@"", null) as JArray ?? new JArray();
+            // A response that is not an array yields an empty list.
+            JArray array = Client.Get(@"collections", null) as JArray ?? new JArray();
             return array.Select(x => x.ToString()).ToArray();
         }
 

@@ -12,5 +12,21 @@ namespace CaltaBex.Common {
                                         T document, string comment = "", DocumentStatus status = DocumentStatus.None) {
             return collection.Add(document, null, comment, status);
         }
+
+        /// <summary>
+        /// Removes each document it finds and returns how many it removed.
+        /// </summary>
+        public static int Remove<T>(this IDocumentCollection<T> collection, DocumentId[] ids) {
+            var removed = 0;
+            foreach (var id in ids) {
+                try {
+                    collection.Remove(id);
+                    removed++;
+                }
+                catch (DocumentNotFoundException) {
+                }
+            }
+            return removed;
+        }
     }
 }

@@ -8,29 +8,30 @@ namespace CaltaBex.Common {
     /// </summary>
     [Flags]
     public enum Operations {
+        // Each value's usual name comes last: the runtime writes a value with the name declared last.
         None = 0,
-        Read = 1, Get = Read, Select = Read,
-        Create = 2, Insert = Create, CreateNew = Create,
-        Update = 4, Write = Update, Modify = Update, Replace = Update,
-        Delete = 8, Remove = Delete,
-        Manage = 16, AdminEdit = Manage, RoleManagement = Manage, SetAcl = Manage, ChangeOwner = Manage, RoleCreate = Manage,
+        Get = 1, Select = Get, Read = Get,
+        Insert = 2, CreateNew = Insert, Create = Insert,
+        Write = 4, Modify = Write, Replace = Write, Update = Write,
+        Remove = 8, Delete = Remove,
+        AdminEdit = 16, RoleManagement = AdminEdit, SetAcl = AdminEdit, ChangeOwner = AdminEdit, RoleCreate = AdminEdit, Manage = AdminEdit,
         SetStatus = 32,
         Query = 64,
         Owner = Read | Create | Update | Delete,
-        All = Owner | Manage | SetStatus | Query, Root = All,
+        Root = Owner | Manage | SetStatus | Query, All = Root,
     }
 
     public enum RoleType {
-        Normal = 0, Regular = Normal,
+        Regular = 0, Normal = Regular,
         /// <summary>The role of one user, named Role.UserRolePrefix plus the user's key.</summary>
-        User = 1, UserRoleName = User, Personal = User, UserDefined = User, Custom = User,
+        UserRoleName = 1, Personal = UserRoleName, UserDefined = UserRoleName, Custom = UserRoleName, User = UserRoleName,
         Group = 2,
     }
 
     [Flags]
     public enum DocumentStatus {
-        None = 0, NotSet = None, Active = None, Committed = None,
-        Temporary = 1, Expires = Temporary,
+        NotSet = 0, Active = NotSet, Committed = NotSet, None = NotSet,
+        Expires = 1, Temporary = Expires,
     }
 
     public enum SysValue {
