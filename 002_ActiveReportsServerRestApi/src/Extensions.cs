@@ -1,4 +1,4 @@
-namespace ActiveReports.Server.RestApi
+namespace ActiveReports.Server.RestApi.Extensions
 	{
 	using System;
 	using System.Collections.Generic;

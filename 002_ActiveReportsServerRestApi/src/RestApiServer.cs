@@ -10,15 +10,16 @@ using ActiveReports.Server.RestApi.SiteHandlers;
 using ActiveReports.Server.Security;
 using ActiveReports.Server.Servicing;
 using CaltaBex.Common;
+using CaltaBex.Server;
 using System.Linq;
 using Microsoft.AspNet.SignalR;
-using Microsoft.AspNet.SignalR.Infrastructure;
 using Microsoft.Owin.StaticFiles;
 using Microsoft.Owin.StaticFiles.ContentTypes;
 using Microsoft.Owin;
 using Microsoft.Owin.FileSystems;
 using Owin.Routing;
 using ServiceContainer = ActiveReports.Server.Servicing.ServiceContainer;
+using IServiceProvider = ActiveReports.Server.Servicing.IServiceProvider;
 
 namespace ActiveReports.Server.RestApi
 {

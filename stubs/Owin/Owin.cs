@@ -61,7 +61,7 @@ namespace Owin
             });
         }
 
-        /// <summary>A request that passes every middleware ends with 404.</summary>
+        /// <summary>A request that passes every middleware with nothing written ends with 404.</summary>
         public Func<IOwinContext, Task> Build()
         {
             var middleware = _middleware.ToArray();
@@ -74,7 +74,8 @@ namespace Owin
 
         static Task NotFound(IOwinContext ctx)
         {
-            ctx.Response.StatusCode = 404;
+            if (!ctx.Response.Body.CanSeek || ctx.Response.Body.Length == 0)
+                ctx.Response.StatusCode = 404;
             return Task.FromResult(0);
         }
     }

@@ -11,7 +11,6 @@ using ActiveReports.DataModel.SemanticModeling.Definition;
 using ActiveReports.Server.Diagnostics;
 using ActiveReports.Server.Documents;
 using ActiveReports.Server.Extensions;
-using ActiveReports.Server.RestApi.Dto;
 using ActiveReports.Server.Security;
 using ActiveReports.Server.Storage;
 using ActiveReports.Server.Utilities;

@@ -1,0 +1,40 @@
+using System;
+using ActiveReports.Server.Servicing;
+using Microsoft.Owin;
+using Newtonsoft.Json;
+using Owin;
+
+namespace ActiveReports.Server.RestApi
+{
+    internal static class AppExtensions
+    {
+        private static readonly string ServicesKey = typeof(System.IServiceProvider).FullName;
+
+        /// <summary>
+        /// Puts the services in reach of every request, where handler classes get theirs, and
+        /// registers the handler classes.
+        /// </summary>
+        public static IAppBuilder RegisterAppExtensions(this IAppBuilder app, ServiceContainer services)
+        {
+            return app.Use((ctx, next) =>
+            {
+                ctx.Set<System.IServiceProvider>(ServicesKey, services);
+                return next();
+            });
+        }
+
+        public static T GetService<T>(this IOwinContext ctx) where T : class
+        {
+            var services = ctx.Get<System.IServiceProvider>(ServicesKey);
+            return services == null ? null : (T)services.GetService(typeof(T));
+        }
+    }
+
+    public static class SerializationExtension
+    {
+        public static string ConvertToJson(object value)
+        {
+            return JsonConvert.SerializeObject(value);
+        }
+    }
+}

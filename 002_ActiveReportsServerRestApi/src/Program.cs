@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ActiveReports.Server.Documents;
+using ActiveReports.Server.Implementation;
+using ActiveReports.Server.Security;
+using ActiveReports.Server.Servicing;
+using CaltaBex.Common;
+using CaltaBex.Documents;
+using CaltaBex.Shell;
+using SignIn;
+
+namespace ActiveReports.Server.RestApi
+{
+    /// <summary>
+    /// The program: the document store in a data folder, the services, the REST API server, and
+    /// the store's shell on the console until "exit".
+    /// Options: --port N (42011), --data folder (App_Data), --site folder (none).
+    /// </summary>
+    internal sealed class Program : IDisposable
+    {
+        /// <summary>The document types the program stores.</summary>
+        internal static readonly Type[] DocumentTypes = { typeof(Model), typeof(ModelDraft), typeof(Resource) };
+
+        private readonly Stack<IDisposable> _parts = new Stack<IDisposable>();
+
+        public IDocumentEngine Store { get; private set; }
+        public ServiceContainer Services { get; private set; }
+
+        public static int Main(string[] args)
+        {
+            using (var program = Start(args))
+                program.Store.Repl();
+            return 0;
+        }
+
+        public static Program Start(string[] args)
+        {
+            var options = Enumerable.Range(0, args.Length / 2).ToDictionary(i => args[2 * i].TrimStart('-'), i => args[2 * i + 1], StringComparer.OrdinalIgnoreCase);
+            string value;
+            var data = new DirectoryInfo(options.TryGetValue("data", out value) ? value : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data"));
+            data.Create();
+            var program = new Program();
+            var dbFile = new FileInfo(Path.Combine(data.FullName, "store.db"));
+            var builder = new EngineBuilder { DbFile = dbFile, CreateNew = !dbFile.Exists };
+            foreach (var type in DocumentTypes)
+                builder.AddDocumentType(type);
+            program.Store = program.Own(builder.Build());
+            using (var root = program.Store.OpenSession<IRootSession>(Users.LocalAdmin))
+            {
+                foreach (var type in DocumentTypes)
+                    root.CreateCollection(Conventions.GetCollectionName(type));
+                root.ApplyChanges();
+            }
+
+            program.Services = new ServiceContainer();
+            program.Services.Insert(program.Store);
+            program.Services.Insert<ISecurityProvider>(new SignInService());
+            program.Services.Insert<IPrivibexNbFacility>(program.Own(new PrivibexNbFacility(() => new WorkerInfo[0], requestId => { })));
+            program.Own(new RestApiServer(program.Services, new RestApiServer.Config
+            {
+                Port = options.TryGetValue("port", out value) ? int.Parse(value) : 42011,
+                SiteDirectory = options.TryGetValue("site", out value) ? new DirectoryInfo(value) : null,
+            }));
+            return program;
+        }
+
+        private T Own<T>(T part) where T : IDisposable
+        {
+            _parts.Push(part);
+            return part;
+        }
+
+        public void Dispose()
+        {
+            while (_parts.Count > 0)
+                _parts.Pop().Dispose();
+        }
+    }
+}
