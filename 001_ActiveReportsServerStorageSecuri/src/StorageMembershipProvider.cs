@@ -142,7 +142,7 @@ namespace ActiveReports.Server.StorageSecurity
       return new MembershipUser(
         Name,
         username,
-        providerUserKey,
+        userInfo.Id,
         email,
         passwordQuestion,
         "",
@@ -315,6 +315,7 @@ namespace ActiveReports.Server.StorageSecurity
         {
           // update LastLoginDate
           user.LastLoginTime = DateTime.Now;
+          user.FailedPasswordAttempts = 0;
           DoWithStorage(storage => storage.Update(userInfo.Id, user),
             "ValidateUser");
           return true;
@@ -374,6 +375,7 @@ namespace ActiveReports.Server.StorageSecurity
       }
 
       userDoc.Value.IsLockedOut = false;
+      userDoc.Value.FailedPasswordAttempts = 0;
       DoWithStorage(storage => storage.Update(userDoc.Id, userDoc.Value), "UnlockUser");
 
       return true;

@@ -21,7 +21,7 @@ namespace ActiveReports.Server.RestApi
     internal sealed class Program : IDisposable
     {
         /// <summary>The document types the program stores.</summary>
-        internal static readonly Type[] DocumentTypes = { typeof(Model), typeof(ModelDraft), typeof(Resource) };
+        internal static readonly Type[] DocumentTypes = { typeof(Model), typeof(ModelDraft), typeof(Resource), typeof(User) };
 
         private readonly Stack<IDisposable> _parts = new Stack<IDisposable>();
 

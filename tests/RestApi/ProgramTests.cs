@@ -83,8 +83,8 @@ namespace Tests.RestApi
                 Console.SetOut(output);
             }
             var lines = written.ToString().Split('\n').Select(l => l.Replace(">>> ", "").Trim()).Where(l => l.Length > 0).ToArray();
-            Assert.Equal(new[] { "$roles", "$sysdata", "modeldrafts", "models", "resources", "2" }, lines.Take(6));
-            Assert.Equal("Stock", JObject.Parse(string.Join("", lines.Skip(6))).Value<string>("Name"));
+            Assert.Equal(new[] { "$roles", "$sysdata", "modeldrafts", "models", "resources", "users", "2" }, lines.Take(7));
+            Assert.Equal("Stock", JObject.Parse(string.Join("", lines.Skip(7))).Value<string>("Name"));
         }
 
         [Fact]
