@@ -1,8 +1,10 @@
 using System;
+using ActiveReports.Server.RestApi.Handlers;
 using ActiveReports.Server.Servicing;
 using Microsoft.Owin;
 using Newtonsoft.Json;
 using Owin;
+using Owin.Routing;
 
 namespace ActiveReports.Server.RestApi
 {
@@ -20,7 +22,8 @@ namespace ActiveReports.Server.RestApi
             {
                 ctx.Set<System.IServiceProvider>(ServicesKey, services);
                 return next();
-            });
+            })
+                .UseApi<ReportRenderingApi>();
         }
 
         public static T GetService<T>(this IOwinContext ctx) where T : class
@@ -35,6 +38,28 @@ namespace ActiveReports.Server.RestApi
         public static string ConvertToJson(object value)
         {
             return JsonConvert.SerializeObject(value);
+        }
+    }
+}
+
+namespace ActiveReports.Server.RestApi
+{
+    public static class ObjectExtensions
+    {
+        public static TR IfNotNull<T, TR>(this T value, System.Func<T, TR> selector) where T : class
+        {
+            return value == null ? default(TR) : selector(value);
+        }
+
+        public static TR IfNotNull<T, TR>(this T value, System.Func<T, TR> selector, TR defaultValue) where T : class
+        {
+            return value == null ? defaultValue : selector(value);
+        }
+
+        public static void IfNotNull<T>(this T value, System.Action<T> action) where T : class
+        {
+            if (value != null)
+                action(value);
         }
     }
 }

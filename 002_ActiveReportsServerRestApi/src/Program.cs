@@ -2,13 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using ActiveReports.Server.Configuration;
 using ActiveReports.Server.Documents;
 using ActiveReports.Server.Implementation;
+using ActiveReports.Server.Journal;
+using ActiveReports.Server.Remoting.Controller;
+using ActiveReports.Server.RestApi.Servicing;
 using ActiveReports.Server.Security;
 using ActiveReports.Server.Servicing;
 using CaltaBex.Common;
 using CaltaBex.Documents;
 using CaltaBex.Shell;
+using Jobs;
 using SignIn;
 
 namespace ActiveReports.Server.RestApi
@@ -21,7 +26,7 @@ namespace ActiveReports.Server.RestApi
     internal sealed class Program : IDisposable
     {
         /// <summary>The document types the program stores.</summary>
-        internal static readonly Type[] DocumentTypes = { typeof(Model), typeof(ModelDraft), typeof(Resource), typeof(User) };
+        internal static readonly Type[] DocumentTypes = { typeof(Model), typeof(ModelDraft), typeof(Resource), typeof(User), typeof(Report), typeof(DataSet) };
 
         private readonly Stack<IDisposable> _parts = new Stack<IDisposable>();
 
@@ -57,7 +62,13 @@ namespace ActiveReports.Server.RestApi
             program.Services = new ServiceContainer();
             program.Services.Insert(program.Store);
             program.Services.Insert<ISecurityProvider>(new SignInService());
-            program.Services.Insert<IPrivibexNbFacility>(program.Own(new PrivibexNbFacility(() => new WorkerInfo[0], requestId => { })));
+            program.Services.Insert<IConfiguration>(new AppSettingsConfiguration());
+            var jobs = program.Own(new JobController(program.Store, 2));
+            program.Services.Insert<IControllerService>(jobs);
+            program.Services.Insert<IJournal>(jobs);
+            program.Services.Insert<IJournalWatcher>(jobs);
+            program.Services.Insert<IJobFacade>(new JobFacade(jobs, jobs, jobs));
+            program.Services.Insert<IPrivibexNbFacility>(program.Own(new PrivibexNbFacility(() => jobs.Workers, jobs.CancelJob)));
             program.Own(new RestApiServer(program.Services, new RestApiServer.Config
             {
                 Port = options.TryGetValue("port", out value) ? int.Parse(value) : 42011,

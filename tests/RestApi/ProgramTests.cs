@@ -83,8 +83,9 @@ namespace Tests.RestApi
                 Console.SetOut(output);
             }
             var lines = written.ToString().Split('\n').Select(l => l.Replace(">>> ", "").Trim()).Where(l => l.Length > 0).ToArray();
-            Assert.Equal(new[] { "$roles", "$sysdata", "modeldrafts", "models", "resources", "users", "2" }, lines.Take(7));
-            Assert.Equal("Stock", JObject.Parse(string.Join("", lines.Skip(7))).Value<string>("Name"));
+            var collections = _program.Store.GetCollections();
+            Assert.Equal(collections.Concat(new[] { "2" }), lines.Take(collections.Length + 1));
+            Assert.Equal("Stock", JObject.Parse(string.Join("", lines.Skip(collections.Length + 1))).Value<string>("Name"));
         }
 
         [Fact]
@@ -104,7 +105,7 @@ namespace Tests.RestApi
             var answer = Http.PostAsync(_url + "/signalr/send", new StringContent("{\"H\":\"MonitorHub\",\"M\":\"RequestWorkers\",\"A\":[],\"I\":7}")).Result;
             var json = JObject.Parse(answer.Content.ReadAsStringAsync().Result);
             Assert.Equal(7, json.Value<int>("I"));
-            Assert.NotNull(json["R"]["Workers"] as JArray);
+            Assert.Equal(new[] { "agent-1", "agent-2" }, json["R"]["Workers"].Select(w => w.Value<string>("Name")));
         }
 
         [Fact]

@@ -22,4 +22,39 @@ namespace ActiveReports.Server.Documents
     public class Resource : Document
     {
     }
+
+    public enum ReportType
+    {
+        PageReport,
+        RdlReport,
+        SectionReport,
+    }
+
+    /// <summary>A report; its content is the report definition.</summary>
+    public class Report : Document
+    {
+        public ReportType Type { get; set; }
+        public string Description { get; set; }
+        /// <summary>The report a content report fills in, if any.</summary>
+        public string MasterReportId { get; set; }
+        /// <summary>The shared data sets the report reads.</summary>
+        public string[] DataSetIds { get; set; }
+    }
+
+    /// <summary>A shared data set reports read.</summary>
+    public class DataSet : Document
+    {
+    }
+
+    public class Tag : Document
+    {
+    }
+
+    /// <summary>The tags one role (or every role, -1) put on one document.</summary>
+    public class DocumentTag
+    {
+        public CaltaBex.Common.DocumentId DocumentId { get; set; }
+        public int UserRoleId { get; set; }
+        public CaltaBex.Common.DocumentId[] Tags { get; set; }
+    }
 }

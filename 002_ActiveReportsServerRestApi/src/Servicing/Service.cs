@@ -1,8 +1,5 @@
 using System;
 using ActiveReports.Server.Configuration;
-using ActiveReports.Server.Execution;
-using ActiveReports.Server.Logging;
-using ActiveReports.Server.Logging.Events;
 using ActiveReports.Server.Remoting;
 using ActiveReports.Server.Remoting.Runner;
 using ActiveReports.Server.RestApi;

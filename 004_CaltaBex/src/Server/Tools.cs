@@ -18,7 +18,7 @@ namespace CaltaBex.Server {
         /// Splits at the last dot: "a.b.3" gives id "a.b" and version 3. With lastVersion, or when
         /// the tail is not an integer, the version stays null.
         /// </summary>
-        public static DocumentVersion ParseVersion(string idrev, bool lastVersion = false) {
+        public static DocumentVersion ParseVersion(this string idrev, bool lastVersion = false) {
             int? version = null;
             DocumentId id;
             // A null input gives -1 here and reaches the no-dot branch.

@@ -1,0 +1,185 @@
+// Stand-in for the job system's agents and the report renderer: the renderer lays the stored
+// report out as plain pages and writes them in the requested format. A report is XML; each
+// element's own text is a line, with [@Name] replaced by the parameter's values; LinesPerPage
+// lines (10 unless the extension settings say otherwise) make a page. "image" (or "png") gives
+// PNG pages, "html" HTML pages, "text" plain text.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using ActiveReports.Server.Documents;
+using ActiveReports.Server.Remoting.Runner;
+using CaltaBex.Common;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Jobs
+{
+    internal sealed class TaskRunner
+    {
+        private const string DocumentsPrefix = "documents/";
+        private readonly IDocumentEngine _store;
+        private readonly ConcurrentDictionary<string, Chunk> _cache;
+
+        public TaskRunner(IDocumentEngine store, ConcurrentDictionary<string, Chunk> cache)
+        {
+            _store = store;
+            _cache = cache;
+        }
+
+        public Chunk Run(object task, Guid jobId, Action<string, Chunk> publish, CancellationToken cancel)
+        {
+            var render = task as RenderReportTask;
+            if (render != null)
+            {
+                var pages = Paginate(LoadReport(render.ReportId, render.ImpersonateRoles), render.Parameters, render.ExtensionSettings);
+                if (render.PreviewPages > 0)
+                    pages = pages.Take(render.PreviewPages).ToList();
+                return Write(pages, render.Extension, render.ExtensionSettings, publish, cancel);
+            }
+            var snapshot = task as SnapshotReportTask;
+            if (snapshot != null)
+            {
+                var pages = Paginate(LoadReport(snapshot.ReportId, snapshot.ImpersonateRoles), snapshot.Parameters, null);
+                return Keep(jobId, new JObject
+                {
+                    ["ReportId"] = snapshot.ReportId,
+                    ["Parameters"] = JArray.FromObject(snapshot.Parameters),
+                    ["Pages"] = JArray.FromObject(pages),
+                });
+            }
+            var data = task as DataSnapshotTask;
+            if (data != null)
+            {
+                return Keep(jobId, new JObject
+                {
+                    ["ReportId"] = data.ReportId,
+                    ["Definition"] = JToken.Parse(data.DataDefinition ?? "null"),
+                    ["Parameters"] = JToken.Parse(data.DataParameters ?? "null"),
+                });
+            }
+            var sort = task as DataSnapshotSortTask;
+            if (sort != null)
+            {
+                var sorted = (JObject)Document(sort.DocumentId).DeepClone();
+                sorted["SortState"] = JToken.Parse(sort.SortState ?? "null");
+                return Keep(jobId, sorted);
+            }
+            var export = task as ExportDocumentTask;
+            if (export != null)
+            {
+                var pages = (Document(export.DocumentId)["Pages"] ?? new JArray()).ToObject<List<List<string>>>();
+                var endPage = export.ExtensionSettings.Get("EndPage", 0);
+                if (endPage > 0)
+                    pages = pages.Take(endPage).ToList();
+                return Write(pages, export.Extension, export.ExtensionSettings, (resource, chunk) => { }, cancel);
+            }
+            throw new NotSupportedException("No agent runs tasks of type " + task.GetType().Name);
+        }
+
+        /// <summary>The snapshot document is kept under the job's id, which the result names.</summary>
+        private Chunk Keep(Guid jobId, JObject document)
+        {
+            var id = jobId.ToString("N");
+            _cache[DocumentsPrefix + id] = new Chunk(Encoding.UTF8.GetBytes(document.ToString(Formatting.None)), "application/json");
+            var pages = document["Pages"] as JArray;
+            var result = new JObject { ["DocumentId"] = id };
+            if (pages != null)
+                result["PageCount"] = pages.Count;
+            return new Chunk(Encoding.UTF8.GetBytes(result.ToString(Formatting.None)), "application/json");
+        }
+
+        private JObject Document(string id)
+        {
+            Chunk document;
+            if (string.IsNullOrEmpty(id) || !_cache.TryGetValue(DocumentsPrefix + id, out document))
+                throw new DocumentNotFoundException("No rendered document " + id);
+            return JObject.Parse(Encoding.UTF8.GetString(document.Data));
+        }
+
+        private XElement LoadReport(string reportId, string[] roles)
+        {
+            var user = roles == null ? Users.LocalAdmin : Users.Create("agent", "agent", null, roles);
+            using (var session = _store.OpenSession(user))
+            {
+                var reports = session.GetCollection<Report>();
+                var report = reports.Get(reportId);
+                if (report == null)
+                    throw new DocumentNotFoundException(Conventions.GetCollectionName<Report>(), reportId);
+                using (var content = reports.OpenContentRead(report))
+                    return XElement.Load(content);
+            }
+        }
+
+        private static List<List<string>> Paginate(XElement report, IEnumerable<ReportParameter> parameters, IDictionary<string, string> settings)
+        {
+            var values = (parameters ?? Enumerable.Empty<ReportParameter>()).ToDictionary(p => p.Name, p => string.Join(", ", p.Values), StringComparer.OrdinalIgnoreCase);
+            var lines = report.DescendantsAndSelf()
+                .Select(e => string.Concat(e.Nodes().OfType<XText>().Select(t => t.Value)).Trim())
+                .Where(line => line.Length > 0)
+                .Select(line => values.Aggregate(line, (text, p) => text.Replace("[@" + p.Key + "]", p.Value)))
+                .ToList();
+            var perPage = Math.Max(1, settings.Get("LinesPerPage", 10));
+            var pages = Enumerable.Range(0, (lines.Count + perPage - 1) / perPage).Select(i => lines.Skip(i * perPage).Take(perPage).ToList()).ToList();
+            return pages.Count > 0 ? pages : new List<List<string>> { new List<string>() };
+        }
+
+        /// <summary>Publishes each page as it is made; the result is the whole document (for images, the first page).</summary>
+        private static Chunk Write(List<List<string>> pages, string extension, IDictionary<string, string> settings, Action<string, Chunk> publish, CancellationToken cancel)
+        {
+            var written = new List<Chunk>();
+            foreach (var page in pages)
+            {
+                cancel.ThrowIfCancellationRequested();
+                var chunk = WritePage(page, extension, settings);
+                written.Add(chunk);
+                publish("pages", chunk);
+            }
+            if (written[0].ContentType == "image/png")
+                return written[0];
+            var separator = written[0].ContentType == "text/html" ? "\n" : "\f";
+            return new Chunk(Encoding.UTF8.GetBytes(string.Join(separator, written.Select(c => Encoding.UTF8.GetString(c.Data)))), written[0].ContentType);
+        }
+
+        private static Chunk WritePage(List<string> lines, string extension, IDictionary<string, string> settings)
+        {
+            switch ((extension ?? string.Empty).ToLowerInvariant())
+            {
+                case "html":
+                    var body = string.Join("<br/>", lines.Select(l => System.Net.WebUtility.HtmlEncode(l)));
+                    return new Chunk(Encoding.UTF8.GetBytes("<html><body><p>" + body + "</p></body></html>"), "text/html");
+                case "text":
+                    return new Chunk(Encoding.UTF8.GetBytes(string.Join("\n", lines)), "text/plain");
+                case "image":
+                case "png":
+                    if (!string.Equals(settings.Get("ImageType", "PNG"), "PNG", StringComparison.OrdinalIgnoreCase))
+                        throw new NotSupportedException("Only PNG images are rendered");
+                    return new Chunk(DrawPage(lines), "image/png");
+                default:
+                    throw new NotSupportedException("No rendering extension " + extension);
+            }
+        }
+
+        /// <summary>A letter-size page at 96 dpi with the page's lines.</summary>
+        private static byte[] DrawPage(List<string> lines)
+        {
+            using (var bitmap = new Bitmap(816, 1056))
+            using (var graphics = Graphics.FromImage(bitmap))
+            using (var font = new Font(FontFamily.GenericSansSerif, 12))
+            using (var output = new MemoryStream())
+            {
+                graphics.Clear(Color.White);
+                for (var i = 0; i < lines.Count; i++)
+                    graphics.DrawString(lines[i], font, Brushes.Black, 48, 48 + i * 24);
+                bitmap.Save(output, ImageFormat.Png);
+                return output.ToArray();
+            }
+        }
+    }
+}
