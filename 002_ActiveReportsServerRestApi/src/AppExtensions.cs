@@ -23,7 +23,8 @@ namespace ActiveReports.Server.RestApi
                 ctx.Set<System.IServiceProvider>(ServicesKey, services);
                 return next();
             })
-                .UseApi<ReportRenderingApi>();
+                .UseApi<ReportRenderingApi>()
+                .UseApi<DesignTimeReportItemsApi>();
         }
 
         public static T GetService<T>(this IOwinContext ctx) where T : class

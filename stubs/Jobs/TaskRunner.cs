@@ -2,7 +2,10 @@
 // report out as plain pages and writes them in the requested format. A report is XML; each
 // element's own text is a line, with [@Name] replaced by the parameter's values; LinesPerPage
 // lines (10 unless the extension settings say otherwise) make a page. "image" (or "png") gives
-// PNG pages, "html" HTML pages, "text" plain text.
+// PNG pages, "html" HTML pages, "text" plain text. A report laid out on a page (PageWidth,
+// PageHeight and positioned Body/ReportItems, as the chart preview makes) renders to one PNG page
+// of that size at 96 dpi: each item is a framed box with its name and bars of the values of the
+// first field its expressions read from the report's XML data.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -14,6 +17,7 @@ using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using ActiveReports.Server.Documents;
+using ActiveReports.Server.Implementation;
 using ActiveReports.Server.Remoting.Runner;
 using CaltaBex.Common;
 using Newtonsoft.Json;
@@ -38,7 +42,14 @@ namespace Jobs
             var render = task as RenderReportTask;
             if (render != null)
             {
-                var pages = Paginate(LoadReport(render.ReportId, render.ImpersonateRoles), render.Parameters, render.ExtensionSettings);
+                var layout = LoadReport(render.ReportId, render.ImpersonateRoles);
+                if (IsImage(render.Extension) && layout.Element("PageWidth") != null && layout.Element("Body") != null)
+                {
+                    var page = new Chunk(DrawLayout(layout), "image/png");
+                    publish("pages", page);
+                    return page;
+                }
+                var pages = Paginate(layout, render.Parameters, render.ExtensionSettings);
                 if (render.PreviewPages > 0)
                     pages = pages.Take(render.PreviewPages).ToList();
                 return Write(pages, render.Extension, render.ExtensionSettings, publish, cancel);
@@ -163,6 +174,53 @@ namespace Jobs
                     return new Chunk(DrawPage(lines), "image/png");
                 default:
                     throw new NotSupportedException("No rendering extension " + extension);
+            }
+        }
+
+        private static bool IsImage(string extension)
+        {
+            return string.Equals(extension, "image", StringComparison.OrdinalIgnoreCase) || string.Equals(extension, "png", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>Pixels at 96 dpi for "50.8mm", "2in", "5cm" or "144pt".</summary>
+        private static float Pixels(XElement length)
+        {
+            var match = System.Text.RegularExpressions.Regex.Match((string)length ?? "0", @"^\s*([0-9.]+)\s*(in|mm|cm|pt)?\s*$");
+            var value = match.Success ? double.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : 0;
+            var inches = match.Groups[2].Value == "in" ? value : match.Groups[2].Value == "cm" ? value / 2.54 : match.Groups[2].Value == "pt" ? value / 72 : value / 25.4;
+            return (float)(inches * 96);
+        }
+
+        private static byte[] DrawLayout(XElement report)
+        {
+            var rows = report.Descendants("ConnectString").Select(c => (string)c)
+                .Where(c => c.StartsWith("xmldata=", StringComparison.OrdinalIgnoreCase))
+                .SelectMany(c => XElement.Parse(c.Substring("xmldata=".Length)).Descendants("ENTITY")).ToList();
+            using (var bitmap = new Bitmap(Math.Max(1, (int)Pixels(report.Element("PageWidth"))), Math.Max(1, (int)Pixels(report.Element("PageHeight")))))
+            using (var graphics = Graphics.FromImage(bitmap))
+            using (var font = new Font(FontFamily.GenericSansSerif, 9))
+            using (var output = new MemoryStream())
+            {
+                bitmap.SetResolution(96, 96);
+                graphics.Clear(Color.White);
+                foreach (var item in report.Element("Body").Element("ReportItems").Elements())
+                {
+                    var box = new RectangleF(Pixels(item.Element("Left")), Pixels(item.Element("Top")), Pixels(item.Element("Width")), Pixels(item.Element("Height")));
+                    graphics.DrawRectangle(Pens.Black, box.X, box.Y, box.Width - 1, box.Height - 1);
+                    graphics.DrawString((string)item.Element("Name") ?? string.Empty, font, Brushes.Black, box.X + 2, box.Y + 2);
+                    var field = item.Descendants("Value").Select(v => System.Text.RegularExpressions.Regex.Match((string)v, @"Fields!(\w+)\.Value"))
+                        .Where(m => m.Success).Select(m => m.Groups[1].Value).FirstOrDefault();
+                    var values = field == null ? new List<double>() : rows.Select(r => (double?)r.Element(field) ?? 0).ToList();
+                    var max = values.Count == 0 ? 1 : Math.Max(1, values.Max());
+                    var barWidth = values.Count == 0 ? 0 : (box.Width - 8) / values.Count;
+                    for (var i = 0; i < values.Count; i++)
+                    {
+                        var height = (float)((box.Height - 24) * values[i] / max);
+                        graphics.FillRectangle(Brushes.SteelBlue, box.X + 4 + i * barWidth, box.Bottom - 4 - height, Math.Max(1, barWidth - 2), height);
+                    }
+                }
+                bitmap.Save(output, ImageFormat.Png);
+                return output.ToArray();
             }
         }
 

@@ -42,7 +42,8 @@ namespace ActiveReports.Server.Documents
     }
 
     /// <summary>A shared data set reports read.</summary>
-    public class DataSet : Document
+    [CaltaBex.Common.DocumentCollection("datasets")]
+    public class SharedDataSet : Document
     {
     }
 

@@ -48,8 +48,16 @@ namespace ActiveReports.Server.RestApi.Handlers
         protected IJobFacade JobFacade { get; private set; }
         protected IUser CurrentUser { get { return OwinContext.GetCurrentUser(); } }
 
-        /// <summary>Milliseconds a request waits for a job when it names no timeout.</summary>
-        protected int DefaultTimeout { get { return 30000; } }
+        /// <summary>Milliseconds a request waits for a job when it names no timeout: the JobTimeout setting, else 30000.</summary>
+        protected int DefaultTimeout
+        {
+            get
+            {
+                int timeout;
+                var configuration = OwinContext.GetService<IConfiguration>();
+                return configuration != null && int.TryParse(configuration.GetValue("JobTimeout"), out timeout) ? timeout : 30000;
+            }
+        }
 
         /// <summary>With a timeout, waits for the result as WaitForJob does; without, answers with the request id.</summary>
         protected async Task StartJob(object task, JobOptions options)

@@ -81,6 +81,22 @@ namespace ActiveReports.Server.Remoting.Runner
         public string[] Values { get; private set; }
     }
 
+    public static class TaskSettings
+    {
+        /// <summary>The setting converted to T; a missing or empty one gives defval.</summary>
+        public static T Get<T>(this IDictionary<string, string> settings, string key, T defval)
+        {
+            string value;
+            return settings != null && settings.TryGetValue(key, out value) && !string.IsNullOrEmpty(value) ? value.ToType<T>() : defval;
+        }
+    }
+}
+
+namespace ActiveReports.Server.Implementation
+{
+    using System.Collections.Generic;
+    using ActiveReports.Server.Remoting.Runner;
+
     public abstract class ReportTask
     {
         public string ReportId { get; set; }
@@ -147,13 +163,4 @@ namespace ActiveReports.Server.Remoting.Runner
         public string[] InteractiveActions { get; set; }
     }
 
-    public static class TaskSettings
-    {
-        /// <summary>The setting converted to T; a missing or empty one gives defval.</summary>
-        public static T Get<T>(this IDictionary<string, string> settings, string key, T defval)
-        {
-            string value;
-            return settings != null && settings.TryGetValue(key, out value) && !string.IsNullOrEmpty(value) ? value.ToType<T>() : defval;
-        }
-    }
 }

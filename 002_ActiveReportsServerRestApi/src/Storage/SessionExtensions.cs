@@ -51,9 +51,19 @@ namespace ActiveReports.Server.Storage
         {
             foreach (var id in report.DataSetIds ?? new string[0])
             {
-                if (session.GetCollection<DataSet>().Get(id) == null)
-                    throw new DocumentNotFoundException(Conventions.GetCollectionName<DataSet>(), id);
+                if (session.GetCollection<SharedDataSet>().Get(id) == null)
+                    throw new DocumentNotFoundException(Conventions.GetCollectionName<SharedDataSet>(), id);
             }
+        }
+
+        /// <summary>The prefix with the first number no document of the collection has as its Name: "report1", "report2"...</summary>
+        public static string GetUniqueName(this IDocumentSession session, string collection, string prefix)
+        {
+            var names = new HashSet<string>(session.GetCollection(collection).Scan().Select(d => (string)d.Value["Name"]), StringComparer.OrdinalIgnoreCase);
+            var number = 1;
+            while (names.Contains(prefix + number))
+                number++;
+            return prefix + number;
         }
 
         public static ReportEngineType ToRendererType(this ReportType type)
