@@ -24,7 +24,8 @@ namespace ActiveReports.Server.RestApi
                 return next();
             })
                 .UseApi<ReportRenderingApi>()
-                .UseApi<DesignTimeReportItemsApi>();
+                .UseApi<DesignTimeReportItemsApi>()
+                .UseApi<EmbededDataSetsApi>();
         }
 
         public static T GetService<T>(this IOwinContext ctx) where T : class

@@ -26,7 +26,7 @@ namespace ActiveReports.Server.RestApi
     internal sealed class Program : IDisposable
     {
         /// <summary>The document types the program stores.</summary>
-        internal static readonly Type[] DocumentTypes = { typeof(Model), typeof(ModelDraft), typeof(Resource), typeof(User), typeof(Report), typeof(SharedDataSet) };
+        internal static readonly Type[] DocumentTypes = { typeof(Model), typeof(ModelDraft), typeof(Resource), typeof(User), typeof(Report), typeof(SharedDataSet), typeof(SharedDataSource) };
 
         private readonly Stack<IDisposable> _parts = new Stack<IDisposable>();
 

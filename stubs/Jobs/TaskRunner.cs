@@ -91,7 +91,30 @@ namespace Jobs
                     pages = pages.Take(endPage).ToList();
                 return Write(pages, export.Extension, export.ExtensionSettings, (resource, chunk) => { }, cancel);
             }
+            var schema = task as DataSourceSchemaTask;
+            if (schema != null)
+            {
+                using (var connection = DataTasks.Open(schema.Provider, schema.ConnectionString, schema.UserName, schema.Password))
+                    return Json(DataTasks.Schema(connection));
+            }
+            var dataSet = task as DataSetTask;
+            if (dataSet != null)
+            {
+                var query = JObject.Parse(dataSet.Query);
+                SharedDataSource source;
+                using (var session = _store.OpenSession(Users.LocalAdmin))
+                    source = session.GetCollection<SharedDataSource>().Scan().Select(d => d.Value).FirstOrDefault(d => d.Name == query.Value<string>("DataSourceName"));
+                if (source == null)
+                    throw new DocumentNotFoundException("No data source " + query.Value<string>("DataSourceName"));
+                using (var connection = DataTasks.Open(source.Provider, source.ConnectionString, dataSet.UserName, dataSet.Password))
+                    return Json(DataTasks.Run(connection, dataSet.Action, query, dataSet.Parameters == null ? null : JArray.Parse(dataSet.Parameters), dataSet.Limit));
+            }
             throw new NotSupportedException("No agent runs tasks of type " + task.GetType().Name);
+        }
+
+        private static Chunk Json(JObject result)
+        {
+            return new Chunk(Encoding.UTF8.GetBytes(result.ToString(Formatting.None)), "application/json");
         }
 
         /// <summary>The snapshot document is kept under the job's id, which the result names.</summary>

@@ -95,6 +95,9 @@ namespace Tests.Server
             Assert.Equal(3, notes.Count);
             Assert.Equal(2, notes.Remove(JObject.Parse("{\"Stars\":{\"$gte\":4}}")));
             Assert.Equal(1, notes.Count);
+            var added = (JArray)new RestClient(null, _docs, Users.LocalAdmin.Name).Post("notes", JArray.Parse("[{\"Title\":\"x\"},{\"Title\":\"y\"}]"))["id"];
+            Assert.Equal(2, added.Count);
+            Assert.Equal(3, notes.Count);
         }
 
         [Fact]

@@ -47,6 +47,13 @@ namespace ActiveReports.Server.Documents
     {
     }
 
+    /// <summary>A database connection reports share: its ADO.NET provider ("SQLITE" or an invariant name) and connection string.</summary>
+    public class SharedDataSource : Document
+    {
+        public string Provider { get; set; }
+        public string ConnectionString { get; set; }
+    }
+
     public class Tag : Document
     {
     }

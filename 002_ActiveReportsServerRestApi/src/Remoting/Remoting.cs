@@ -148,6 +148,38 @@ namespace ActiveReports.Server.Implementation
         public string SortState { get; set; }
     }
 
+    /// <summary>The tables and columns of a shared data source.</summary>
+    public sealed class DataSourceSchemaTask : ReportTask
+    {
+        public string Provider { get; set; }
+        public string ConnectionString { get; set; }
+        public string UserName { get; set; }
+        public string Password { get; set; }
+        public string UserContext { get; set; }
+    }
+
+    public enum DataSetAction
+    {
+        Validate,
+        Execute,
+        Schema,
+        StoredProcedureParameters,
+    }
+
+    /// <summary>
+    /// A command on a shared data source: Query is {"DataSourceName", "CommandText", "CommandType"},
+    /// Parameters [{"ParameterName", "Value"}].
+    /// </summary>
+    public sealed class DataSetTask : ReportTask
+    {
+        public DataSetAction Action { get; set; }
+        public string Query { get; set; }
+        public string Parameters { get; set; }
+        public string UserName { get; set; }
+        public string Password { get; set; }
+        public int Limit { get; set; }
+    }
+
     public sealed class ExportDocumentTask : ReportTask
     {
         public ExportDocumentTask()

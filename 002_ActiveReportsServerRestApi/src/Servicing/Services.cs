@@ -47,6 +47,8 @@ namespace ActiveReports.Server.Servicing
 
         public object GetService(Type serviceType)
         {
+            if (serviceType == typeof(IServiceProvider) || serviceType == typeof(System.IServiceProvider))
+                return this;
             Lazy<object> service;
             lock (_services)
                 _services.TryGetValue(serviceType, out service);

@@ -72,6 +72,14 @@ namespace ActiveReports.Server.Storage
         }
     }
 
+    public static class ArsDocumentCollections
+    {
+        public static IDocumentCollection<SharedDataSource> SharedDataSources(IDocumentSession session)
+        {
+            return session.GetCollection<SharedDataSource>();
+        }
+    }
+
     public static class DocumentTagsHelpers
     {
         public static IEnumerable<IDocumentEnvelope<Tag>> GetUserTags(IDocumentSession session, Newtonsoft.Json.Linq.JObject selector)

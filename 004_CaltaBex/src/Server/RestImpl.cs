@@ -395,9 +395,9 @@ namespace CaltaBex.Server
                     // add N×M documents; with no streams the result is empty and nothing is added.
                     var documents = jarray
                         .OfType<JObject>()
-                        .SelectMany(item => contents,
+                        .SelectMany(item => contents.DefaultIfEmpty(),
                             (item, contentStream) => new { item, contentStream })
-                        .Select(a => new { a, id = collection.Add(a.item, a.contentStream.CopyTo) })
+                        .Select(a => new { a, id = collection.Add(a.item, a.contentStream == null ? null : (Action<Stream>)a.contentStream.CopyTo) })
                         .ToArray();
 
                     return documents.Select(a => a.id).ToArray();
