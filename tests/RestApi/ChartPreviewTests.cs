@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
-using ActiveReports.Server.RestApi;
 using CaltaBex.Common;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -13,29 +12,16 @@ namespace Tests.RestApi
 {
     public sealed class ChartPreviewTests : IDisposable
     {
-        static readonly HttpClient Http = new HttpClient();
-        readonly string _folder = Path.Combine(Path.GetTempPath(), "charts-" + Guid.NewGuid().ToString("N"));
-        readonly string _url;
-        readonly Program _program;
-
-        public ChartPreviewTests()
-        {
-            var port = LoopbackHttp.FreePort();
-            _program = Program.Start(new[] { "--port", port.ToString(), "--data", _folder });
-            _url = "http://127.0.0.1:" + port + "/api/";
-        }
+        readonly RunningProgram _program = new RunningProgram();
 
         public void Dispose()
         {
             _program.Dispose();
-            Directory.Delete(_folder, true);
         }
 
         HttpResponseMessage Post(string path, string json)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, _url + path) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
-            request.Headers.Add("AuthToken", Users.LocalAdmin.Name);
-            return Http.SendAsync(request).Result;
+            return _program.Send(HttpMethod.Post, "/api/" + path, new StringContent(json, Encoding.UTF8, "application/json"));
         }
 
         const string TwoCharts = "{\"Charts\":[" +
@@ -62,8 +48,7 @@ namespace Tests.RestApi
         [Fact]
         public void ARenderThatIsLateAnswersWithItsRequestId()
         {
-            var report = new CaltaBex.Client.DocumentSession(null, _url.Replace("/api/", "/docs"), Users.LocalAdmin.Name)
-                .GetCollection<ActiveReports.Server.Documents.Report>();
+            var report = _program.Docs.GetCollection<ActiveReports.Server.Documents.Report>();
             var content = Encoding.UTF8.GetBytes("<Report>" + string.Concat(Enumerable.Range(0, 3000).Select(i => "<TextBox>" + i + "</TextBox>")) + "</Report>");
             var id = report.Add(new ActiveReports.Server.Documents.Report { Name = "long" }, s => s.Write(content, 0, content.Length), null, DocumentStatus.None);
             var busy = Enumerable.Range(0, 2).Select(_ => JObject.Parse(Post("reports/" + id + "/jobs/render", "{\"ExtensionName\":\"image\",\"UseCache\":false,\"ExtensionSettings\":{\"LinesPerPage\":\"1\"}}").Content.ReadAsStringAsync().Result).Value<string>("Id")).ToArray();

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using ActiveReports.Server.Documents;
-using ActiveReports.Server.RestApi;
 using CaltaBex.Common;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -15,17 +14,11 @@ namespace Tests.RestApi
 {
     public sealed class DataSourceJobsTests : IDisposable
     {
-        static readonly HttpClient Http = new HttpClient();
-        readonly string _folder = Path.Combine(Path.GetTempPath(), "datasources-" + Guid.NewGuid().ToString("N"));
-        readonly string _api;
-        readonly Program _program;
+        readonly RunningProgram _program = new RunningProgram();
 
         public DataSourceJobsTests()
         {
-            var port = LoopbackHttp.FreePort();
-            _program = Program.Start(new[] { "--port", port.ToString(), "--data", Path.Combine(_folder, "data") });
-            _api = "http://127.0.0.1:" + port + "/api/datasources/";
-            var file = Path.Combine(_folder, "shop.db");
+            var file = Path.Combine(_program.Folder, "shop.db");
             var factory = DbProviderFactories.GetFactory("Mono.Data.Sqlite");
             using (var connection = factory.CreateConnection())
             {
@@ -37,21 +30,17 @@ namespace Tests.RestApi
                     command.ExecuteNonQuery();
                 }
             }
-            new CaltaBex.Client.DocumentSession(null, "http://127.0.0.1:" + port + "/docs", Users.LocalAdmin.Name)
-                .GetCollection<SharedDataSource>().Add(new SharedDataSource { Name = "shop", Provider = "SQLITE", ConnectionString = "Data Source=" + file });
+            _program.Docs.GetCollection<SharedDataSource>().Add(new SharedDataSource { Name = "shop", Provider = "SQLITE", ConnectionString = "Data Source=" + file });
         }
 
         public void Dispose()
         {
             _program.Dispose();
-            Directory.Delete(_folder, true);
         }
 
         Tuple<int, string> Send(HttpMethod method, string path, HttpContent content = null)
         {
-            var request = new HttpRequestMessage(method, _api + path) { Content = content };
-            request.Headers.Add("AuthToken", Users.LocalAdmin.Name);
-            var response = Http.SendAsync(request).Result;
+            var response = _program.Send(method, "/api/datasources/" + path, content);
             return Tuple.Create((int)response.StatusCode, response.Content.ReadAsStringAsync().Result);
         }
 

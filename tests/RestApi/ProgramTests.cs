@@ -17,16 +17,9 @@ namespace Tests.RestApi
 {
     public sealed class ProgramTests : IDisposable
     {
-        static readonly HttpClient Http = new HttpClient();
-        readonly string _folder = Path.Combine(Path.GetTempPath(), "program-" + Guid.NewGuid().ToString("N"));
-        readonly string _url;
-        readonly Program _program;
-
-        public ProgramTests()
+        readonly RunningProgram _running = new RunningProgram(folder =>
         {
-            var port = LoopbackHttp.FreePort();
-            _url = "http://127.0.0.1:" + port;
-            var site = Directory.CreateDirectory(Path.Combine(_folder, "site"));
+            var site = Directory.CreateDirectory(Path.Combine(folder, "site"));
             File.WriteAllText(Path.Combine(site.FullName, "index.html"), "<p>home</p>");
             Directory.CreateDirectory(Path.Combine(site.FullName, "css"));
             File.WriteAllText(Path.Combine(site.FullName, "css", "a.css"), "p{}");
@@ -35,28 +28,33 @@ namespace Tests.RestApi
             Directory.CreateDirectory(Path.Combine(site.FullName, "admin", "app"));
             File.WriteAllText(Path.Combine(site.FullName, "admin", "index.html"), "<p>admin</p>");
             File.WriteAllText(Path.Combine(site.FullName, "admin", "app", "x.js"), "var x;");
-            _program = Program.Start(new[] { "--port", port.ToString(), "--data", Path.Combine(_folder, "data"), "--site", site.FullName });
+            return new[] { "--site", site.FullName };
+        });
+        readonly Program _program;
+
+        public ProgramTests()
+        {
+            _program = _running.Program;
         }
 
         public void Dispose()
         {
-            _program.Dispose();
-            Directory.Delete(_folder, true);
+            _running.Dispose();
         }
 
         string Get(string path)
         {
-            var response = Http.GetAsync(_url + path).Result;
+            var response = _running.Send(HttpMethod.Get, path);
             return (int)response.StatusCode + " " + response.Content.Headers.ContentType + " " + response.Content.ReadAsStringAsync().Result;
         }
 
         [Fact]
         public void StartedProgramServesTheStore()
         {
-            var models = new DocumentSession(null, _url + "/docs", Users.LocalAdmin.Name).GetCollection<Model>();
+            var models = _running.Docs.GetCollection<Model>();
             var id = models.Add(new Model { Id = "m1", Name = "Sales" });
             Assert.Equal("Sales", models.Get(id).Value.Name);
-            Assert.Throws<AccessDeniedException>(() => new DocumentSession(null, _url + "/docs", "unknown token").GetCollection<Model>().Add(new Model()));
+            Assert.Throws<AccessDeniedException>(() => new DocumentSession(null, _running.Url + "/docs", "unknown token").GetCollection<Model>().Add(new Model()));
         }
 
         [Fact]
@@ -102,7 +100,7 @@ namespace Tests.RestApi
         [Fact]
         public void MonitorHubAnswersRequestWorkers()
         {
-            var answer = Http.PostAsync(_url + "/signalr/send", new StringContent("{\"H\":\"MonitorHub\",\"M\":\"RequestWorkers\",\"A\":[],\"I\":7}")).Result;
+            var answer = _running.Send(HttpMethod.Post, "/signalr/send", new StringContent("{\"H\":\"MonitorHub\",\"M\":\"RequestWorkers\",\"A\":[],\"I\":7}"));
             var json = JObject.Parse(answer.Content.ReadAsStringAsync().Result);
             Assert.Equal(7, json.Value<int>("I"));
             Assert.Equal(new[] { "agent-1", "agent-2" }, json["R"]["Workers"].Select(w => w.Value<string>("Name")));

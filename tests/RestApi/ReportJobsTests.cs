@@ -4,34 +4,25 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using ActiveReports.Server.Documents;
-using ActiveReports.Server.RestApi;
 using CaltaBex.Common;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using DocumentSession = CaltaBex.Client.DocumentSession;
 
 namespace Tests.RestApi
 {
     public sealed class ReportJobsTests : IDisposable
     {
-        static readonly HttpClient Http = new HttpClient();
-        readonly string _folder = Path.Combine(Path.GetTempPath(), "reports-" + Guid.NewGuid().ToString("N"));
-        readonly string _api;
-        readonly Program _program;
+        readonly RunningProgram _program = new RunningProgram();
         readonly IDocumentCollection<Report> _reports;
 
         public ReportJobsTests()
         {
-            var port = LoopbackHttp.FreePort();
-            _program = Program.Start(new[] { "--port", port.ToString(), "--data", _folder });
-            _api = "http://127.0.0.1:" + port + "/api/reports/";
-            _reports = new DocumentSession(null, "http://127.0.0.1:" + port + "/docs", Users.LocalAdmin.Name).GetCollection<Report>();
+            _reports = _program.Docs.GetCollection<Report>();
         }
 
         public void Dispose()
         {
             _program.Dispose();
-            Directory.Delete(_folder, true);
         }
 
         string AddReport(int lines, ReportType type = ReportType.PageReport, string master = null)
@@ -45,11 +36,7 @@ namespace Tests.RestApi
 
         Tuple<int, string, byte[]> Send(HttpMethod method, string path, string json = null)
         {
-            var request = new HttpRequestMessage(method, path.StartsWith("http") ? path : _api + path);
-            request.Headers.Add("AuthToken", Users.LocalAdmin.Name);
-            if (json != null)
-                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-            var response = Http.SendAsync(request).Result;
+            var response = _program.Send(method, path.StartsWith("/") ? path : "/api/reports/" + path, json == null ? null : new StringContent(json, Encoding.UTF8, "application/json"));
             var bytes = response.Content.ReadAsByteArrayAsync().Result;
             return Tuple.Create((int)response.StatusCode, response.Content.Headers.ContentType == null ? null : response.Content.Headers.ContentType.MediaType, bytes);
         }
@@ -138,7 +125,7 @@ namespace Tests.RestApi
             var snapshot = Json(Send(HttpMethod.Post, id + "/jobs/snapshot", "{\"Timeout\":20000}")).Value<string>("DocumentId");
             var export = Send(HttpMethod.Post, id + "/jobs/export", "{\"Timeout\":20000,\"ExtensionName\":\"text\",\"DocumentId\":\"" + snapshot + "\",\"ExtensionSettings\":{\"UsePreviewPages\":\"true\"}}");
             var link = Json(export).Value<string>("Link");
-            var exported = Send(HttpMethod.Get, _api.Replace("/api/reports/", "") + link);
+            var exported = Send(HttpMethod.Get, link);
             Assert.Equal("text/plain", exported.Item2);
             Assert.Equal(11, Text(exported).Split('\f').Length);
             Assert.Equal(link, Json(Send(HttpMethod.Post, id + "/exportRequests", "{\"Timeout\":20000,\"ExtensionName\":\"text\",\"DocumentId\":\"" + snapshot + "\",\"ExtensionSettings\":{\"UsePreviewPages\":\"true\"}}")).Value<string>("Link"));
