@@ -92,7 +92,7 @@ namespace Owin.Routing
             object result = null;
             try
             {
-                var instance = Construct(ctx, type.GetConstructors().Single(), p => Service(ctx, p.ParameterType));
+                var instance = Construct(type.GetConstructors().Single(), p => Service(ctx, p.ParameterType));
                 result = method.Invoke(instance, method.GetParameters().Select(p => Bind(ctx, p)).ToArray());
             }
             catch (TargetInvocationException e)
@@ -104,7 +104,7 @@ namespace Owin.Routing
                 await task;
         }
 
-        private static object Construct(IOwinContext ctx, ConstructorInfo ctor, Func<ParameterInfo, object> argument)
+        private static object Construct(ConstructorInfo ctor, Func<ParameterInfo, object> argument)
         {
             return ctor.Invoke(ctor.GetParameters().Select(argument).ToArray());
         }
@@ -141,7 +141,7 @@ namespace Owin.Routing
             if (parameter.IsDefined(typeof(FromUriAttribute), true))
                 return ConvertTo(ctx.Request.Query.Get(parameter.Name), type);
             if (!IsSimple(type))
-                return Construct(ctx, type.GetConstructors().Single(), p => Bind(ctx, p));
+                return Construct(type.GetConstructors().Single(), p => Bind(ctx, p));
 
             var value = ctx.GetRouteValue(parameter.Name);
             if (value == null)

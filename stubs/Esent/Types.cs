@@ -136,28 +136,22 @@ namespace Microsoft.Isam.Esent.Interop
 
     public sealed class ColumnInfo
     {
-        internal ColumnInfo(string name, JET_COLUMNID columnid, JET_coltyp coltyp)
+        internal ColumnInfo(string name)
         {
             Name = name;
-            Columnid = columnid;
-            Coltyp = coltyp;
         }
 
         public string Name { get; private set; }
-        public JET_COLUMNID Columnid { get; private set; }
-        public JET_coltyp Coltyp { get; private set; }
     }
 
     public sealed class IndexSegment
     {
-        internal IndexSegment(string columnName, bool isAscending)
+        internal IndexSegment(string columnName)
         {
             ColumnName = columnName;
-            IsAscending = isAscending;
         }
 
         public string ColumnName { get; private set; }
-        public bool IsAscending { get; private set; }
     }
 
     public sealed class IndexInfo
