@@ -57,7 +57,7 @@ namespace Jobs
             var snapshot = task as SnapshotReportTask;
             if (snapshot != null)
             {
-                var pages = Paginate(LoadReport(snapshot.ReportId, snapshot.ImpersonateRoles), snapshot.Parameters, null);
+                var pages = Paginate(LoadReport(snapshot.ReportId, null), snapshot.Parameters, null);
                 return Keep(jobId, new JObject
                 {
                     ["ReportId"] = snapshot.ReportId,

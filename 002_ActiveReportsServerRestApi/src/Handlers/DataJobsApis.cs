@@ -3,9 +3,7 @@ using System.Threading.Tasks;
 using ActiveReports.Server.Documents;
 using ActiveReports.Server.Implementation;
 using ActiveReports.Server.RestApi.Servicing;
-using ActiveReports.Server.Security;
 using CaltaBex.Common;
-using CaltaBex.Server;
 using Microsoft.Owin;
 using IServiceProvider = ActiveReports.Server.Servicing.IServiceProvider;
 
@@ -14,18 +12,13 @@ namespace ActiveReports.Server.RestApi.Handlers
     /// <summary>Jobs on a shared data source itself: its schema.</summary>
     internal sealed class DataSourcesJobsApi : BaseJobApi
     {
-        private readonly IServiceProvider _services;
-
         public DataSourcesJobsApi(IOwinContext owinContext, IJobFacade jobFacade, IServiceProvider services)
             : base(owinContext, jobFacade)
         {
-            _services = services;
         }
 
         public Task GetSchemaImpl(IDocumentEnvelope<SharedDataSource> dataSource, string userName, string password, int? timeout)
         {
-            var security = _services.Get<ISecurityProvider>();
-            var context = security == null ? null : security.GetUserContext(OwinContext.GetAuthToken());
             return StartJob(new DataSourceSchemaTask
             {
                 UrlTemplate = ResourceUrlBuilder.GetUrlTemplate(),
@@ -33,7 +26,6 @@ namespace ActiveReports.Server.RestApi.Handlers
                 ConnectionString = dataSource.Value.ConnectionString,
                 UserName = userName,
                 Password = password,
-                UserContext = context == null ? null : context.Serialize(),
             }, new JobOptions { Timeout = timeout, UseCache = false });
         }
 

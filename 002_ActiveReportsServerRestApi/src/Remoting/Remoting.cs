@@ -132,7 +132,6 @@ namespace ActiveReports.Server.Implementation
         public ReportEngineType ReportType { get; set; }
         public string UserContext { get; set; }
         public string TenantCode { get; set; }
-        public string[] ImpersonateRoles { get; set; }
         public List<ReportParameter> Parameters { get; private set; }
     }
 
@@ -155,7 +154,6 @@ namespace ActiveReports.Server.Implementation
         public string ConnectionString { get; set; }
         public string UserName { get; set; }
         public string Password { get; set; }
-        public string UserContext { get; set; }
     }
 
     public enum DataSetAction

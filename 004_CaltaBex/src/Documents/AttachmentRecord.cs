@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using CaltaBex.Esent;
-using static CaltaBex.Esent.Column;
+using CaltaBex.Esent.Column;
 
 namespace CaltaBex.Documents
 {

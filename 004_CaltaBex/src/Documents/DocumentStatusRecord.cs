@@ -1,6 +1,6 @@
 using System;
 using CaltaBex.Esent;
-using static CaltaBex.Esent.Column;
+using CaltaBex.Esent.Column;
 using CaltaBex.Common;
 
 namespace CaltaBex.Documents {

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using CaltaBex.Common;
 using CaltaBex.Esent;
-using static CaltaBex.Esent.Column;
+using CaltaBex.Esent.Column;
 
 namespace CaltaBex.Documents
 {

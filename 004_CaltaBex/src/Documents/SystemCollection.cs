@@ -3,7 +3,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using CaltaBex.Common;
 using CaltaBex.Esent;
-using static CaltaBex.Esent.Column;
+using CaltaBex.Esent.Column;
 
 namespace CaltaBex.Documents
 {

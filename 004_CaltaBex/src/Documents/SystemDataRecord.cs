@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using CaltaBex.Common;
 using CaltaBex.Esent;
-using static CaltaBex.Esent.Column;
+using CaltaBex.Esent.Column;
 
 namespace CaltaBex.Documents
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using CaltaBex.Common;
 using CaltaBex.Esent;
-using static CaltaBex.Esent.Column;
+using CaltaBex.Esent.Column;
 using CaltaBex.Esent.Impl;
 using Newtonsoft.Json.Linq;
 using System.IO;

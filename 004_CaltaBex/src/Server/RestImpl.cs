@@ -392,7 +392,7 @@ namespace CaltaBex.Server
                 {
                     var jarray = (JArray)input;
                     // Every object is paired with every content stream, so N objects and M streams
-                    // add N×M documents; with no streams the result is empty and nothing is added.
+                    // add N×M documents; with no streams each object is added once, without content.
                     var documents = jarray
                         .OfType<JObject>()
                         .SelectMany(item => contents.DefaultIfEmpty(),
