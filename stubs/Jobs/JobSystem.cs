@@ -2,13 +2,15 @@
 // machines in the real server: here a few agent threads run the tasks in this process, the
 // journal keeps each job's status (Accepted, InProgress, Done, Error or Cancelled), the chunks
 // (pages) a job publishes are kept as they are made, and results stay in an in-memory cache at
-// the address the task's URL template gives.
+// the address the task's URL template gives. A result is reused for the same task while its report
+// is unchanged.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
 using System.Threading;
+using ActiveReports.Server.Documents;
 using ActiveReports.Server.Implementation;
 using ActiveReports.Server.Journal;
 using ActiveReports.Server.Remoting.Controller;
@@ -27,9 +29,11 @@ namespace Jobs
         private readonly WorkerInfo[] _workers;
         private readonly Thread[] _agents;
         private readonly TaskRunner _runner;
+        private readonly IDocumentEngine _store;
 
         public JobController(IDocumentEngine store, int agents)
         {
+            _store = store;
             _runner = new TaskRunner(store, _cache);
             _workers = Enumerable.Range(1, agents).Select(i => new WorkerInfo { Name = "agent-" + i, Machine = Environment.MachineName, State = "Idle" }).ToArray();
             _agents = _workers.Select(worker => new Thread(() => RunAgent(worker)) { IsBackground = true, Name = worker.Name }).ToArray();
@@ -47,7 +51,7 @@ namespace Jobs
         {
             var job = new Job(Guid.NewGuid(), task);
             _jobs[job.Id] = job;
-            var key = task.GetType().Name + JsonConvert.SerializeObject(task);
+            var key = task.GetType().Name + JsonConvert.SerializeObject(task) + ReportModified(((ReportTask)task).ReportId);
             Guid doneId;
             Job done;
             if (useCache && _doneByTask.TryGetValue(key, out doneId) && _jobs.TryGetValue(doneId, out done))
@@ -117,6 +121,15 @@ namespace Jobs
         public void Dispose()
         {
             _queue.CompleteAdding();
+        }
+
+        /// <summary>When the report last changed: a result made from its older content is not reused.</summary>
+        private long? ReportModified(string reportId)
+        {
+            if (string.IsNullOrEmpty(reportId))
+                return null;
+            using (var session = _store.OpenSession(Users.LocalAdmin))
+                return session.GetCollection<Report>().Get(reportId)?.Modified.Ticks;
         }
 
         private Job Find(Guid id)

@@ -62,8 +62,11 @@ namespace Tests.RestApi
             var whole = Send(HttpMethod.Get, "jobs/render/" + request + "?timeout=20000");
             Assert.Equal("text/html", whole.Item2);
             Assert.Equal(3, Text(whole).Split('\n').Length);
-            var available = Json(Send(HttpMethod.Get, "jobs/render/" + request + "/pages/available"));
-            Assert.Equal(new object[] { 3, true }, new object[] { available.Value<int>("AvailableChunks"), available.Value<bool>("Complete") });
+            foreach (var poll in Enumerable.Range(1, 3))
+            {
+                var available = Send(HttpMethod.Get, "jobs/render/" + request + "/pages/available");
+                Assert.Equal(new object[] { 200, 3, true }, new object[] { available.Item1, Json(available).Value<int>("AvailableChunks"), Json(available).Value<bool>("Complete") });
+            }
             Assert.Contains("Line 3 for Ann<br/>Line 4 for Ann", Text(Send(HttpMethod.Get, "jobs/render/" + request + "/pages/2")));
             Assert.Equal(404, Send(HttpMethod.Get, "jobs/render/" + request + "/pages/9").Item1);
             var delayed = Send(HttpMethod.Get, "jobs/render/" + request + "/pages/1/delayedcontent");
@@ -72,6 +75,15 @@ namespace Tests.RestApi
             var image = Send(HttpMethod.Post, id + "/jobs/render", "{\"ExtensionName\":\"image\",\"Timeout\":20000}");
             Assert.Equal("image/png", image.Item2);
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, image.Item3.Take(4));
+        }
+
+        [Fact]
+        public void AChangedReportRendersFromItsNewContent()
+        {
+            var id = AddReport(1);
+            Assert.Equal("Line 1 for [@Who]", Text(Send(HttpMethod.Post, id + "/jobs/render", "{\"ExtensionName\":\"text\",\"Timeout\":20000}")));
+            Assert.True(_program.Send(HttpMethod.Put, "/docs/reports/" + id + "/content", new StringContent("<Report><TextBox>Changed</TextBox></Report>")).IsSuccessStatusCode);
+            Assert.Equal("Changed", Text(Send(HttpMethod.Post, id + "/jobs/render", "{\"ExtensionName\":\"text\",\"Timeout\":20000}")));
         }
 
         [Fact]

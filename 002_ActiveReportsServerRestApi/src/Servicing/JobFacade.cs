@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Threading;
 using System.Threading.Tasks;
 using ActiveReports.Server.Auditing;
 using ActiveReports.Server.Journal;
@@ -52,7 +53,7 @@ namespace ActiveReports.Server.RestApi.Servicing
         void CancelJob(Guid requestId);
         /// <summary>On timeout the JobResult has no CacheValue.</summary>
         Task<RequestResult<JobResult>> WaitForJobResult(Guid requestId, TimeSpan timeout);
-        /// <summary>The resource's progress once it differs from what this facade last gave for it.</summary>
+        /// <summary>The resource's progress once it differs from what this facade last gave the same caller (one request's flow) for it.</summary>
         Task<RequestResult<ChunkProgress>> WaitForProgressChange(Guid requestId, string resource, TimeSpan timeout);
         /// <summary>A chunk the job never makes is not found.</summary>
         Task<RequestResult<CacheValue>> GetChunk(Guid requestId, string resource, int index, TimeSpan timeout, bool reexecute);
@@ -65,7 +66,7 @@ namespace ActiveReports.Server.RestApi.Servicing
         private readonly IControllerService _controller;
         private readonly IJournal _journal;
         private readonly IJournalWatcher _watcher;
-        private readonly ConcurrentDictionary<string, string> _lastProgress = new ConcurrentDictionary<string, string>();
+        private readonly AsyncLocal<ConcurrentDictionary<string, string>> _lastProgress = new AsyncLocal<ConcurrentDictionary<string, string>>();
 
         public JobFacade(IControllerService controller, IJournal journal, IJournalWatcher watcher)
         {
@@ -114,14 +115,15 @@ namespace ActiveReports.Server.RestApi.Servicing
         public Task<RequestResult<ChunkProgress>> WaitForProgressChange(Guid requestId, string resource, TimeSpan timeout)
         {
             var key = requestId + "/" + resource;
+            var lastProgress = _lastProgress.Value ?? (_lastProgress.Value = new ConcurrentDictionary<string, string>());
             return WaitFor(requestId, timeout, () =>
             {
                 var progress = _controller.GetProgress(requestId, resource);
                 var state = progress.AvailableChunks + "/" + progress.Complete + "/" + progress.Cancelled;
                 string last;
-                if (_lastProgress.TryGetValue(key, out last) && last == state)
+                if (lastProgress.TryGetValue(key, out last) && last == state)
                     return null;
-                _lastProgress[key] = state;
+                lastProgress[key] = state;
                 return progress;
             });
         }
