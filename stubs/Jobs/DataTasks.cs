@@ -106,7 +106,14 @@ namespace Jobs
             if (derive == null)
                 throw new NotSupportedException("The data source's provider has no stored procedures");
             command.CommandType = CommandType.StoredProcedure;
-            derive.Invoke(null, new object[] { command });
+            try
+            {
+                derive.Invoke(null, new object[] { command });
+            }
+            catch (TargetInvocationException e)
+            {
+                throw e.InnerException;
+            }
             return new JArray(command.Parameters.Cast<DbParameter>().Select(p => new JObject { ["Name"] = p.ParameterName, ["Type"] = p.DbType.ToString(), ["Direction"] = p.Direction.ToString() }));
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -91,6 +92,56 @@ namespace Tests.RestApi
         {
             Assert.Equal(404, Send(HttpMethod.Post, "nothing/query/execute", new StringContent("{\"CommandText\":\"select 1\"}")).Item1);
             Assert.Equal(404, Send(HttpMethod.Post, "nothing/schema", new StringContent("")).Item1);
+        }
+    }
+
+    /// <summary>
+    /// A shared data source on PostgreSQL, through Npgsql. The test runs its SQL with psql as the
+    /// server's OS user (postgres), so it needs the local server that .ci/run starts, and root.
+    /// </summary>
+    public sealed class StoredProcedureParametersTests : IDisposable
+    {
+        readonly RunningProgram _program = new RunningProgram();
+
+        public StoredProcedureParametersTests()
+        {
+            Psql("postgres", "drop database if exists ferries_test with (force); drop role if exists ferries_test; create role ferries_test login password 'ferries_test'; create database ferries_test owner ferries_test;");
+            Psql("ferries_test", "set role ferries_test; create table sailings (from_port text, seats int, departs time);"
+                + " create function sailings_from(from_port text, min_seats int, out departs time) returns setof time language sql"
+                + " as 'select departs from sailings where sailings.from_port = $1 and seats >= $2';");
+            _program.Docs.GetCollection<SharedDataSource>().Add(new SharedDataSource { Name = "ferries", Provider = "Npgsql", ConnectionString = "Host=localhost;Database=ferries_test;Username=ferries_test;Password=ferries_test" });
+        }
+
+        public void Dispose()
+        {
+            _program.Dispose();
+            Psql("postgres", "drop database ferries_test with (force); drop role ferries_test;");
+        }
+
+        static void Psql(string database, string sql)
+        {
+            var psql = Process.Start(new ProcessStartInfo("runuser", "-u postgres -- psql -X -q -v ON_ERROR_STOP=1 -d " + database) { UseShellExecute = false, RedirectStandardInput = true });
+            psql.StandardInput.Write("set client_min_messages to warning; " + sql);
+            psql.StandardInput.Close();
+            psql.WaitForExit();
+            Assert.Equal(0, psql.ExitCode);
+        }
+
+        JObject Parameters(string procedure)
+        {
+            var response = _program.Send(HttpMethod.Post, "/api/datasources/ferries/storedprocedure/parameters", new StringContent("{\"CommandText\":\"" + procedure + "\",\"Timeout\":20000}", Encoding.UTF8, "application/json"));
+            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void ParametersOfAFunctionComeWithTheirTypesAndDirections()
+        {
+            var parameters = Parameters("sailings_from")["Parameters"];
+            Assert.Equal(new[] { "from_port Input", "min_seats Input", "departs Output" }, parameters.Select(p => p.Value<string>("Name") + " " + p.Value<string>("Direction")));
+            Assert.Equal(new[] { "String", "Int32" }, parameters.Take(2).Select(p => p.Value<string>("Type")));
+            var missing = Parameters("no_such_function");
+            Assert.Equal("JobError", missing.Value<string>("Type"));
+            Assert.Contains("function \"no_such_function\" does not exist", missing.Value<string>("Error"));
         }
     }
 }
