@@ -28,6 +28,8 @@ namespace Jobs
     internal sealed class TaskRunner
     {
         private const string DocumentsPrefix = "documents/";
+        /// <summary>Mono's System.Drawing (libgdiplus over pango) can crash when two agents draw text at once.</summary>
+        private static readonly object DrawingLock = new object();
         private readonly IDocumentEngine _store;
         private readonly ConcurrentDictionary<string, Chunk> _cache;
 
@@ -45,7 +47,9 @@ namespace Jobs
                 var layout = LoadReport(render.ReportId, render.ImpersonateRoles);
                 if (IsImage(render.Extension) && layout.Element("PageWidth") != null && layout.Element("Body") != null)
                 {
-                    var page = new Chunk(DrawLayout(layout), "image/png");
+                    Chunk page;
+                    lock (DrawingLock)
+                        page = new Chunk(DrawLayout(layout), "image/png");
                     publish("pages", page);
                     return page;
                 }
@@ -194,7 +198,8 @@ namespace Jobs
                 case "png":
                     if (!string.Equals(settings.Get("ImageType", "PNG"), "PNG", StringComparison.OrdinalIgnoreCase))
                         throw new NotSupportedException("Only PNG images are rendered");
-                    return new Chunk(DrawPage(lines), "image/png");
+                    lock (DrawingLock)
+                        return new Chunk(DrawPage(lines), "image/png");
                 default:
                     throw new NotSupportedException("No rendering extension " + extension);
             }
