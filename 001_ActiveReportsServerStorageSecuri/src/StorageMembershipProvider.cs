@@ -21,6 +21,7 @@ namespace ActiveReports.Server.StorageSecurity
   {
     private const string EncryptionKey = "YOUR-HMAC-KEY";
     private const int NewPasswordLength = 8;
+    private const int PasswordHashIterations = 10000;
 
     /// <summary>
     /// Default membership provider name
@@ -758,7 +759,7 @@ namespace ActiveReports.Server.StorageSecurity
           pass2 = UnEncodePassword(dbpassword);
           break;
         case MembershipPasswordFormat.Hashed:
-          pass1 = EncodePassword(password);
+          pass1 = EncodePassword(password, dbpassword);
           break;
         default:
           break;
@@ -772,8 +773,9 @@ namespace ActiveReports.Server.StorageSecurity
     /// Encrypt or Hash a password depending on provider password format
     /// </summary>
     /// <param name="password">password to be encoded</param>
+    /// <param name="stored">a hashed password whose salt is used; none for a new salt</param>
     /// <returns>encoded password value</returns>
-    private string EncodePassword(string password)
+    private string EncodePassword(string password, string stored = null)
     {
       if (password == null)
       {
@@ -787,8 +789,27 @@ namespace ActiveReports.Server.StorageSecurity
           encodedPassword = Convert.ToBase64String(EncryptPassword(Encoding.UTF8.GetBytes(password)));
           break;
         case MembershipPasswordFormat.Hashed:
-          var hsm = new HMACSHA1 {Key = Encoding.UTF8.GetBytes(EncryptionKey)};
-          encodedPassword = Convert.ToBase64String(hsm.ComputeHash(Encoding.UTF8.GetBytes(password)));
+          // A salted PBKDF2 hash, kept as "salt:hash". A stored value without a salt is an older
+          // unsalted HMAC, which is still checked as such.
+          if (stored != null && !stored.Contains(":"))
+          {
+            var hsm = new HMACSHA1 {Key = Encoding.UTF8.GetBytes(EncryptionKey)};
+            encodedPassword = Convert.ToBase64String(hsm.ComputeHash(Encoding.UTF8.GetBytes(password)));
+            break;
+          }
+          var salt = new byte[16];
+          if (stored == null)
+          {
+            using (var random = RandomNumberGenerator.Create()) random.GetBytes(salt);
+          }
+          else
+          {
+            salt = Convert.FromBase64String(stored.Split(':')[0]);
+          }
+          using (var kdf = new Rfc2898DeriveBytes(password, salt, PasswordHashIterations, HashAlgorithmName.SHA256))
+          {
+            encodedPassword = Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(kdf.GetBytes(32));
+          }
           break;
         case MembershipPasswordFormat.Clear:
           break;

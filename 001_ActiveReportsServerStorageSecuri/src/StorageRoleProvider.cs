@@ -57,8 +57,8 @@ namespace ActiveReports.Server.StorageSecurity
                         throw new ProviderException(Resources.RoleDoesNotExist);
                     }
 
-                    // Throwing inside the storage callback means this ProviderException is caught
-                    // and rewrapped as a communication error.
+                    // A ProviderException thrown inside the storage callback reaches the caller
+                    // as it is.
                     if (throwOnPopulatedRole && GetUsersInRole(roleName).Length > 0)
                     {
                         throw new ProviderException(Resources.PopulatedRoleCannotBeDeleted);
@@ -219,12 +219,12 @@ namespace ActiveReports.Server.StorageSecurity
             {
                 action(Store);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is ProviderException))
             {
                 EventLogger.Write(ex, methodName, DefaultName);
 
-                // Any exception, including ProviderExceptions thrown by the callback itself, is
-                // logged and rethrown with the inner exception kept.
+                // Any other exception is logged and rethrown with the inner exception kept; the
+                // callback's own ProviderExceptions pass unchanged.
                 throw new ProviderException(string.Format(Resources.CommunicationError, ex.Message), ex);
             }
         }
@@ -235,7 +235,7 @@ namespace ActiveReports.Server.StorageSecurity
             {
                 return action(Store);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is ProviderException))
             {
                 EventLogger.Write(ex, methodName, DefaultName);
 

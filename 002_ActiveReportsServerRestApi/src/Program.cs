@@ -48,7 +48,8 @@ namespace ActiveReports.Server.RestApi
             data.Create();
             var program = new Program();
             var dbFile = new FileInfo(Path.Combine(data.FullName, "store.db"));
-            var builder = new EngineBuilder { DbFile = dbFile, CreateNew = !dbFile.Exists };
+            // Expired temporary documents are removed every minute.
+            var builder = new EngineBuilder { DbFile = dbFile, CreateNew = !dbFile.Exists, TemporaryExpirationPeriod = 60000 };
             foreach (var type in DocumentTypes)
                 builder.AddDocumentType(type);
             program.Store = program.Own(builder.Build());

@@ -144,6 +144,7 @@ namespace ActiveReports.Server.RestApi
                                        .ToDictionary(arg => arg.name, arg => arg.path);
                     context.Response.ContentType = "text/javascript";
                     context.Response.Write(SerializationExtension.ConvertToJson(versions));
+                    return;
                 }
                 
                 await next();

@@ -10,6 +10,7 @@ namespace CaltaBex {
 	sealed class TemporaryStorageExpirationDaemon : IDisposable {
 		readonly DocumentEngine _store;
 		readonly Timer _timer;
+		bool _disposed;
 
 		public TemporaryStorageExpirationDaemon(DocumentEngine store, int interval) {
 			if (store == null)
@@ -22,16 +23,24 @@ namespace CaltaBex {
 		}
 
 		public void Dispose() {
-			_timer.Close();
-			Clean(DateTime.MaxValue);
+			// Waits for a running cleanup, and no tick cleans after this one.
+			lock (_timer) {
+				_disposed = true;
+				_timer.Close();
+				Clean(DateTime.MaxValue);
+			}
 		}
 
 		void OnTimeElapsed(object sender, ElapsedEventArgs e) {
 			_timer.Enabled = false;
-			try {
-				Clean(e.SignalTime);
-			} finally {
-				_timer.Enabled = true;
+			lock (_timer) {
+				if (_disposed)
+					return;
+				try {
+					Clean(e.SignalTime);
+				} finally {
+					_timer.Enabled = true;
+				}
 			}
 		}
 

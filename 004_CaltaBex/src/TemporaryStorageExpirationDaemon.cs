@@ -17,6 +17,8 @@ namespace CaltaBex
 
 		private readonly Timer _timer;
 
+		private bool _disposed;
+
 		public TemporaryStorageExpirationDaemon(DocumentEngine store, int interval)
 		{
 			if (store == null)
@@ -36,8 +38,13 @@ namespace CaltaBex
 
 		public void Dispose()
 		{
-			_timer.Close();
-			Clean(DateTime.MaxValue);
+			// The lock waits for a running cleanup; no tick cleans after this one.
+			lock (_timer)
+			{
+				_disposed = true;
+				_timer.Close();
+				Clean(DateTime.MaxValue);
+			}
 		}
 
 		private void OnTimeElapsed(object sender, ElapsedEventArgs e)
@@ -46,13 +53,21 @@ namespace CaltaBex
 			// re-enables it even when Clean throws.
 			_timer.Enabled = false;
 
-			try
+			lock (_timer)
 			{
-				Clean(e.SignalTime);
-			}
-			finally
-			{
-				_timer.Enabled = true;
+				if (_disposed)
+				{
+					return;
+				}
+
+				try
+				{
+					Clean(e.SignalTime);
+				}
+				finally
+				{
+					_timer.Enabled = true;
+				}
 			}
 		}
 

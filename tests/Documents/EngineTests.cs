@@ -80,6 +80,7 @@ namespace Tests.Documents
                 var latest = notes.Get(id);
                 Assert.Equal(new object[] { "a3", 2, "new version" }, new object[] { latest.Value.Title, latest.Version, latest.Comment });
                 Assert.Equal("a2", notes.Get(id, 1).Value.Title);
+                Assert.Equal("in place", notes.Get(id, 1).Comment);
                 Assert.Equal(new[] { 2, 1 }, notes.GetRevisions(id).Select(r => r.Version));
                 Assert.Equal("a3", notes[id].Title);
                 Assert.Null(notes.Get("000000000000000000000000"));
@@ -119,6 +120,8 @@ namespace Tests.Documents
                 Assert.Equal(new[] { "lemon" }, find("{\"$not\":{\"Tags\":{\"$in\":[\"red\"]}}}"));
                 Assert.Equal(new[] { "Apple", "lemon" }, find("{\"$or\":[{\"Title\":{\"$eqi\":\"apple\"}},{\"Stars\":{\"$lt\":3}}]}"));
                 Assert.Equal(new[] { "Apple" }, find("{\"$and\":[{\"Tags\":{\"$all\":[\"red\",\"sweet\"]}},{\"Tags\":{\"$size\":2}}]}"));
+                // An int field against a long or double constant, as an array element meets one.
+                Assert.True(CaltaBex.Impl.QueryMethods.GreaterThan(4, 3.5) && CaltaBex.Impl.QueryMethods.LessThan(4, 5L));
                 Assert.Equal(new[] { "Cherry", "lemon" }, find("{\"Title\":{\"$nin\":[\"Apple\"]}}"));
                 Assert.Equal(new[] { "Cherry" }, find("{\"Tags\":{\"$elemMatch\":{\"$eq\":\"red\"}},\"Title\":{\"$regex\":\"^ch\"}}"));
                 Assert.Equal(new[] { "lemon" }, find("{\"Title\":{\"$like\":\"l_m%\"},\"Stars\":{\"$ne\":4}}"));
@@ -144,13 +147,15 @@ namespace Tests.Documents
             {
                 var ann = Users.Create("ann", "ann-key", null, new[] { "Editors" });
                 var bob = Users.Create("bob", "bob-key", null, new string[0]);
+                var carol = Users.Create("carol", "carol-key", null, new[] { "Readers" });
                 DocumentId secret;
                 using (var admin = engine.OpenSession(Users.LocalAdmin))
                 {
                     admin.GetCollection<Role>().Add(new Role("Editors", new Permission("notes", Operations.Read | Operations.Create)));
+                    admin.GetCollection<Role>().Add(new Role("Readers", new Permission("$root", Operations.Read)));
                     secret = admin.Insert(new Note { Title = "secret" });
                     admin.ApplyChanges();
-                    Assert.Equal(new[] { "Administrator", "Anonymous", "Editors", "Everyone" },
+                    Assert.Equal(new[] { "Administrator", "Anonymous", "Editors", "Everyone", "Readers" },
                         admin.GetCollection<Role>().Scan().Select(r => r.Value.Name).Where(n => !n.StartsWith(Role.UserRolePrefix)).OrderBy(n => n));
                     Assert.Throws<AccessDeniedException>(() => admin.GetCollection<Role>().Remove("2"));
                 }
@@ -182,6 +187,12 @@ namespace Tests.Documents
                     Assert.Equal(1, notes.Count);
                     Assert.Throws<AccessDeniedException>(() => notes.Update(secret, new Note { Title = "changed" }));
                 }
+                // Reading everything grants no other operation on a document.
+                using (var session = engine.OpenSession(carol))
+                {
+                    Assert.Equal("secret", session.GetCollection<Note>().Get(secret).Value.Title);
+                    Assert.Throws<AccessDeniedException>(() => session.GetCollection<Note>().Remove(secret));
+                }
             }
         }
 
@@ -204,6 +215,7 @@ namespace Tests.Documents
                     log.Add("before delete");
                 });
                 t.AfterDelete<Note>(a => log.Add("after delete"));
+                t.AfterInsert<Role>(a => log.Add("after insert role " + a.New.Value.Value<string>("Name")));
             })))
             using (var session = engine.OpenSession(Users.LocalAdmin))
             {
@@ -215,14 +227,16 @@ namespace Tests.Documents
                 var kept = notes.Add(new Note { Title = "kept" });
                 Assert.Throws<InvalidOperationException>(() => notes.Remove(kept));
                 Assert.NotNull(notes.Get(kept));
+                session.GetCollection<Role>().Add(new Role("Guests"));
                 Assert.Equal(new[] { "before insert a", "after insert", "before update a>b", "after update", "before acl 2", "after acl",
-                    "before delete", "after delete", "before insert kept", "after insert" }, log);
+                    "before delete", "after delete", "before insert kept", "after insert", "after insert role Guests" }, log);
             }
         }
 
         [Fact]
         public void SystemDataHoldsTheDatabaseVersion()
         {
+            DocumentId writers;
             using (var engine = Build())
             {
                 using (var root = engine.OpenSession<IRootSession>(Users.LocalAdmin))
@@ -231,13 +245,16 @@ namespace Tests.Documents
                     Assert.Equal("false", root.SysData(SysValue.Maintenance));
                     root.SetDbVersion(4);
                     root.SetDbVersion(5);
+                    writers = root.GetCollection<Role>().Add(new Role("Writers", new Permission("$roles", Operations.Create)));
                     root.ApplyChanges();
                 }
-                var joe = Users.Create("joe", "joe", null, new string[0]);
+                // Creating is no right to change.
+                var joe = Users.Create("joe", "joe", null, new[] { "Writers" });
                 using (var session = engine.OpenSession(joe))
                 {
                     Assert.Equal(5, session.DbVersion());
                     Assert.ThrowsAny<CaltaBexException>(() => session.GetCollection<SystemData>().Update("1", new SystemData(SysValue.Maintenance, "true", null)));
+                    Assert.Throws<AccessDeniedException>(() => session.GetCollection<Role>().Update(writers, new Role("Writers")));
                 }
             }
         }
@@ -292,6 +309,7 @@ namespace Tests.Documents
                 session.ApplyChanges();
                 Assert.Equal(new[] { "stays" }, session.GetCollection<Note>().Scan().Select(e => e.Value.Title));
                 Assert.Equal("temp", session.GetCollection<Note>().Get(temp).Value.Title);
+                Assert.Throws<DocumentNotFoundException>(() => session.GetCollection<Note>().ChangeStatus("000000000000000000000000", DocumentStatus.Temporary));
             }
             // The daemon removes what has expired when the store closes and when it opens.
             using (var engine = Build(b => b.TemporaryExpirationPeriod = 60000))

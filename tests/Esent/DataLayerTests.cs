@@ -94,6 +94,9 @@ namespace Tests.Esent
 
                 using (var names = connection.Open<Person, string>(p => p.Name + "!"))
                     Assert.Equal(new[] { "ann!", "bob!" }, Enumerable.Range(0, 2).Select(_ => names.MoveNext() ? names.Current : null));
+                // A projection that reads no column.
+                using (var none = connection.Open<Person, string>(p => string.Empty))
+                    Assert.True(none.MoveNext() && none.Current == "");
             }
         }
 

@@ -43,6 +43,8 @@ namespace Tests.RestApi
                     return image.Width + "x" + image.Height;
             });
             Assert.Equal(new[] { "192x96", "96x144" }, sizes);
+            // The report made for the preview is temporary: no report is listed.
+            Assert.Empty(_program.Docs.GetCollection<ActiveReports.Server.Documents.Report>().Scan());
         }
 
         [Fact]

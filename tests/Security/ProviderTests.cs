@@ -6,6 +6,7 @@ using System.Text;
 using System.Web.Security;
 using ActiveReports.Server.RestApi;
 using ActiveReports.Server.Security;
+using CaltaBex.Linq;
 using Xunit;
 
 namespace Tests.Security
@@ -82,6 +83,17 @@ namespace Tests.Security
             Assert.True(Membership.ValidateUser(name, reset));
             Assert.False(Membership.ValidateUser(name, "pass2"));
             Assert.Throws<MembershipPasswordException>(() => Membership.Provider.ResetPassword("nobody" + name, null));
+
+            // Hashes are salted, so the same password is kept differently; an older unsalted hash
+            // still validates.
+            var users = new CaltaBex.Client.DocumentSession(null, "http://127.0.0.1:42019/docs", CaltaBex.Common.Users.LocalAdmin.Name).GetCollection<ActiveReports.Server.Documents.User>();
+            Func<string, CaltaBex.Common.IDocumentEnvelope<ActiveReports.Server.Documents.User>> stored = n => users.Find(u => u.Name == n).Single();
+            var twin = Create(Unique("pw"));
+            Assert.NotEqual(stored(Create(Unique("pw"))).Value.Password, stored(twin).Value.Password);
+            var old = stored(twin);
+            old.Value.Password = Convert.ToBase64String(new System.Security.Cryptography.HMACSHA1(Encoding.UTF8.GetBytes("YOUR-HMAC-KEY")).ComputeHash(Encoding.UTF8.GetBytes("old1")));
+            users.Update(old.Id, old.Value, null, null, false);
+            Assert.True(Membership.ValidateUser(twin, "old1"));
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace Tests.Server
             _server = ServerBuilder.New()
                 .WithPort(port)
                 .WithDocumentStore(_engine)
-                .WithAuthProvider((db, token) => token == "bob" ? Users.Create("bob", "bob", null, new string[0]) : Users.Anonymous)
+                .WithAuthProvider((db, token) => token == "bob" ? Users.Create("bob", "bob", null, new string[0]) : null)
                 .WithAppExtensions(app => app.Map(new Microsoft.Owin.PathString("/versioned"), v => v.UseDocumentsApi(new[] { "notes" })))
                 .Start();
         }
@@ -98,6 +98,10 @@ namespace Tests.Server
             var added = (JArray)new RestClient(null, _docs, Users.LocalAdmin.Name).Post("notes", JArray.Parse("[{\"Title\":\"x\"},{\"Title\":\"y\"}]"))["id"];
             Assert.Equal(2, added.Count);
             Assert.Equal(3, notes.Count);
+            // The n-th document gets the n-th content part.
+            var withContent = (JArray)new RestClient(null, _docs, Users.LocalAdmin.Name).PostMultipart("notes", new RestClient.MimePart(JArray.Parse("[{\"Title\":\"p\"},{\"Title\":\"q\"}]")),
+                new RestClient.MimePart(s => s.WriteByte(1)), new RestClient.MimePart(s => s.WriteByte(2)))["id"];
+            Assert.Equal(new[] { "1", "2" }, withContent.Select(id => string.Join(",", ReadAll(notes.OpenContentRead(notes.Get((string)id))))));
         }
 
         [Fact]
@@ -134,6 +138,8 @@ namespace Tests.Server
 
             notes.Update(plain, new Note { Title = "plain" }, s => s.Write(gzipped, 0, gzipped.Length), "new content", false);
             Assert.Equal(gzipped, ReadAll(notes.OpenContentRead(notes.Get(plain))));
+            // A failed reply that is no JSON error is not taken for the content.
+            Assert.Throws<System.Net.Http.HttpRequestException>(() => client.GetStream("notes/" + plain + "/content/none"));
         }
 
         [Fact]
@@ -144,6 +150,8 @@ namespace Tests.Server
             var second = notes.Add(new Note { Title = "second" });
             var bob = new DocumentSession(null, _docs, "bob").GetCollection<Note>();
             Assert.Throws<AccessDeniedException>(() => bob.Get(first));
+            // A token the provider knows no user for is anonymous.
+            Assert.Empty(new DocumentSession(null, _docs, "stranger").GetCollection<Note>().Scan());
 
             notes.ReplaceAcl(first, new[] { new AccessControlEntry(Role.UserRolePrefix + "bob", Operations.Read) });
             Assert.Contains(notes.RetrieveAcl(first), e => e.Role == Role.UserRolePrefix + "bob" && e.Operations == Operations.Read);
@@ -157,6 +165,7 @@ namespace Tests.Server
             admin.Patch("notes/permissions", new[] { new AccessControlEntry("Everyone", Operations.Read) }, "id=" + first + "," + second);
             var both = (JArray)admin.Get("notes/permissions", "id=" + first + "," + second)["value"];
             Assert.Equal(2, both.Count(e => e.Value<string>("Role") == "Everyone"));
+            Assert.Throws<AccessDeniedException>(() => admin.Patch("notes/permissions", new[] { new AccessControlEntry("administrator", Operations.Read) }, "id=" + first));
             Assert.Throws<AccessDeniedException>(() => new DocumentSession(null, _docs, "$anonymous").GetCollection<Note>().Add(new Note()));
         }
 

@@ -49,6 +49,10 @@ namespace Tests.Shared
                 Assert.Equal(JObject.Parse(@"{""Tags"":{""$size"":2}}"), SentSelector(http), JToken.EqualityComparer);
 
                 Assert.Throws<ArgumentException>(() => items.Find(x => x.Tags.All(t => t == "a")));
+
+                var listed = new System.Collections.Generic.List<string> { "ann" };
+                items.Find(x => listed.Contains(x.Name) && x.Name.In(items.AsQueryable().Select(o => o.Name))).ToArray();
+                Assert.Equal(JObject.Parse(@"{""$and"":[{""Name"":{""$in"":[""ann""]}},{""Name"":{""$in"":{""$select"":""items.Name""}}}]}"), SentSelector(http), JToken.EqualityComparer);
             }
         }
 

@@ -394,7 +394,8 @@ namespace ActiveReports.Server.RestApi.Handlers
                 document.Description = "None";
                 action(document, data);
 
-                id = (string)session.Reports().Add(document, null, null, DocumentStatus.Committed);
+                // A temporary document: the store removes it once it has expired.
+                id = (string)session.Reports().Add(document, null, null, DocumentStatus.Temporary);
 
                 // post-processing of the report
                 var patcher = new ReportPatcher(document.Type, data, id, name);

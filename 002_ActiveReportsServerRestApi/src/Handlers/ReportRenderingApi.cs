@@ -328,9 +328,8 @@ namespace ActiveReports.Server.RestApi.Handlers
 			// The throttle window is measured from this moment, so time spent in the first wait
 			// counts against it.
 			var start = DateTime.Now;
-			// The first wait uses DefaultTimeout, not the client's timeout parameter, which this
-			// method never reads.
-			var lastPage = await JobFacade.WaitForProgressChange(requestId, PagesResourceName, TimeSpan.FromMilliseconds(DefaultTimeout));
+			// The first wait uses the client's timeout, else DefaultTimeout.
+			var lastPage = await JobFacade.WaitForProgressChange(requestId, PagesResourceName, TimeSpan.FromMilliseconds(timeout ?? DefaultTimeout));
 			if (!lastPage.Timeout)
 			{
 				// After the first progress change, keep collecting further changes for up to the

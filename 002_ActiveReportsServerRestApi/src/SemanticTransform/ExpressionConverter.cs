@@ -228,14 +228,14 @@ namespace ActiveReports.Server.RestApi.SemanticTransform
             var prepVals = values.Select(val =>
             {
                 // Only String and Duration values are quoted, and embedded double quotes are
-                // escaped with a backslash, so He said "hi" becomes "He said \"hi\"". Other types
+                // doubled, so He said "hi" becomes "He said ""hi""". Other types
                 // are formatted with the invariant culture, so 1.5 stays 1.5 and never becomes 1,5
                 // under a comma-decimal culture. A null value yields an empty string, or "" for
                 // quoted types.
                 var prepVal =
                     string.Format(
                         literal.DataType == DataType.Duration || literal.DataType == DataType.String ? "\"{0}\"" : "{0}",
-                        Convert.ToString(val, CultureInfo.InvariantCulture).Replace("\"", "\\\""));
+                        System.Convert.ToString(val, CultureInfo.InvariantCulture).Replace("\"", "\"\""));
                 return prepVal;
             });
             return prepVals.ToArray();

@@ -32,6 +32,7 @@ namespace ActiveReports.Server.RestApi.Servicing
         private readonly Timer _hashWorkerTimer;
         private readonly TimeSpan _clearHashInterval;
         private readonly ConcurrentDictionary<ModelDraftKey, ModelHashValue> _semanticModels = new ConcurrentDictionary<ModelDraftKey, ModelHashValue>();
+        private bool _disposed;
 
         public ModelDraftStorage(IDocumentEngine store, TimeSpan autoSaveInterval, TimeSpan clearHashInterval)
         {
@@ -115,9 +116,14 @@ namespace ActiveReports.Server.RestApi.Servicing
 
         public void Dispose()
         {
-            // Stop the timer first so a tick does not save at the same time as the final save.
-            _hashWorkerTimer.Stop();
-            AutoSave();
+            // Stop the timer first so a tick does not save at the same time as the final save;
+            // the lock waits for a running tick.
+            lock (_hashWorkerTimer)
+            {
+                _disposed = true;
+                _hashWorkerTimer.Stop();
+                AutoSave();
+            }
         }
 
         private static SemanticModel Load<T>(IDocumentEnvelope<T> doc, IDocumentSession session) where T : Document
@@ -159,7 +165,8 @@ namespace ActiveReports.Server.RestApi.Servicing
             {
                 // The stream is read twice, once for the hash and once for the copy, so it is
                 // buffered when it cannot seek.
-                resourceStream = new MemoryStream(resourceStream.ToByteArray());
+                using (var original = resourceStream)
+                    resourceStream = new MemoryStream(original.ToByteArray());
             }
             var hash = GetMd5Hash(resourceStream);
             // The file is named after its content hash, so models that embed the same database
@@ -180,13 +187,14 @@ namespace ActiveReports.Server.RestApi.Servicing
                 var dir = Path.GetDirectoryName(dataBasePath);
                 if (String.IsNullOrEmpty(dir)) throw new Exception("Directory name is null");
                 Directory.CreateDirectory(dir);
-                using (var stream = File.OpenWrite(dataBasePath))
+                using (var stream = File.Create(dataBasePath))
                 {
                     // Rewind, because computing the hash read the stream to the end.
                     resourceStream.Seek(0, SeekOrigin.Begin);
                     resourceStream.CopyTo(stream);
                 }
             }
+            resourceStream.Dispose();
             // Only SQLITE data sources are pointed at the unpacked file; other providers keep
             // their connection strings.
             foreach (var dataSource in model.DataSourceView.DataSources.Where((dataSource => (string.Equals(dataSource.Provider, "SQLITE", StringComparison.OrdinalIgnoreCase)))))
@@ -201,18 +209,23 @@ namespace ActiveReports.Server.RestApi.Servicing
             // Disabled while it works so a slow save cannot overlap the next tick; finally turns
             // it back on even after an error.
             _hashWorkerTimer.Enabled = false;
-            try
+            lock (_hashWorkerTimer)
             {
-                ClearHash();
-                AutoSave();
-            }
-            catch (Exception ex)
-            {
-                DiagContext.RestApi.TraceError("Failed to auto save model draft by timer: {0}", ex);
-            }
-            finally
-            {
-                _hashWorkerTimer.Enabled = true;
+                if (_disposed)
+                    return;
+                try
+                {
+                    ClearHash();
+                    AutoSave();
+                }
+                catch (Exception ex)
+                {
+                    DiagContext.RestApi.TraceError("Failed to auto save model draft by timer: {0}", ex);
+                }
+                finally
+                {
+                    _hashWorkerTimer.Enabled = true;
+                }
             }
         }
 
@@ -239,11 +252,12 @@ namespace ActiveReports.Server.RestApi.Servicing
                 // role, so GetModelDraft finds that user's draft.
                 using (var session = _store.OpenSession(Users.Create(modelHash.Key.UserName, "", null, new[] { "Administrator" })))
                 {
-                    SaveDraft(session, modelHash.Key);
-                    session.ApplyChanges();
-                    // Marked saved even if SaveDraft logged a failure, so a failed draft is not
+                    // Marked saved before it is saved, so a read during the save marks it unsaved
+                    // again. Marked even if SaveDraft logs a failure, so a failed draft is not
                     // retried until it is read again.
                     modelHash.Value.LastSaveDate = DateTime.Now;
+                    SaveDraft(session, modelHash.Key);
+                    session.ApplyChanges();
                 }
             }
         }

@@ -13,6 +13,8 @@ namespace CaltaBex.Documents
             {
                 TypeNameHandling = TypeNameHandling.Auto,
             };
+            if (streamConverter != null)
+                settings.Converters.Add(streamConverter);
             return JsonSerializer.CreateDefault(settings);
         }
 

@@ -13,6 +13,8 @@ namespace CaltaBex.Documents
 			{
 				TypeNameHandling = TypeNameHandling.Auto
 			});
+			if (streamConverter != null)
+				ser.Converters.Add(streamConverter);
 			return ser;
 		}
 

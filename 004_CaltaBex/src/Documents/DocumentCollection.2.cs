@@ -245,7 +245,7 @@ namespace CaltaBex.Documents
 						}
 						else
 						{
-							doc = CreateDocumentRecord(document, id, current.Version, current.Comment, current.Attachments.ReplaceAttachment(p.AttachmentId), current.Status, current.CreatedBy);
+							doc = CreateDocumentRecord(document, id, current.Version, comment, current.Attachments.ReplaceAttachment(p.AttachmentId), current.Status, current.CreatedBy);
 							trigger = CreateTriggerArgs(current, doc);
 							Triggers.FireTriggers(_tableName, TriggerKind.BeforeUpdate, trigger);
 							t.UpdateWhereCurrentOf(k, doc);
@@ -482,6 +482,7 @@ namespace CaltaBex.Documents
 
 		public void ChangeStatus(DocumentId id, DocumentStatus status)
 		{
+			var count = 0;
 			using (var c = _connection.Open<DocumentRecord>(_tableName))
 			using (var k = FilterById(c, id))
 			using (var t = _connection.OpenForUpdate<DocumentRecord>(_tableName, "status"))
@@ -495,8 +496,11 @@ namespace CaltaBex.Documents
 
 					var doc = new DocumentRecord(id, current.Version, current.Bson, Bson.ToBson(new JObject()), current.Acl, current.Created, current.Modified, current.CreatedBy, current.ModifiedBy, current.Comment, current.Attachments, (int)status);
 					t.UpdateWhereCurrentOf(k, doc);
+					count++;
 				}
 			}
+			if (count == 0)
+				throw new DocumentNotFoundException(_tableName, id);
 			// The temporary-status registry is updated after the records, and only from the
 			// Temporary flag.
 			if ((status & DocumentStatus.Temporary) == DocumentStatus.Temporary)

@@ -262,9 +262,9 @@ namespace CaltaBex.Documents
                     DocumentRecord updatedRecord;
                     if (newVersion == false)
                     {
-                        // Overwrites the latest version in place. Version number and comment stay
-                        // as they were; the comment argument is ignored on this path.
-                        updatedRecord = CreateDocumentRecord(document, id, oldRecord.Version, oldRecord.Comment,
+                        // Overwrites the latest version in place. The version number stays as it
+                        // was; the comment is the one given.
+                        updatedRecord = CreateDocumentRecord(document, id, oldRecord.Version, comment,
                             oldRecord.Attachments.ReplaceAttachment(pendingAttachment.AttachmentId), oldRecord.Status, oldRecord.CreatedBy);
                         args = CreateTriggerArgs(oldRecord, updatedRecord);
                         Triggers.FireTriggers(_tableName, TriggerKind.BeforeUpdate, args);
@@ -466,6 +466,10 @@ namespace CaltaBex.Documents
                 {
                     throw new DocumentNotFoundException(_tableName, id);
                 }
+                if (!Can(Operations.Read) && !_session.PermissionsResolver.Can(Operations.Read, docsFiltered.Current))
+                {
+                    throw new AccessDeniedException(id);
+                }
                 //not in a read transaction but it doesn't matter as this action won't modify the data
                 return AccessControlEntry.Merge(docsFiltered.Current.Acl.Cast<int>()
                     .Select(item => new
@@ -541,17 +545,8 @@ namespace CaltaBex.Documents
 
         public void ChangeStatus(DocumentId id, DocumentStatus status)
         {
-            // Expires is tested as a flag, so it may be combined with other status bits.
-            if ((status & DocumentStatus.Expires) == DocumentStatus.Expires)
-            {
-                _session.Engine.DocumentsStatus.Add(_connection, id);
-            }
-            else
-            {
-                _session.Engine.DocumentsStatus.Remove(_connection, id);
-            }
-
             var columnNames = new[] { "status" };
+            var count = 0;
             using (var documents = _connection.Open<DocumentRecord>(_tableName))
             using (var docsFiltered = FilterById<DocumentRecord, DocumentRecord>(documents, (string)id))
             using (var updatableDocuments = _connection.OpenForUpdate<DocumentRecord>(_tableName, columnNames))
@@ -567,7 +562,23 @@ namespace CaltaBex.Documents
                     var updatedRecord = new DocumentRecord(id, doc.Version, doc.Bson, Bson.ToBson(new JObject()), doc.Acl,
                         doc.Created, doc.Modified, doc.CreatedBy, doc.ModifiedBy, doc.Comment, doc.Attachments, (int)status);
                     updatableDocuments.UpdateWhereCurrentOf(docsFiltered, updatedRecord);
+                    count++;
                 }
+            }
+            if (count == 0)
+            {
+                throw new DocumentNotFoundException(_tableName, id);
+            }
+
+            // Expires is tested as a flag, so it may be combined with other status bits. It is
+            // registered only once the rights check has passed on every version.
+            if ((status & DocumentStatus.Expires) == DocumentStatus.Expires)
+            {
+                _session.Engine.DocumentsStatus.Add(_connection, id);
+            }
+            else
+            {
+                _session.Engine.DocumentsStatus.Remove(_connection, id);
             }
         }
 

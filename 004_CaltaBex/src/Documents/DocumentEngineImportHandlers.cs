@@ -122,21 +122,16 @@ namespace CaltaBex.Documents {
         }
 
         /// <summary>
-        /// TryGetValue followed by an indexer set is not atomic. Two threads registering at once
-        /// for a new collection can each create a handler, and one set of registrations is lost.
+        /// GetOrAdd keeps one handler per collection when two threads register at once.
         /// </summary>
         ImportHandler GetImportHandler(string collectionName) {
-            ImportHandler handler;
-            if (!_importHandlers.TryGetValue(collectionName, out handler)) {
-                handler = new ImportHandler();
-                _importHandlers[collectionName] = handler;
-            }
-            return handler;
+            return _importHandlers.GetOrAdd(collectionName, _ => new ImportHandler());
         }
 
         sealed class ImportHandler {
-            Action<BeforeImportHandlerArgs> _beforeImportHandler;
-            Action<AfterImportHandlerArgs> _afterImportHandler;
+            // Events, so that adding a handler is atomic.
+            event Action<BeforeImportHandlerArgs> _beforeImportHandler;
+            event Action<AfterImportHandlerArgs> _afterImportHandler;
 
             public void BeforeImportHandler(Action<BeforeImportHandlerArgs> action) {
                 _beforeImportHandler += action;

@@ -15,17 +15,11 @@ namespace CaltaBex.Documents {
         readonly ConcurrentDictionary<string, CollectionTriggers> _triggers = new ConcurrentDictionary<string, CollectionTriggers>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// The lookup-then-set is not atomic. Concurrent first registrations for one collection can
-        /// each create an entry, and one wins.
+        /// GetOrAdd keeps one entry per collection when first registrations run concurrently.
         /// </summary>
         CollectionTriggers GetTriggers<T>() {
             var collectionName = Conventions.GetCollectionName<T>();
-            CollectionTriggers result;
-            if (!_triggers.TryGetValue(collectionName, out result)) {
-                result = new CollectionTriggers();
-                _triggers[collectionName] = result;
-            }
-            return result;
+            return _triggers.GetOrAdd(collectionName, _ => new CollectionTriggers());
         }
 
         public void BeforeAnyChange<T>(Action<TriggerArgs> trigger) {

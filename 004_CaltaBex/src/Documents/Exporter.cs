@@ -217,10 +217,11 @@ namespace CaltaBex.Documents
         {
             const string FileNameFormat = "{0}.{1}";
 
-            // Uses the document's Name, or its id when Name is absent. Example: Name "plan",
-            // version 3 in "docs" gives "docs/plan.3" on Windows.
-            var name = doc.Value.GetString("Name")
-                       ?? doc.Id.ToString();
+            // Uses the document's Name, or its id when Name is absent, without folders, so the
+            // entry stays in the collection's folder. Example: Name "plan", version 3 in "docs"
+            // gives "docs/plan.3" on Windows.
+            var name = Path.GetFileName(doc.Value.GetString("Name")
+                       ?? doc.Id.ToString());
 
             var fileName = string.Format(FileNameFormat, name, doc.Version);
 

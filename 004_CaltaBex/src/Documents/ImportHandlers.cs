@@ -36,13 +36,7 @@ namespace CaltaBex.Documents
 
         private ImportHandler GetImportHandler(string collectionName)
         {
-            ImportHandler importHandler;
-            if (!_importHandlers.TryGetValue(collectionName, out importHandler))
-            {
-                importHandler = new ImportHandler();
-                _importHandlers[collectionName] = importHandler;
-            }
-            return importHandler;
+            return _importHandlers.GetOrAdd(collectionName, _ => new ImportHandler());
         }
 
         private class ImportHandler

@@ -43,7 +43,8 @@ namespace CaltaBex.Documents
 
         private static string ResolveContentPath(string basePath, string path)
         {
-            if (string.IsNullOrEmpty(basePath)) return path;
+            // Without a base path, files are read from the current directory and below it.
+            if (string.IsNullOrEmpty(basePath)) basePath = Environment.CurrentDirectory;
             var root = Path.GetFullPath(basePath);
             var full = Path.GetFullPath(Path.Combine(root, path));
             var prefix = root.EndsWith(Path.DirectorySeparatorChar.ToString()) ? root : root + Path.DirectorySeparatorChar;

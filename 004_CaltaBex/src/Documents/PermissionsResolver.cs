@@ -57,11 +57,11 @@ namespace CaltaBex.Documents
         }
 
         /// <summary>
-        /// Any "$root" permission, whatever its operations, skips the document's access list.
+        /// A "$root" permission that covers the operation skips the document's access list.
         /// </summary>
         public bool Can(Operations operation, DocumentRecord document)
         {
-            if (_session.UserContext.Roles.SelectMany(r => r.Permissions).Any(p => p.Object == "$root"))
+            if (_session.UserContext.Roles.SelectMany(r => r.Permissions).Any(p => p.Object == "$root" && (operation & p.Ops) > 0))
                 return true;
 
             return Acl.Check(document, _session.UserContext.RoleIds, operation);

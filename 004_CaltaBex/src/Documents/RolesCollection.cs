@@ -117,11 +117,11 @@ namespace CaltaBex.Documents {
         }
 
         /// <summary>
-        /// Any "$root" permission skips the document ACL check. Otherwise the document's ACL
-        /// decides, using the user's role ids.
+        /// A "$root" permission that covers the operation skips the document ACL check. Otherwise
+        /// the document's ACL decides, using the user's role ids.
         /// </summary>
         public bool Can(Operations operation, DocumentRecord document) {
-            if (_session.UserContext.Roles.SelectMany(r => r.Permissions).Any(p => p.Object == "$root"))
+            if (_session.UserContext.Roles.SelectMany(r => r.Permissions).Any(p => p.Object == "$root" && (p.Ops & operation) > 0))
                 return true;
 
             return Acl.Check(document, _session.UserContext.RoleIds, operation);

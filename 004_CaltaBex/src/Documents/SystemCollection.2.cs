@@ -126,16 +126,14 @@ namespace CaltaBex.Documents {
                 // Re-reads the stored row so the id and AfterInsert see the values as written.
                 cursor.Goto(bm);
                 var docId = GetDocumentId(cursor.Current);
-                eventArgs = new TriggerArgs(_documentSession, CreateEnvelope((DocumentId)docId, MapRecord(cursor.Current), cursor.Bookmark).AsUntyped(), null, DocumentStatus.NotSet, DocumentStatus.NotSet);
+                eventArgs = new TriggerArgs(_documentSession, null, CreateEnvelope((DocumentId)docId, MapRecord(cursor.Current), cursor.Bookmark).AsUntyped(), DocumentStatus.NotSet, DocumentStatus.NotSet);
                 Triggers.FireTriggers(Name, TriggerKind.AfterInsert, eventArgs);
                 return (DocumentId)docId;
             }
         }
 
         public virtual void Update(DocumentId id, T document, Action<Stream> writeContent, string a, bool __) {
-            // Can matches any shared bit, so holding any one of Create, Update or Remove is
-            // enough.
-            if(!Can(Operations.Create | Operations.Update | Operations.Remove)) {
+            if(!Can(Operations.Update)) {
                 throw new AccessDeniedException();
             }
             using(var cursor = _c.OpenForUpdate<TRec>(_tableName, GetUpdateableFields())) {

@@ -384,8 +384,8 @@ namespace CaltaBex.Documents
                 c.Goto(bookmark);
                 var id = GetDocumentId(c.Current);
 
-                args = new TriggerArgs(_documentSession,
-                    CreateEnvelope(id, MapRecord(c.Current), c.Bookmark).AsUntyped(), null, DocumentStatus.Active,
+                args = new TriggerArgs(_documentSession, null,
+                    CreateEnvelope(id, MapRecord(c.Current), c.Bookmark).AsUntyped(), DocumentStatus.Active,
                     DocumentStatus.Active);
 
                 Triggers.FireTriggers(Name, TriggerKind.AfterInsert, args);
@@ -396,8 +396,7 @@ namespace CaltaBex.Documents
 
         public virtual void Update(DocumentId id, T document, Action<Stream> writeContent, string comment, bool storeDiff)
         {
-            // Update requires insert, update and delete rights together, not just update.
-            if (!Can(Operations.Insert | Operations.Update | Operations.Delete))
+            if (!Can(Operations.Update))
                 throw new AccessDeniedException();
             // Only the columns named by GetUpdateableFields are written; for settings, that leaves
             // key and comment unchanged.

@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 using System.IO;
 
 namespace CaltaBex.Documents {
-    [MapTable("TableName")]
+    [MapTable(TableName)]
     sealed class TempDocumentInfo {
         public const string TableName     = "$tempdocumentinfo";
 

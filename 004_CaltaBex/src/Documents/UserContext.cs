@@ -143,10 +143,10 @@ namespace CaltaBex.Documents
             return result.ToArray();
         }
 
-        public int[] GetAclFor(Operations read)
+        public int[] GetAclFor(Operations operation)
         {
             return
-                RoleIds.Select(r => AclEntryPacked.Make(r, Operations.Read)).ToArray();
+                RoleIds.Select(r => AclEntryPacked.Make(r, operation)).ToArray();
         }
     }
 }

@@ -165,7 +165,7 @@ namespace CaltaBex.Esent {
         }
 
         protected void CheckHasCurrency() {
-            if (!_hasCurrent.HasValue) {
+            if (_hasCurrent != true) {
                 throw new Exception("No current record is set");
             }
         }

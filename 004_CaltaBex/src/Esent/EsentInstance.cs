@@ -98,10 +98,15 @@ namespace CaltaBex.Esent {
         public IConnection OpenConnection() {
             var fileName = _databaseFile.FullName;
             var session = new Session(_instance);
-            // attaching will trigger recovery for us.
-            Api.JetAttachDatabase(session, fileName, AttachDatabaseGrbit.None);
             JET_DBID dbid;
-            Api.JetOpenDatabase(session, fileName, string.Empty, out dbid, OpenDatabaseGrbit.None);
+            try {
+                // attaching will trigger recovery for us.
+                Api.JetAttachDatabase(session, fileName, AttachDatabaseGrbit.None);
+                Api.JetOpenDatabase(session, fileName, string.Empty, out dbid, OpenDatabaseGrbit.None);
+            } catch {
+                session.End();
+                throw;
+            }
             var connection = new Connection(session, dbid);
             return connection;
         }
@@ -115,8 +120,13 @@ namespace CaltaBex.Esent {
                 ? CreateDatabaseGrbit.OverwriteExisting
                 : CreateDatabaseGrbit.None;
             JET_DBID dbid;
-            // Creating also attaches and opens the database, so no separate attach is needed here.
-            Api.JetCreateDatabase(session, fileName, string.Empty, out dbid, cdbGrbit);
+            try {
+                // Creating also attaches and opens the database, so no separate attach is needed here.
+                Api.JetCreateDatabase(session, fileName, string.Empty, out dbid, cdbGrbit);
+            } catch {
+                session.End();
+                throw;
+            }
             var connection = new Connection(session, dbid);
             return connection;
         }

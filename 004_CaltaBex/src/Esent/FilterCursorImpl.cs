@@ -36,6 +36,8 @@ namespace CaltaBex.Esent {
 			// A cursor that was never positioned, or whose filter changed, begins from the first
 			// match.
 			if (!_hasCurrent.HasValue) return MoveFirst();
+			// Past the last match there is nothing more; the position is not inside the filter.
+			if (_hasCurrent == false) return false;
 			return (_hasCurrent = Api.TryMove(_connection, _idTable, JET_Move.Next, MoveGrbit.None)).Value;
 		}
 	}

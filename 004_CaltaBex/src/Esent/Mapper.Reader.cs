@@ -52,9 +52,9 @@ namespace CaltaBex.Esent
 		/// <returns>Per-row mapping function (from cursor to type TMap instance)</returns>
 		public Func<TMap> MakeReader(JET_SESID sessionId, JET_TABLEID idTable, IEnumerable<string> retrieveColumns)
 		{
-			// A null list means every mapped column; an empty list leaves no columns to retrieve.
-			IEnumerable<string> columnList = retrieveColumns
-				?? _members.Select(map => map.ColumnName);
+			// A null or empty list means every mapped column.
+			IEnumerable<string> columnList = retrieveColumns != null && retrieveColumns.Any()
+				? retrieveColumns : _members.Select(map => map.ColumnName);
 
 			List<string> columns = columnList.ToList();
 

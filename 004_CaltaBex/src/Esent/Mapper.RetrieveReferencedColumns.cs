@@ -23,8 +23,8 @@ namespace CaltaBex.Esent
 			if (memberExpression != null)
 			{
 				// Only members read directly off a TMap instance count, so members of nested
-				// objects are not listed.
-				if (memberExpression.Expression.Type == typeof(TMap))
+				// objects and static members are not listed.
+				if (memberExpression.Expression != null && memberExpression.Expression.Type == typeof(TMap))
 				{
 					var attr = memberExpression.Member.GetCustomAttributes(typeof(Column.MapColumnAttribute), false);
 					// A member with no MapColumn attribute yields no name.

@@ -105,18 +105,27 @@ namespace CaltaBex.Esent
             Api.JetGetTableInfo(_connection, _idTable, out tableName, JET_TblInfo.Name);
             Api.JetOpenTable(_connection, _connection.Dbid, tableName, null, 0, OpenTableGrbit.None, out forkTableId);
             
-            // The second handle is positioned on this cursor's current row by bookmark.
-            Api.JetGotoBookmark(_connection, forkTableId, Bookmark.BookmarkData, Bookmark.BookmarkLength);
-
-            var column = Api.GetTableColumnid(_connection, forkTableId, columnName);
-            var updateSession = new Update(_connection, forkTableId, JET_prep.Replace);
-            // The update is saved only when the stream is disposed; the second table handle is
-            // closed right after.
-            return new StreamWithDispose(new ColumnStream(_connection, forkTableId, column), () =>
+            try
             {
-                updateSession.Save();
+                // The second handle is positioned on this cursor's current row by bookmark.
+                Api.JetGotoBookmark(_connection, forkTableId, Bookmark.BookmarkData, Bookmark.BookmarkLength);
+
+                var column = Api.GetTableColumnid(_connection, forkTableId, columnName);
+                var updateSession = new Update(_connection, forkTableId, JET_prep.Replace);
+                // The update is saved only when the stream is disposed; the second table handle is
+                // closed right after.
+                return new StreamWithDispose(new ColumnStream(_connection, forkTableId, column), () =>
+                {
+                    updateSession.Save();
+                    Api.JetCloseTable(_connection, forkTableId);
+                });
+            }
+            catch
+            {
+                // Closing the handle also drops an update prepared on it.
                 Api.JetCloseTable(_connection, forkTableId);
-            });
+                throw;
+            }
         }
 
         public Bookmark Insert(T record)

@@ -72,16 +72,25 @@ namespace CaltaBex.Esent
 			Api.JetGetTableInfo(_connection, _idTable, out tableName, JET_TblInfo.Name);
 			JET_TABLEID forkTableId;
 			Api.JetOpenTable(_connection, _connection.Dbid, tableName, null, 0, OpenTableGrbit.None, out forkTableId);
-			Api.JetGotoBookmark(_connection, forkTableId, Bookmark.BookmarkData, Bookmark.BookmarkLength);
-			JET_COLUMNID columnId = Api.GetTableColumnid(_connection, forkTableId, columnName);
-
-			var updateSession = new Update(_connection, forkTableId, JET_prep.Replace);
-			var columnStream = new ColumnStream(_connection, forkTableId, columnId);
-			return new StreamWithDispose(columnStream, () =>
+			try
 			{
-				updateSession.Save();
+				Api.JetGotoBookmark(_connection, forkTableId, Bookmark.BookmarkData, Bookmark.BookmarkLength);
+				JET_COLUMNID columnId = Api.GetTableColumnid(_connection, forkTableId, columnName);
+
+				var updateSession = new Update(_connection, forkTableId, JET_prep.Replace);
+				var columnStream = new ColumnStream(_connection, forkTableId, columnId);
+				return new StreamWithDispose(columnStream, () =>
+				{
+					updateSession.Save();
+					Api.JetCloseTable(_connection, forkTableId);
+				});
+			}
+			catch
+			{
+				// Closing the handle also drops an update prepared on it.
 				Api.JetCloseTable(_connection, forkTableId);
-			});
+				throw;
+			}
 		}
 
 		public Bookmark Insert(T record)

@@ -65,15 +65,15 @@ namespace CaltaBex.Impl
 			if (jy != null)
 				y = jy.Value;
 
-			// CompareTo on the left operand may throw when the two runtime types differ, such as
-			// an int against a long.
+			// CompareTo is used only when both runtime types are the same; an int against a long
+			// or a double is compared as doubles below.
 			var ax = x as IComparable;
-			if (ax != null)
+			if (ax != null && x.GetType() == y.GetType())
 				return ax.CompareTo(y);
 
 			var ay = y as IComparable;
 			// The result is negated because the operands are swapped.
-			if (ay != null)
+			if (ay != null && x.GetType() == y.GetType())
 				return -ay.CompareTo(x);
 
 			return ((double)x.ToType(typeof(double))).CompareTo(y.ToType(typeof(double)));
@@ -146,7 +146,7 @@ namespace CaltaBex.Impl
 		public static bool ContainsAny(object[] source, object[] values)
 		{
 			// An absent array never matches, even when the value list is empty.
-			return source != null && source.Any(x => Enumerable.Contains(values, x));
+			return source != null && source.Any(x => Contains(values, x));
 		}
 
 		public static bool ContainsAll(object[] source, object[] values)

@@ -67,13 +67,15 @@ namespace CaltaBex.Impl
 				y = valy.Value;
 			}
 
+			// CompareTo is used only when both runtime types are the same; mixed types are
+			// compared as doubles below.
 			var ix = x as IComparable;
-			if (ix != null) {
+			if (ix != null && x.GetType() == y.GetType()) {
 				return ix.CompareTo(y);
 			}
 
 			var iy = y as IComparable;
-			if (iy != null) {
+			if (iy != null && x.GetType() == y.GetType()) {
 				// Negated because the comparison runs from y's side.
 				return -iy.CompareTo(x);
 			}
@@ -153,7 +155,7 @@ namespace CaltaBex.Impl
 
 		public static bool ContainsAny(object[] source, object[] values)
 		{
-			return source != null && source.Any(x => Enumerable.Contains(values, x));
+			return source != null && source.Any(x => Contains(values, x));
 		}
 
 		public static bool ContainsAll(object[] source, object[] values)

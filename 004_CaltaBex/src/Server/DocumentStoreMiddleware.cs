@@ -42,7 +42,7 @@ namespace CaltaBex.Server {
 				return Users.Anonymous;
 			var getUser = ctx.Get<Func<IDocumentEngine, string, IUser>>("app.authprovider");
 			if (getUser != null)
-				return getUser(db, authToken);
+				return getUser(db, authToken) ?? Users.Anonymous;
 			return Users.Anonymous;
 		}
 

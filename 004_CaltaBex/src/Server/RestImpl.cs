@@ -196,7 +196,7 @@ namespace CaltaBex.Server
                         acl = await ReadAcl(ctx);
                         // Entries for the Administrator role are refused. Only FormatException is
                         // caught below, so this exception propagates instead of producing a 400.
-                        if (acl.Any(x => x.Role == "Administrator"))
+                        if (acl.Any(x => string.Equals(x.Role, "Administrator", StringComparison.InvariantCultureIgnoreCase)))
                             throw new AccessDeniedException("Administrator permissions can not be changed.");
                     }
                     catch (FormatException ex)
@@ -318,7 +318,7 @@ namespace CaltaBex.Server
                 acl = await ReadAcl(ctx);
                 // Only FormatException is caught below, so this exception propagates rather than
                 // becoming a 400.
-                if (acl.Any(x => x.Role == "Administrator"))
+                if (acl.Any(x => string.Equals(x.Role, "Administrator", StringComparison.InvariantCultureIgnoreCase)))
                     throw new AccessDeniedException("Administrator permissions can not be changed.");
             }
             catch (FormatException ex)
@@ -391,12 +391,12 @@ namespace CaltaBex.Server
                 else if (input is JArray)
                 {
                     var jarray = (JArray)input;
-                    // Every object is paired with every content stream, so N objects and M streams
-                    // add N×M documents; with no streams each object is added once, without content.
+                    // The n-th object gets the n-th content stream; objects beyond the streams are
+                    // added without content.
+                    var streams = contents.ToArray();
                     var documents = jarray
                         .OfType<JObject>()
-                        .SelectMany(item => contents.DefaultIfEmpty(),
-                            (item, contentStream) => new { item, contentStream })
+                        .Select((item, index) => new { item, contentStream = index < streams.Length ? streams[index] : null })
                         .Select(a => new { a, id = collection.Add(a.item, a.contentStream == null ? null : (Action<Stream>)a.contentStream.CopyTo) })
                         .ToArray();
 

@@ -19,20 +19,17 @@ namespace CaltaBex.Client
                 var name = e.Current;
                 if (!String.IsNullOrWhiteSpace(name))
                 {
-                    if (sb.Length > 0)
-                    {
-                        sb.Append('&');
-                    }
-
                     // A blank value is still consumed, so later entries keep their name/value
-                    // positions.
+                    // positions. The separator goes only before a pair that is written.
                     if (name.Contains("="))
                     {
+                        if (sb.Length > 0) sb.Append('&');
                         sb.Append(name);
                     }
                     else if (e.MoveNext() && !String.IsNullOrWhiteSpace(e.Current))
                     {
                         var value = e.Current;
+                        if (sb.Length > 0) sb.Append('&');
                         sb.Append(name);
                         sb.Append('=');
                         sb.Append(Uri.EscapeDataString(value));

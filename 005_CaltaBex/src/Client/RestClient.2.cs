@@ -141,7 +141,8 @@ namespace CaltaBex.Client
                 var stream = response.Content.ReadAsStreamAsync().Result;
 
                 //content type of error is json
-                if (response.Content.Headers.ContentType.MediaType == "application/json")
+                var contentType = response.Content.Headers.ContentType;
+                if (contentType != null && contentType.MediaType == "application/json")
                 {
                     // The network stream can be read only once, so it is buffered to parse the
                     // error and then rewound so the same bytes can still be returned if
@@ -155,6 +156,8 @@ namespace CaltaBex.Client
                     bufferStream.Seek(0, SeekOrigin.Begin);
                     stream = bufferStream;
                 }
+                // Any other failed reply, such as an HTML error page, is not the content.
+                response.EnsureSuccessStatusCode();
 
                 return stream;
             });

@@ -134,8 +134,10 @@ namespace CaltaBex.Client
 
                 var stream = response.Content.ReadAsStreamAsync().Result;
                 // A JSON reply is read as an error body. It is buffered so it can be parsed and
-                // then rewound; if ProcessError returns, the caller gets the buffered JSON.
-                if (response.Content.Headers.ContentType.MediaType == "application/json")
+                // then rewound; if ProcessError returns on a reply that succeeded, the caller gets
+                // the buffered JSON.
+                var contentType = response.Content.Headers.ContentType;
+                if (contentType != null && contentType.MediaType == "application/json")
                 {
                     var ms = new MemoryStream();
                     stream.CopyTo(ms);
@@ -145,6 +147,8 @@ namespace CaltaBex.Client
                     ms.Seek(0, SeekOrigin.Begin);
                     stream = ms;
                 }
+                // Any other failed reply, such as an HTML error page, is not the content.
+                response.EnsureSuccessStatusCode();
                 return stream;
             });
         }

@@ -402,7 +402,7 @@ namespace CaltaBex.Linq
             // The prefix is the collection name for the source's element type, and the suffix is
             // the member the selector body reads from its parameter.
             string value = Conventions.GetCollectionName(TypeExtensions.GetSequenceElementType(call.Arguments[0].Type));
-            Expression expression = Unquote(((LambdaExpression)call.Arguments[1]).Body);
+            Expression expression = ((LambdaExpression)Unquote(call.Arguments[1])).Body;
             return (value + "." + ResolvePropertyChain(expression));
         }
 
@@ -417,25 +417,29 @@ namespace CaltaBex.Linq
 
         /// <summary>
         /// There are two shapes. x.Tags.Contains("a") gives {"Tags": {"$in": ["a"]}}. For
-        /// names.Contains(x.Name), where Arguments[0] is the array, the result is {"Name": {"$in":
-        /// [...names]}}.
+        /// names.Contains(x.Name), where Arguments[0] or Object is the collection, the result is
+        /// {"Name": {"$in": [...names]}}.
         /// </summary>
         private static JObject BuildContains(MethodCallExpression expression)
         {
-            string property = ResolvePropertyChain(expression.Arguments[0]);
+            // An instance Contains, as on a List<T>, has the collection in Object; a string's
+            // Contains is not a collection test.
+            var arguments = expression.Object != null && expression.Object.Type != typeof(string)
+                ? new[] { expression.Object }.Concat(expression.Arguments).ToList() : expression.Arguments.ToList();
+            string property = ResolvePropertyChain(arguments[0]);
             if (property != null)
             {
-                object constant = ((ConstantExpression)expression.Arguments[1]).Value;
+                object constant = ((ConstantExpression)arguments[1]).Value;
                 return Make(property, Make("$in", MkArr(constant)));
             }
 
-            property = ResolvePropertyChain(expression.Arguments[1]);
+            property = ResolvePropertyChain(arguments[1]);
             if (property == null)
             {
                 throw NotSupported(expression);
             }
 
-            Array array = (Array)((ConstantExpression)expression.Arguments[0]).Value;
+            var array = (System.Collections.IEnumerable)((ConstantExpression)arguments[0]).Value;
             object[] objArray = array.Cast<object>().ToArray();
             return Make(property, Make("$in", MkArr(objArray)));
         }
