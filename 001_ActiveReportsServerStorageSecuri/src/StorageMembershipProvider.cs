@@ -797,14 +797,10 @@ namespace ActiveReports.Server.StorageSecurity
             encodedPassword = Convert.ToBase64String(hsm.ComputeHash(Encoding.UTF8.GetBytes(password)));
             break;
           }
-          var salt = new byte[16];
+          var salt = stored == null ? new byte[16] : Convert.FromBase64String(stored.Split(':')[0]);
           if (stored == null)
           {
             using (var random = RandomNumberGenerator.Create()) random.GetBytes(salt);
-          }
-          else
-          {
-            salt = Convert.FromBase64String(stored.Split(':')[0]);
           }
           using (var kdf = new Rfc2898DeriveBytes(password, salt, PasswordHashIterations, HashAlgorithmName.SHA256))
           {
