@@ -11,8 +11,6 @@ namespace Owin.Routing
 
         public BindingsAttribute(params string[] bindings)
         {
-            _bindings = new Dictionary<string, ParameterBinding>(StringComparer.OrdinalIgnoreCase);
-
             foreach (var source in bindings)
             {
                 if (String.IsNullOrWhiteSpace(source))
@@ -28,42 +26,40 @@ namespace Owin.Routing
                 string value = tokens.Length > 1 ? tokens[1] : tokens[0];
 
                 tokens = value.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
-                RequestElement source_;
+                RequestElement element;
                 // Entries whose source is not a RequestElement name are silently dropped.
-                if (!Enum.TryParse<RequestElement>(tokens[0], true, out source_))
+                if (!Enum.TryParse<RequestElement>(tokens[0], true, out element))
                     continue;
 
                 string name = tokens.Length > 1 ? tokens[1] : String.Empty;
 
-                var prm = new ParameterBinding(method, source_, name);
+                var binding = new ParameterBinding(method, element, name);
                 // The first entry per method wins; later duplicates are ignored.
                 if (!_bindings.ContainsKey(method))
-                    _bindings.Add(method, prm);
+                    _bindings.Add(method, binding);
             }
         }
 
         internal ParameterBinding GetBinding(string method, string parameterName)
         {
-            ParameterBinding prm;
+            ParameterBinding binding;
 
-            #region guard
-            if (method != null && this._bindings.TryGetValue(method, out prm))
+            if (method != null && this._bindings.TryGetValue(method, out binding))
             {
                 // A binding without an explicit name takes the handler parameter's name.
-                if (!String.IsNullOrWhiteSpace(prm.Name))
-                    return prm;
+                if (!String.IsNullOrWhiteSpace(binding.Name))
+                    return binding;
 
-                else return new ParameterBinding(method, prm.Source, parameterName);
+                else return new ParameterBinding(method, binding.Source, parameterName);
             }
 
-            if (this._bindings.TryGetValue("*", out prm))
+            if (this._bindings.TryGetValue("*", out binding))
             {
-                if (!String.IsNullOrWhiteSpace(prm.Name))
-                    return prm;
+                if (!String.IsNullOrWhiteSpace(binding.Name))
+                    return binding;
 
-                else return new ParameterBinding(method, prm.Source, parameterName);
+                else return new ParameterBinding(method, binding.Source, parameterName);
             }
-            #endregion
 
             // With no matching binding, POST reads from the form and any other method from the
             // query.
