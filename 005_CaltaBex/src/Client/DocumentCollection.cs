@@ -46,7 +46,7 @@ namespace CaltaBex.Client
 		/// "id.3" in any culture. Replies that are not JSON objects return null.
 		/// </summary>
 		public IDocumentEnvelope<T> Get(DocumentId id, int? version = null) =>
-			CreateDocumentInfo(GetJson((string)id + (version == null
+			CreateDocumentInfo(GetJson(id + (version == null
 			                                   ? String.Empty
 			                                   : "." + version.Value.ToString(CultureInfo.InvariantCulture))));
 
@@ -54,13 +54,13 @@ namespace CaltaBex.Client
 		{
 			if (doc == null) throw new ArgumentNullException(nameof(doc));
 			// Content is addressed by id and version together, e.g. "Name/abc.2/content".
-			var action = PathHelper.Join(Name, (string)doc.Id + "." + doc.Version, "content");
+			var action = PathHelper.Join(Name, doc.Id + "." + doc.Version, "content");
 			return _store.Client.GetStream(action);
 		}
 
 		public IEnumerable<IDocumentEnvelope<T>> GetRevisions(DocumentId id)
 		{
-			var action = PathHelper.Join(Name, (string)id, "versions");
+			var action = PathHelper.Join(Name, id, "versions");
 			// Any reply that is not a JSON array gives an empty sequence.
 			var res = _store.Client.Get(action) as JArray;
 			if (res == null)
@@ -89,18 +89,18 @@ namespace CaltaBex.Client
 			var query = QueryStringBuilder.BuildQuery("comment", comment);
 			if (writeContent == null)
 			{
-				_store.Client.Put(PathHelper.Join(Name, (string)id), document, query);
+				_store.Client.Put(PathHelper.Join(Name, id), document, query);
 				return;
 			}
 
-			_store.Client.PutMultipart(PathHelper.Join(Name, (string)id), query, new RestClient.MimePart(document), new RestClient.MimePart(writeContent));
+			_store.Client.PutMultipart(PathHelper.Join(Name, id), query, new RestClient.MimePart(document), new RestClient.MimePart(writeContent));
 		}
 
 		public void Remove(DocumentId id)
 		{
 			// DocumentId.Null counts as a null argument.
-			if (Object.Equals(id, DocumentId.Null)) throw new ArgumentNullException(nameof(id));
-			Delete(PathHelper.Join(Name, (string)id));
+			if (id == DocumentId.Null) throw new ArgumentNullException(nameof(id));
+			Delete(PathHelper.Join(Name, id));
 		}
 
 		public int Remove(JObject selector)
@@ -134,7 +134,7 @@ namespace CaltaBex.Client
 			return String.Empty;
 		}
 
-		Newtonsoft.Json.Linq.JToken Delete(string path, string query = null)
+		JToken Delete(string path, string query = null)
 		{
 			return _store.Client.Delete(path, query: query);
 		}
@@ -167,7 +167,6 @@ namespace CaltaBex.Client
 
 		static IDocumentEnvelope<T> CreateDocumentInfo(JToken token)
 		{
-			if (token == null) return null;
 			var json = token as JObject;
 			// Tokens that are not objects give null.
 			if (json == null) return null;

@@ -20,11 +20,11 @@ namespace CaltaBex.Client
             // A document without "$metadata" gets an empty object, so each audit field comes from
             // ToType on an absent token instead of throwing here.
             var metadata = obj["$metadata"] as JObject ?? new JObject();
-            this.Created = metadata["Created"].ToType<DateTime>();
-            this.CreatedBy = metadata["CreatedBy"].ToType<string>();
-            this.Modified = metadata["Modified"].ToType<DateTime>();
-            this.ModifiedBy = metadata["ModifiedBy"].ToType<string>();
-            this.Comment = metadata["Comment"].ToType<string>();
+            this.Created = metadata[Keys.Created].ToType<DateTime>();
+            this.CreatedBy = metadata[Keys.CreatedBy].ToType<string>();
+            this.Modified = metadata[Keys.Modified].ToType<DateTime>();
+            this.ModifiedBy = metadata[Keys.ModifiedBy].ToType<string>();
+            this.Comment = metadata[Keys.Comment].ToType<string>();
         }
 
         public DocumentId Id { get; private set; }

@@ -75,7 +75,7 @@ namespace CaltaBex.Client
 
             if (!string.IsNullOrEmpty(AuthToken))
             {
-                HttpClient.DefaultRequestHeaders.Add("AuthToken", AuthToken);
+                HttpClient.DefaultRequestHeaders.Add(HttpHeaders.AuthToken, AuthToken);
             }
 
             if (_headers != null && _headers.Count > 0)
@@ -253,19 +253,19 @@ namespace CaltaBex.Client
 
                 var res = client.SendAsync(req).Result;
 
-                var content1 = res.Content.ReadAsStringAsync().Result;
+                var responseText = res.Content.ReadAsStringAsync().Result;
 
                 if (!res.IsSuccessStatusCode)
                 {
-                    var tok = JToken.Parse(content1);
+                    var tok = JToken.Parse(responseText);
                     ProcessError(tok);
                 }
 
                 // An empty success body yields an empty JObject rather than a parse failure.
-                if (string.IsNullOrEmpty(content1))
+                if (string.IsNullOrEmpty(responseText))
                     return new JObject();
 
-                return JToken.Parse(content1);
+                return JToken.Parse(responseText);
             });
         }
 
@@ -347,9 +347,7 @@ namespace CaltaBex.Client
 
         private string BuildUrl(string path, string query = null)
         {
-            var uri = "";
-
-            uri = PathHelper.Join(Endpoint, path);
+            var uri = PathHelper.Join(Endpoint, path);
 
             var queryString = QueryParameters != null
                 ? QueryStringBuilder.BuildQuery(QueryParameters)
@@ -390,7 +388,7 @@ namespace CaltaBex.Client
         private void SetHeaders(NameValueCollection headers)
         {
             if (!string.IsNullOrEmpty(AuthToken))
-                headers.Set("AuthToken", AuthToken);
+                headers.Set(HttpHeaders.AuthToken, AuthToken);
 
             if (_headers != null && _headers.Count > 0)
             {

@@ -79,7 +79,7 @@ namespace CaltaBex.Client
         {
             HttpClient.DefaultRequestHeaders.Clear();
             if (!String.IsNullOrEmpty(AuthToken))
-                HttpClient.DefaultRequestHeaders.Add("AuthToken", AuthToken);
+                HttpClient.DefaultRequestHeaders.Add(HttpHeaders.AuthToken, AuthToken);
             if (_headers != null && _headers.Count > 0)
             {
                 foreach (var header in _headers)
@@ -337,7 +337,7 @@ namespace CaltaBex.Client
         private void SetHeaders(NameValueCollection headers)
         {
             if (!String.IsNullOrEmpty(AuthToken))
-                headers.Set("AuthToken", AuthToken);
+                headers.Set(HttpHeaders.AuthToken, AuthToken);
             if (_headers != null && _headers.Count > 0)
             {
                 foreach (var header in _headers)

@@ -24,8 +24,7 @@ namespace CaltaBex.Common {
             using (var session = store.OpenSession(Users.LocalAdmin)) {
                 // ToArray reads the whole scan before the session is disposed; a lazy query would
                 // run after the session has closed.
-                var roles = session.GetCollection<Role>().Scan().Select(t => t.Value).ToArray();
-                return roles;
+                return session.GetCollection<Role>().Scan().Select(t => t.Value).ToArray();
             }
         }
     }

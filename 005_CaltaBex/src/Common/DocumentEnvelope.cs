@@ -27,7 +27,7 @@ namespace CaltaBex.Common {
                 Modified = json.Modified, ModifiedBy = json.ModifiedBy,
                 Comment = json.Comment,
             });
-            doc["$effectivePermissions"] = ((Operations)json.EffectiveOps).ToString();
+            doc["$effectivePermissions"] = json.EffectiveOps.ToString();
             
             return doc;
         }
@@ -59,7 +59,7 @@ namespace CaltaBex.Common {
                 Comment = envelope.Comment,
                 EffectiveOps = envelope.EffectiveOps,
                 Attachments = envelope.Attachments,
-                Value = ((JToken)envelope.Value).ToObject<T>(),
+                Value = envelope.Value.ToObject<T>(),
             };
         }
 

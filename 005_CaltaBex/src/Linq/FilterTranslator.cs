@@ -365,7 +365,7 @@ namespace CaltaBex.Linq
             {
                 ConstantExpression constantExpression = (ConstantExpression)source;
                 Array array = (constantExpression.Value as Array);
-                return MkArr(array.Cast<object>().ToArray());
+                return MakeArray(array.Cast<object>().ToArray());
             }
 
             MethodCallExpression methodCallExpression = (source as MethodCallExpression);
@@ -430,7 +430,7 @@ namespace CaltaBex.Linq
             if (property != null)
             {
                 object constant = ((ConstantExpression)arguments[1]).Value;
-                return Make(property, Make("$in", MkArr(constant)));
+                return Make(property, Make("$in", MakeArray(constant)));
             }
 
             property = ResolvePropertyChain(arguments[1]);
@@ -440,8 +440,8 @@ namespace CaltaBex.Linq
             }
 
             var array = (System.Collections.IEnumerable)((ConstantExpression)arguments[0]).Value;
-            object[] objArray = array.Cast<object>().ToArray();
-            return Make(property, Make("$in", MkArr(objArray)));
+            object[] values = array.Cast<object>().ToArray();
+            return Make(property, Make("$in", MakeArray(values)));
         }
 
         private static JObject BuildContainsAll(MethodCallExpression expression)
@@ -455,7 +455,7 @@ namespace CaltaBex.Linq
             Array array = (Array)((ConstantExpression)expression.Arguments[1]).Value;
             object[] values = array.Cast<object>().ToArray();
 
-            return Make(property, Make("$all", MkArr(values)));
+            return Make(property, Make("$all", MakeArray(values)));
         }
 
         /// <summary>
@@ -473,7 +473,7 @@ namespace CaltaBex.Linq
             Array array = (Array)((ConstantExpression) expression.Arguments[1]).Value;
             object[] values = array.Cast<object>().ToArray();
 
-            return Make(property, Make("$in", MkArr(values)));
+            return Make(property, Make("$in", MakeArray(values)));
         }
 
         /// <summary>
@@ -580,7 +580,7 @@ namespace CaltaBex.Linq
         /// <summary>
         /// A non-array value becomes a one-element array, so "a" gives ["a"].
         /// </summary>
-        private static JArray MkArr(object value)
+        private static JArray MakeArray(object value)
         {
             return JArray.FromObject(value is Array ? value : new [] { value });
         }

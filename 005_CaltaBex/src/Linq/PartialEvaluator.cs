@@ -35,10 +35,10 @@ namespace CaltaBex.Linq
         {
             // A query root is kept in the tree when no provider is given or when it belongs to the
             // given provider.
-            if ((expression is ConstantExpression) && ((expression as ConstantExpression).Value is IQueryable))
+            var queryable = expression is ConstantExpression ? ((ConstantExpression)expression).Value as IQueryable : null;
+            if (queryable != null)
             {
-                IQueryable queryable = (expression as ConstantExpression).Value as IQueryable;
-                if ((queryProvider == null) || (queryable.Provider == queryProvider))
+                if (queryProvider == null || queryable.Provider == queryProvider)
                 {
                     return false;
                 }
@@ -46,10 +46,11 @@ namespace CaltaBex.Linq
 
             // Queryable and Enumerable calls are never run locally, so nested queries such as In
             // over a Select stay available for translation.
-            if (expression is MethodCallExpression)
+            var call = expression as MethodCallExpression;
+            if (call != null)
             {
-                Type declaringType = (expression as MethodCallExpression).Method.DeclaringType;
-                if ((declaringType == typeof(Queryable)) || (declaringType == typeof(Enumerable)))
+                Type declaringType = call.Method.DeclaringType;
+                if (declaringType == typeof(Queryable) || declaringType == typeof(Enumerable))
                 {
                     return false;
                 }
