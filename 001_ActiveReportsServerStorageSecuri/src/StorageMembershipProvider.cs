@@ -273,21 +273,21 @@ namespace ActiveReports.Server.StorageSecurity
         throw new ArgumentNullException("user");
       }
 
-      var userdoc = GetUser(user.UserName);
+      var userDoc = GetUser(user.UserName);
 
-      if (userdoc == null)
+      if (userDoc == null)
       {
         throw new ProviderException(Resources.UserNotFound);
       }
 
-      User storeUser = userdoc.Value;
+      User storeUser = userDoc.Value;
       storeUser.Email = user.Email;
       storeUser.Comment = user.Comment;
       storeUser.IsApproved = user.IsApproved;
       storeUser.LastLoginTime = user.LastLoginDate;
       storeUser.IsLockedOut = user.IsLockedOut;
 
-      DoWithStorage(storage => storage.Update(userdoc.Id, storeUser),
+      DoWithStorage(storage => storage.Update(userDoc.Id, storeUser),
         "UpdateUser");
     }
 
@@ -396,7 +396,7 @@ namespace ActiveReports.Server.StorageSecurity
       string userId = Convert.ToString(providerUserKey, CultureInfo.InvariantCulture);
 
       IDocumentEnvelope<User> userInfo =
-        DoWithStorage(storage => storage.Get<User>((DocumentId)userId));
+        DoWithStorage(storage => storage.Get<User>(userId));
 
       return userInfo == null ? null : ConvertToMembershipUser(userInfo);
     }
@@ -424,10 +424,9 @@ namespace ActiveReports.Server.StorageSecurity
     /// </returns>
     public override string GetUserNameByEmail(string email)
     {
-      string username = DoWithStorage(storage =>
+      return DoWithStorage(storage =>
         storage.GetUserByEmail(email).IfNotNull(d =>
           d.Value.Name), "GetUserNameByEmail");
-      return username;
     }
 
 
@@ -750,23 +749,22 @@ namespace ActiveReports.Server.StorageSecurity
     private bool CheckPassword(string password, string dbpassword)
     {
       // Check the password depending on password format in the provider
-      string pass1 = password;
-      string pass2 = dbpassword;
+      string given = password;
+      string expected = dbpassword;
 
       switch (PasswordFormat)
       {
         case MembershipPasswordFormat.Encrypted:
-          pass2 = UnEncodePassword(dbpassword);
+          expected = UnEncodePassword(dbpassword);
           break;
         case MembershipPasswordFormat.Hashed:
-          pass1 = EncodePassword(password, dbpassword);
+          given = EncodePassword(password, dbpassword);
           break;
         default:
           break;
       }
 
-      return string
-        .Equals(pass1, pass2, StringComparison.Ordinal);
+      return string.Equals(given, expected, StringComparison.Ordinal);
     }
 
     /// <summary>
@@ -793,8 +791,8 @@ namespace ActiveReports.Server.StorageSecurity
           // unsalted HMAC, which is still checked as such.
           if (stored != null && !stored.Contains(":"))
           {
-            var hsm = new HMACSHA1 {Key = Encoding.UTF8.GetBytes(EncryptionKey)};
-            encodedPassword = Convert.ToBase64String(hsm.ComputeHash(Encoding.UTF8.GetBytes(password)));
+            var hmac = new HMACSHA1 {Key = Encoding.UTF8.GetBytes(EncryptionKey)};
+            encodedPassword = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(password)));
             break;
           }
           var salt = stored == null ? new byte[16] : Convert.FromBase64String(stored.Split(':')[0]);
@@ -847,9 +845,7 @@ namespace ActiveReports.Server.StorageSecurity
 
     private IDocumentEnvelope<User> GetUser(string name)
     {
-      var userDoc = DoWithStorage(s => s.GetUserByName(name), "GetUser");
-
-      return userDoc;
+      return DoWithStorage(s => s.GetUserByName(name), "GetUser");
     }
 
     private MembershipUser ConvertToMembershipUser(IDocumentEnvelope<User> userInfo)

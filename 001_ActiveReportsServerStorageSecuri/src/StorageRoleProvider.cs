@@ -15,7 +15,7 @@ namespace ActiveReports.Server.StorageSecurity
     /// </summary>
     public sealed class StorageRoleProvider : RoleProvider
     {
-        private const int MaxRoleNameMaxLength = 255;
+        private const int MaxRoleNameLength = 255;
 
         private const string DefaultName = @"StorageRoleProvider";
 
@@ -207,9 +207,9 @@ namespace ActiveReports.Server.StorageSecurity
             }
 
             // Accepts 1 to 255 characters; an empty name fails here because its length is 0.
-            if (rolename.Length <= 0 || rolename.Length > MaxRoleNameMaxLength)
+            if (rolename.Length <= 0 || rolename.Length > MaxRoleNameLength)
             {
-                throw new ArgumentException(string.Format(Resources.RoleNameOutOfRange, MaxRoleNameMaxLength, rolename.Length));
+                throw new ArgumentException(string.Format(Resources.RoleNameOutOfRange, MaxRoleNameLength, rolename.Length));
             }
         }
 

@@ -33,7 +33,7 @@ namespace ActiveReports.Server.StorageSecurity
 
             // Every session created here uses the same fixed token, and error payloads from the
             // REST endpoint go through RestErrorHandler.
-            return new DocumentSession(new Action<JObject>(RestErrorHandler.ErrorCodeHandle), endpoint, Token);
+            return new DocumentSession(RestErrorHandler.ErrorCodeHandle, endpoint, Token);
         }
     }
 }
