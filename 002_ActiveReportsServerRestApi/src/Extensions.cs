@@ -252,7 +252,7 @@ namespace ActiveReports.Server.RestApi.Extensions
 			{
 			var exists = ctx.OpenDocumentSession( session => session.Get<T>( new DocumentId( id ) ) != null );
 			if ( !exists )
-				throw new DocumentNotFoundException( Conventions.GetCollectionName<T>(), ( DocumentId )id );
+				throw new DocumentNotFoundException( Conventions.GetCollectionName<T>(), id );
 			}
 
 		internal static Report GetCurrentReport( this IOwinContext ctx, string reportId )
@@ -375,7 +375,6 @@ namespace ActiveReports.Server.RestApi.Extensions
 		/// </summary>
 		internal static DocumentId[] GetDocumentTags( this IDocumentSession session, DocumentId docId, int currentUserRoleId )
 			{
-			var tags = DocumentTagsHelpers.GetUserTags( session, new JObject() ).Select( t => t.Id );
 			var docTags = session.DocumentTags();
 			return docTags
 					.Where( dt => dt.DocumentId == docId && ( dt.UserRoleId == -1 || dt.UserRoleId == currentUserRoleId ) )

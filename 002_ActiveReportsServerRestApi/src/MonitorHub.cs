@@ -10,17 +10,17 @@ namespace ActiveReports.Server.RestApi
     public class MonitorHub
        : Hub
     {
-        private readonly IPrivibexNbFacility _privibexNb;
+        private readonly IAkkaNetFacility _akkaNet;
 
-        public MonitorHub(IPrivibexNbFacility privibexNb)
+        public MonitorHub(IAkkaNetFacility akkaNet)
         {
-            if (privibexNb == null) throw new ArgumentNullException("privibexNb");
-            _privibexNb = privibexNb;
+            if (akkaNet == null) throw new ArgumentNullException("akkaNet");
+            _akkaNet = akkaNet;
         }
 
         public async Task<object> RequestWorkers()
         {
-            var arSelection = ArsActors.SelectAgentWatcher(_privibexNb.ActorSystem, null);
+            var arSelection = ArsActors.SelectAgentWatcher(_akkaNet.ActorSystem, null);
             var result = await arSelection.Ask(new WorkersInfoRequest(), TimeSpan.FromSeconds(5));
             return result;
         }

@@ -69,7 +69,7 @@ namespace ActiveReports.Server.RestApi
             program.Services.Insert<IJournal>(jobs);
             program.Services.Insert<IJournalWatcher>(jobs);
             program.Services.Insert<IJobFacade>(new JobFacade(jobs, jobs, jobs));
-            program.Services.Insert<IPrivibexNbFacility>(program.Own(new PrivibexNbFacility(() => jobs.Workers, jobs.CancelJob)));
+            program.Services.Insert<IAkkaNetFacility>(program.Own(new AkkaNetFacility(() => jobs.Workers, jobs.CancelJob)));
             program.Own(new RestApiServer(program.Services, new RestApiServer.Config
             {
                 Port = options.TryGetValue("port", out value) ? int.Parse(value) : 42011,

@@ -89,7 +89,7 @@ namespace ActiveReports.Server.RestApi
             serviceContainer.Insert<IModelDraftStorage>(() => draftStorage);
             serviceContainer.Insert(config);
 
-            GlobalHost.DependencyResolver.Register(typeof(MonitorHub), () => new MonitorHub(_serviceProvider.Get<IPrivibexNbFacility>()));
+            GlobalHost.DependencyResolver.Register(typeof(MonitorHub), () => new MonitorHub(_serviceProvider.Get<IAkkaNetFacility>()));
             app.MapSignalR("/signalr", new HubConfiguration { EnableDetailedErrors = true, EnableJavaScriptProxies = true });
 
             app = app.RegisterAppExtensions(serviceContainer);
@@ -104,7 +104,7 @@ namespace ActiveReports.Server.RestApi
             if (config.SiteDirectory != null && config.SiteDirectory.Exists)
             {   // If we have a site directory, add a file server to serve the content
                 var mimeTypesFileContentProvider = new FileExtensionContentTypeProvider();
-                #region work around exception on openning WOFF-font
+                #region work around exception on opening WOFF-font
                 var mimeMappings = mimeTypesFileContentProvider.Mappings;
                 mimeMappings.Remove(".properties"); //tell AR Server that it is not the text for download
                 mimeMappings.Remove(".woff"); //tell AR Server that it is not the font for download
@@ -112,7 +112,7 @@ namespace ActiveReports.Server.RestApi
                 mimeMappings.Add(".properties", "text/plain");
                 mimeMappings.Add(".woff", "application/x-font-woff");
                 mimeMappings.Add(".woff2", "application/x-font-woff");
-                #endregion work around exception on openning WOFF-fonts
+                #endregion work around exception on opening WOFF-fonts
 
                 var fileServerOptions = new FileServerOptions
                                         {

@@ -63,7 +63,7 @@ namespace ActiveReports.Server.RestApi.Handlers
             return Start(DataSetAction.StoredProcedureParameters, command, null, userName, password, 0, timeout);
         }
 
-        public Task GetJobresult(Guid requestId, int? timeout)
+        public Task GetJobResult(Guid requestId, int? timeout)
         {
             return WaitForJob(requestId, timeout);
         }

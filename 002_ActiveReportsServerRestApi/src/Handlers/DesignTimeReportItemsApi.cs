@@ -181,7 +181,7 @@ namespace ActiveReports.Server.RestApi.Handlers
 
             var seriesGrouping = new SeriesGrouping();
             var staticMembers = new StaticMember[seriesNames.Length * dataPointsCount];
-            var charSeriesCollection = new ChartSeries[seriesNames.Length * dataPointsCount];
+            var chartSeriesCollection = new ChartSeries[seriesNames.Length * dataPointsCount];
 
             for (var sNameIndex = 0; sNameIndex < seriesNames.Length; sNameIndex++)
             {
@@ -279,7 +279,7 @@ namespace ActiveReports.Server.RestApi.Handlers
                         chartSeriesElement.Type = chart.Type;
                     }
 
-                    charSeriesCollection[collIndex] = chartSeriesElement;
+                    chartSeriesCollection[collIndex] = chartSeriesElement;
 
                     staticMembers[collIndex] = new StaticMember { Label = ExpressionInfo.FromString(seriesNames[sNameIndex].Label) };
                 }
@@ -289,13 +289,13 @@ namespace ActiveReports.Server.RestApi.Handlers
             chart.ChartData.Clear();
             chart.SeriesGroupings.Clear();
             chart.CategoryGroupings.AddRange(categoryGroupings);
-            chart.ChartData.AddRange(charSeriesCollection);
+            chart.ChartData.AddRange(chartSeriesCollection);
             seriesGrouping.StaticSeries.AddRange(staticMembers);
             chart.SeriesGroupings.Add(seriesGrouping);
             return chart;
         }
 
-        private static DataSource GenerateChartDataSource(string dataSrourceName, string[] categoryNames, SeriesName[] seriesNames)
+        private static DataSource GenerateChartDataSource(string dataSourceName, string[] categoryNames, SeriesName[] seriesNames)
         {
             var connectionString = "xmldata=" + GenerateChartDataSourceConnString(categoryNames, seriesNames);
 
@@ -307,7 +307,7 @@ namespace ActiveReports.Server.RestApi.Handlers
                     IntegratedSecurity = false,
                     DataProvider = "XML"
                 },
-                Name = dataSrourceName,
+                Name = dataSourceName,
                 Transaction = false
             };
 
@@ -318,13 +318,13 @@ namespace ActiveReports.Server.RestApi.Handlers
         private static string GenerateChartDataSourceConnString(string[] categoryNames, SeriesName[] seriesNames)
         {
             int entityCount = Math.Min(Math.Max(categoryNames.Length * 3, 5), 26);
-            var ra = new Random(48);
+            var random = new Random(48);
             //Creates an XML Structure for the report data
-            var body = new XElement(new XElement("BODY", Enumerable.Range(0, entityCount).Select(eIdx =>
+            var body = new XElement("BODY", Enumerable.Range(0, entityCount).Select(eIdx =>
                 new XElement("ENTITY",
                     categoryNames.Distinct().Select((name, cIdx) => new XElement(name, GenerateCategoryValue(eIdx, entityCount, cIdx, categoryNames.Length))),
-                    seriesNames.Distinct().Select((name, sIdx) => new XElement(name.Name, ra.Next(10, 60)))
-                    ))));
+                    seriesNames.Distinct().Select((name, sIdx) => new XElement(name.Name, random.Next(10, 60)))
+                    )));
             return body.ToString(SaveOptions.DisableFormatting);
         }
 
@@ -337,15 +337,15 @@ namespace ActiveReports.Server.RestApi.Handlers
             return string.Concat((char)('A' + entityId / (categoryCount - categoryId)), '_', categoryCount - categoryId);
         }
 
-        private static DataSet GenerateChartDataSet(string dataSrourceName, string[] categoryNames, SeriesName[] seriesNames)
+        private static DataSet GenerateChartDataSet(string dataSourceName, string[] categoryNames, SeriesName[] seriesNames)
         {
             var dataSet = new DataSet
             {
-                Name = dataSrourceName,
+                Name = dataSourceName,
                 Query = new Query
                 {
                     CommandText = "//BODY//ENTITY",
-                    DataSourceName = dataSrourceName
+                    DataSourceName = dataSourceName
                 }
             };
 
@@ -387,15 +387,13 @@ namespace ActiveReports.Server.RestApi.Handlers
             OwinContext.OpenDocumentSession(session =>
             {
                 var name = session.GetUniqueName("reports", "report");
-                Action<Document, byte[]> action = ((reportDocument, bytes) => reportDocument.Name = name);
                 var data = Encoding.UTF8.GetBytes(pageReport.ToRdlString());
                 var document = data.DescribeReport(session);
                 document.Name = name;
                 document.Description = "None";
-                action(document, data);
 
                 // A temporary document: the store removes it once it has expired.
-                id = (string)session.Reports().Add(document, null, null, DocumentStatus.Temporary);
+                id = session.Reports().Add(document, null, null, DocumentStatus.Temporary);
 
                 // post-processing of the report
                 var patcher = new ReportPatcher(document.Type, data, id, name);

@@ -68,7 +68,7 @@ namespace ActiveReports.Server.RestApi.Handlers
         {
             // Validate, execute, query schema and stored procedure results all go through the same
             // lookup, so any of these routes returns whatever job holds that request id.
-            await _dataSetsJobsApi.GetJobresult(requestId, timeout);
+            await _dataSetsJobsApi.GetJobResult(requestId, timeout);
         }
 
         [HttpPost]
@@ -88,7 +88,7 @@ namespace ActiveReports.Server.RestApi.Handlers
         [Route("query/execute/{requestId}")]
         public async Task GetExecuteQueryResult(Guid requestId, int? timeout)
         {
-            await _dataSetsJobsApi.GetJobresult(requestId, timeout);
+            await _dataSetsJobsApi.GetJobResult(requestId, timeout);
         }
 
         [HttpPost]
@@ -106,7 +106,7 @@ namespace ActiveReports.Server.RestApi.Handlers
         [Route("query/schema/{requestId}")]
         public async Task GetQuerySchemaResult(Guid requestId, int? timeout)
         {
-            await _dataSetsJobsApi.GetJobresult(requestId, timeout);
+            await _dataSetsJobsApi.GetJobResult(requestId, timeout);
         }
 
         [HttpPost]
@@ -124,7 +124,7 @@ namespace ActiveReports.Server.RestApi.Handlers
         [Route("storedprocedure/parameters/{requestId}")]
         public async Task GetStoredParametersResult(Guid requestId, int? timeout)
         {
-            await _dataSetsJobsApi.GetJobresult(requestId, timeout);
+            await _dataSetsJobsApi.GetJobResult(requestId, timeout);
         }
 
         /// <summary>

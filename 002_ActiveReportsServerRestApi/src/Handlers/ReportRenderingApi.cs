@@ -37,15 +37,15 @@ namespace ActiveReports.Server.RestApi.Handlers
 		private const string PagesResourceName = "pages";
 		private const string DelayedContentResource = "delayed_content";
 		private const int DefaultPagesThrottle = 500;
-		private readonly ActiveReports.Server.Servicing.IPrivibexNbFacility _privibexNbFacility;
+		private readonly ActiveReports.Server.Servicing.IAkkaNetFacility _akkaNetFacility;
 		private readonly IConfiguration _configuration;
 
-		public ReportRenderingApi(IOwinContext owinContext, Servicing.IJobFacade jobFacade, ActiveReports.Server.Servicing.IPrivibexNbFacility privibexNbFacility, IConfiguration configuration)
+		public ReportRenderingApi(IOwinContext owinContext, Servicing.IJobFacade jobFacade, ActiveReports.Server.Servicing.IAkkaNetFacility akkaNetFacility, IConfiguration configuration)
 			: base(owinContext, jobFacade)
 		{
-			if (privibexNbFacility == null) throw new ArgumentNullException(nameof(privibexNbFacility));
+			if (akkaNetFacility == null) throw new ArgumentNullException(nameof(akkaNetFacility));
 			if (configuration == null) throw new ArgumentNullException(nameof(configuration));
-			_privibexNbFacility = privibexNbFacility;
+			_akkaNetFacility = akkaNetFacility;
 			_configuration = configuration;
 		}
 
@@ -94,10 +94,10 @@ namespace ActiveReports.Server.RestApi.Handlers
 			var reportParameters = settings.ReportParameters;
 			if (reportParameters != null && reportParameters.Length > 0)
 				task.Parameters.AddRange(reportParameters.Select(p => new ReportParameter(p.Name, p.Domain, p.Values)));
-			var renderingEnabled = task.ExtensionSettings.Get(StreamingEnabledSettingsKey, false);
+			var streamingEnabled = task.ExtensionSettings.Get(StreamingEnabledSettingsKey, false);
 			var options = new JobOptions
 			{
-				Timeout = renderingEnabled ? 0 : settings.Timeout,
+				Timeout = streamingEnabled ? 0 : settings.Timeout,
 				UseCache = settings.UseCache ?? true,
 				AuditAction = AuditActionType.Render
 			};
@@ -114,7 +114,7 @@ namespace ActiveReports.Server.RestApi.Handlers
 
 			var report = GetReport(id);
 			// A content report is rejected before job start when its master cannot be loaded.
-			EnsureMasterReportAccesible(report);
+			EnsureMasterReportAccessible(report);
 
 			var engineType = report.Type.ToRendererType();
 			// Snapshots are supported only for reports that map to the NetCore engine.
@@ -200,13 +200,13 @@ namespace ActiveReports.Server.RestApi.Handlers
 		/// Any failure to load the master, including a missing document or denied dataset access,
 		/// is reported as MasterReportNotFound.
 		/// </summary>
-		private void EnsureMasterReportAccesible(Report report)
+		private void EnsureMasterReportAccessible(Report report)
 		{
 			if (report.MasterReportId != null)
 			{
 				try
 				{
-					// Ensure master report accsesible
+					// Ensure master report accessible
 					GetReport(report.MasterReportId);
 				}
 				catch (Exception)
@@ -275,11 +275,11 @@ namespace ActiveReports.Server.RestApi.Handlers
 				var extraPage = task.ExtensionSettings.Get(PrintOnOpenSettingsKey, false) ? 0 : 1;
 				task.ExtensionSettings.Add(EndPageSettingsKey, (previewPages + extraPage).ToString());
 			}
-			var renderingEnabled = task.ExtensionSettings.Get(StreamingEnabledSettingsKey, false);
+			var streamingEnabled = task.ExtensionSettings.Get(StreamingEnabledSettingsKey, false);
 			var options = new JobOptions
 			{
 				ReturnLink = true,
-				Timeout = renderingEnabled ? 0 : settings.Timeout,
+				Timeout = streamingEnabled ? 0 : settings.Timeout,
 				UseCache = settings.UseCache ?? true,
 				AuditAction = AuditActionType.Export
 			};
@@ -291,9 +291,9 @@ namespace ActiveReports.Server.RestApi.Handlers
 		[HttpPost]
 		public void CancelRenderTask(Guid requestId)
 		{
-			// This cancels rendering through the Privibex facility and replies 204, while the DELETE
+			// This cancels rendering through the Akka.NET facility and replies 204, while the DELETE
 			// routes cancel the job through the job facade.
-			_privibexNbFacility.CancelRender(requestId);
+			_akkaNetFacility.CancelRender(requestId);
 			SetStatusCode(HttpStatusCode.NoContent);
 		}
 

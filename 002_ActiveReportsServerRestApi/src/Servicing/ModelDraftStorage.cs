@@ -49,14 +49,14 @@ namespace ActiveReports.Server.RestApi.Servicing
 
         public SemanticModel GetSemanticModel(string modelId, IDocumentSession session)
         {
-            ModelHashValue semanticMode;
+            ModelHashValue semanticModel;
             var key = CreateKey(modelId, session);
-            if (_semanticModels.TryGetValue(key, out semanticMode))
+            if (_semanticModels.TryGetValue(key, out semanticModel))
             {
                 // Reading a cached model marks it unsaved, because the caller may change it, so
                 // the next AutoSave writes it back and ClearHash keeps it.
-                semanticMode.LastSaveDate = null;
-                return semanticMode.Model;
+                semanticModel.LastSaveDate = null;
+                return semanticModel.Model;
             }
 
             SemanticModel model;
@@ -70,9 +70,9 @@ namespace ActiveReports.Server.RestApi.Servicing
                 model = Load(doc, session);
             }
 
-            semanticMode = new ModelHashValue { Model = model, LastSaveDate = null };
+            semanticModel = new ModelHashValue { Model = model, LastSaveDate = null };
             // If another request cached the same key meanwhile, this load replaces it.
-            _semanticModels.AddOrUpdate(key, semanticMode, (draftKey, value) => semanticMode);
+            _semanticModels.AddOrUpdate(key, semanticModel, (draftKey, value) => semanticModel);
             return model;
         }
 
@@ -266,10 +266,10 @@ namespace ActiveReports.Server.RestApi.Servicing
         {
             try
             {
-                ModelHashValue modelHasValue;
-                if (!_semanticModels.TryGetValue(hashKey, out modelHasValue))
+                ModelHashValue modelHashValue;
+                if (!_semanticModels.TryGetValue(hashKey, out modelHashValue))
                     return;
-                byte[] data = modelHasValue.Model.Serialize();
+                byte[] data = modelHashValue.Model.Serialize();
                 // Throws if the base model has been deleted; the catch below logs it and the draft
                 // is skipped.
                 var model = GetModel(hashKey.ModelId, session);
@@ -289,7 +289,7 @@ namespace ActiveReports.Server.RestApi.Servicing
             }
             catch (Exception ex)
             {
-                DiagContext.RestApi.TraceError("Failed to auto save model draft with id {0}: {1}", (string)hashKey.ModelId, ex);
+                DiagContext.RestApi.TraceError("Failed to auto save model draft with id {0}: {1}", hashKey.ModelId, ex);
             }
         }
 

@@ -64,7 +64,7 @@ namespace ActiveReports.Server.Servicing
     /// <summary>
     /// The actor system of the job system, and the cancelling of renderings.
     /// </summary>
-    public interface IPrivibexNbFacility
+    public interface IAkkaNetFacility
     {
         ActorSystem ActorSystem { get; }
         void CancelRender(Guid requestId);
@@ -73,11 +73,11 @@ namespace ActiveReports.Server.Servicing
     /// <summary>
     /// Runs the actor system with the agent watcher, which tells which workers the program runs.
     /// </summary>
-    public sealed class PrivibexNbFacility : IPrivibexNbFacility, IDisposable
+    public sealed class AkkaNetFacility : IAkkaNetFacility, IDisposable
     {
         private readonly Action<Guid> _cancelRender;
 
-        public PrivibexNbFacility(Func<IEnumerable<WorkerInfo>> workers, Action<Guid> cancelRender)
+        public AkkaNetFacility(Func<IEnumerable<WorkerInfo>> workers, Action<Guid> cancelRender)
         {
             _cancelRender = cancelRender;
             ActorSystem = ActorSystem.Create("ars");

@@ -11,7 +11,7 @@ namespace ActiveReports.Server.Validation.Describe
     {
         /// <summary>
         /// The report document for a report definition: RDL gives an RDL report; its description
-        /// and the shared data sets it names (DataSetReference) are read from it.
+        /// and the shared data sets it names (SharedDataSetReference) are read from it.
         /// </summary>
         public static Report DescribeReport(this byte[] data, IDocumentSession session)
         {
