@@ -69,16 +69,16 @@ namespace CaltaBex.Documents
 			if (writeContent == null)
 				return null;
 
-			using (var reveseCursor = _connection
+			using (var updateCursor = _connection
 				.OpenForUpdate<AttachmentRecord>(AttachmentRecord.TableName, new string[0]))
 			{
-				var bookmark = reveseCursor.Insert(new AttachmentRecord(0));
-				reveseCursor.Goto(bookmark);
-				using (var writeSession = reveseCursor.OpenStream("data"))
+				var bookmark = updateCursor.Insert(new AttachmentRecord(0));
+				updateCursor.Goto(bookmark);
+				using (var writeSession = updateCursor.OpenStream("data"))
 				{
 					writeContent(writeSession);
 				}
-				return reveseCursor.Current.Id;
+				return updateCursor.Current.Id;
 			}
 		}
 
@@ -94,16 +94,16 @@ namespace CaltaBex.Documents
 		{
 			using (var cursor = _connection.Open<AttachmentRecord>())
 			using (var indexRangeCursor = cursor.FilterEquals(AttachmentRecord.IdIndexName, id))
-			using (var reveseCursor = _connection.OpenForUpdate<AttachmentRecord>(AttachmentRecord.TableName, new string[0]))
+			using (var updateCursor = _connection.OpenForUpdate<AttachmentRecord>(AttachmentRecord.TableName, new string[0]))
 			{
 				if(indexRangeCursor.MoveNext())
-					reveseCursor.DeleteWhereCurrentOf(indexRangeCursor);
+					updateCursor.DeleteWhereCurrentOf(indexRangeCursor);
 			}
 		}
 
 		internal class PendingAttachment : IDisposable
 		{
-			private bool _commited;
+			private bool _committed;
 			private readonly Attachments _attachments;
 
 			public PendingAttachment(Attachments attachments, Action<Stream> writeContent)
@@ -118,12 +118,12 @@ namespace CaltaBex.Documents
 
 			public void Commit()
 			{
-				_commited = true;
+				_committed = true;
 			}
 
 			public void Dispose()
 			{
-				if (!_commited)
+				if (!_committed)
 				{
 					if (AttachmentId.HasValue)
 						_attachments.Remove(AttachmentId.Value);

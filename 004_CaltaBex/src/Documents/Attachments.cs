@@ -12,7 +12,7 @@ namespace CaltaBex.Documents
         {
             public int? AttachmentId { get; private set; }
 
-            bool _commited;
+            bool _committed;
 
             readonly Attachments _attachments;
             public PendingAttachment(Attachments attachments, Action<Stream> writeContent)
@@ -25,12 +25,12 @@ namespace CaltaBex.Documents
 
             public void Commit()
             {
-                _commited = true;
+                _committed = true;
             }
 
             public void Dispose()
             {
-                if (!_commited && AttachmentId != null)
+                if (!_committed && AttachmentId != null)
                     _attachments.Remove(AttachmentId.Value);
             }
         }

@@ -156,7 +156,7 @@ namespace CaltaBex.Documents
 			if (!Can(Operations.Read))
 				query.In("_ixacl", _session.UserContext.GetAclFor(Operations.Read).Cast<object>().ToArray());
 			DocumentRecord prev = null;
-			Bookmark prevBoomark = new Bookmark();
+			Bookmark prevBookmark = new Bookmark();
 			string prevId = "";
 			foreach (var rec in query.ToEnumerableEnvelopes())
 			{
@@ -170,7 +170,7 @@ namespace CaltaBex.Documents
 				if (prevId != rec.Value.Id)
 				{
 					prev = rec.Value;
-					prevBoomark = rec.Bookmark;
+					prevBookmark = rec.Bookmark;
 					prevId = rec.Value.Id;
 				}
 				// Version 1 is the last record of each id in this order, so yielding only there
@@ -183,7 +183,7 @@ namespace CaltaBex.Documents
 					if (!filter(prev))
 						continue;
 				}
-				var envelope = CreateEnvelope<T>(prev, prevBoomark, rec.Value);
+				var envelope = CreateEnvelope<T>(prev, prevBookmark, rec.Value);
 				yield return envelope;
 			}
 		}

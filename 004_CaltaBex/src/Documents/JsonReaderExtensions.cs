@@ -18,7 +18,7 @@ namespace CaltaBex.Documents
         {
             reader.EnsureToken(JsonToken.StartObject);
 
-            while (reader.ReadSkipingComments())
+            while (reader.ReadSkippingComments())
             {
                 // Nested objects must be read by the handler, otherwise their EndObject ends this
                 // loop early.
@@ -42,7 +42,7 @@ namespace CaltaBex.Documents
         {
             reader.EnsureToken(JsonToken.StartArray);
 
-            while (reader.ReadSkipingComments())
+            while (reader.ReadSkippingComments())
             {
                 if (reader.TokenType == JsonToken.EndArray) break;
 
@@ -58,7 +58,7 @@ namespace CaltaBex.Documents
         /// </summary>
         public static JsonReader EnsureToken(this JsonReader reader, JsonToken type)
         {
-            if (!reader.ReadSkipingComments())
+            if (!reader.ReadSkippingComments())
                 throw new InvalidOperationException("");
 
             if (reader.TokenType != type)
@@ -70,7 +70,7 @@ namespace CaltaBex.Documents
         /// <summary>
         /// Returns false only at end of input; comments are never surfaced to callers.
         /// </summary>
-        public static bool ReadSkipingComments(this JsonReader reader)
+        public static bool ReadSkippingComments(this JsonReader reader)
         {
             while (reader.Read())
             {
@@ -83,7 +83,7 @@ namespace CaltaBex.Documents
 
         public static bool ReadBool(this JsonReader reader)
         {
-            if (!reader.ReadSkipingComments())
+            if (!reader.ReadSkippingComments())
                 throw new InvalidOperationException("Unexpected end of data");
 
             // Uses the invariant culture so the conversion does not depend on the machine's

@@ -89,10 +89,10 @@ namespace CaltaBex.Esent {
                 // Nullable<T> members clear the column when they hold no value. Non-nullable
                 // members always write their value.
                 if (IsNullableField(member)) {
-                    var getter = MakeGetter<T?>(member);
+                    var nullableGetter = MakeGetter<T?>(member);
 
                     return (isNew, obj) => {
-                        var value = getter(obj);
+                        var value = nullableGetter(obj);
                         if (value != null) {
                             updateValue(sessionId, idTable, idColumn, (T)value);
                         } else {
@@ -103,10 +103,10 @@ namespace CaltaBex.Esent {
                     };
                 }
 
-                var getter2 = MakeGetter<T>(member);
+                var getter = MakeGetter<T>(member);
 
                 return (isNew, obj) => {
-                    var value = getter2(obj);
+                    var value = getter(obj);
                     updateValue(sessionId, idTable, idColumn, value);
                 };
             }
@@ -451,9 +451,9 @@ namespace CaltaBex.Esent {
                         }
                         // Tag 0 adds each item as a new value, so values are stored in array
                         // order. An empty array leaves the column with no values.
-                        var setinfo2 = new JET_SETINFO { itagSequence = 0 };
+                        var appendInfo = new JET_SETINFO { itagSequence = 0 };
                         foreach (var item in getter(obj).Select(_pickle)) {
-                            Api.JetSetColumn(sessionId, idTable, idColumn, item, item.Length, SetColumnGrbit.None, setinfo2);
+                            Api.JetSetColumn(sessionId, idTable, idColumn, item, item.Length, SetColumnGrbit.None, appendInfo);
                         }
                     };
                 }

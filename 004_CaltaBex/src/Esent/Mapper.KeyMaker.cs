@@ -20,7 +20,7 @@ namespace CaltaBex.Esent
 		{
 			// Each index segment is paired with its position, which is also the position of its
 			// value in the key array.
-			var map2 = Indexed(index.IndexSegments)
+			var segments = Indexed(index.IndexSegments)
 				.Select(i => new { i, indexSegment = i.Value })
 				.Select(a => new
 				{
@@ -35,15 +35,15 @@ namespace CaltaBex.Esent
 				.ToArray();
 
 			Action<JET_SESID, JET_TABLEID, object[], KeyType> action = 
-				(sesid, tableid, values, typ) => 
-				Array.ForEach(map2, obj => 
+				(sesid, tableid, values, keyType) => 
+				Array.ForEach(segments, obj => 
 				{
 					// Only the first segment starts a new key; later segments append to it.
 					var grbit = obj.Idx == 0 
 						? MakeKeyGrbit.NewKey
 						: (MakeKeyGrbit)0;
-					var m = obj.attr;
-					m.MakeKey(sesid, tableid, values[obj.Idx], grbit); 
+					var attribute = obj.attr;
+					attribute.MakeKey(sesid, tableid, values[obj.Idx], grbit); 
 				});
 
 			return action;

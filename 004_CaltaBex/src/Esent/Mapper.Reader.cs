@@ -60,7 +60,7 @@ namespace CaltaBex.Esent
 
 			// Sets the column id on the value and returns it, so the value can be tagged while the
 			// descriptor is built.
-			Func<ColumnValue, JET_COLUMNID, ColumnValue> spocid = (value, columnid) =>
+			Func<ColumnValue, JET_COLUMNID, ColumnValue> setColumnId = (value, columnid) =>
 			{
 				value.Columnid = columnid;
 				return value;
@@ -86,7 +86,7 @@ namespace CaltaBex.Esent
 					var columnId = Api.GetTableColumnid(sessionId, idTable, memberInfo.ColumnName);
 					var columnValue = memberInfo.ColumnAttribute.MakeColumnValue(sessionId, idTable, memberInfo.Member);
 					columnValues[index] = columnValue;
-					descs[index] = new ColumnValueDescriptor(spocid(columnValue, columnId), memberInfo.ColumnName);
+					descs[index] = new ColumnValueDescriptor(setColumnId(columnValue, columnId), memberInfo.ColumnName);
 					++index;
 				}
 			}
@@ -102,19 +102,19 @@ namespace CaltaBex.Esent
 			// The key is the type plus the column set, so requests that differ only in order share
 			// one compiled mapper.
 			var cacheKey = new ReaderCacheKey(typeof(TMap), columns);
-			lock (__readerLock)
+			lock (_readerLock)
 			{
-				object valueact;
-				if (__readerCache.TryGetValue(cacheKey, out valueact))
+				object cached;
+				if (_readerCache.TryGetValue(cacheKey, out cached))
 				{
-					mapper = (Func<ColumnValue[], TMap>)valueact;
+					mapper = (Func<ColumnValue[], TMap>)cached;
 				}
 				else
 				{
 					// The compiled mapper reads values by array position, so it holds only for the
 					// slot order of the first build for this set.
 					mapper = CreateConstructExpression(descs).Compile();
-					__readerCache[cacheKey] = mapper;
+					_readerCache[cacheKey] = mapper;
 				}
 			}
 			// The same ColumnValue array is refilled on every call, so the returned function
@@ -127,11 +127,11 @@ namespace CaltaBex.Esent
 		}
 
 		/// <summary>
-		/// Shared by every mapper of the closed generic type and guarded by __readerLock.
+		/// Shared by every mapper of the closed generic type and guarded by _readerLock.
 		/// </summary>
-		private static readonly Dictionary<ReaderCacheKey, object> __readerCache =
+		private static readonly Dictionary<ReaderCacheKey, object> _readerCache =
 			new Dictionary<ReaderCacheKey, object>();
-		private static readonly object __readerLock = new object();
+		private static readonly object _readerLock = new object();
 
 		/// <summary>
 		/// Cache key to share compiled projections when there are retrieved columns

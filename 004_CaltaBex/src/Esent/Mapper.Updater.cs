@@ -12,13 +12,13 @@ namespace CaltaBex.Esent
 		/// </summary>
 		/// <param name="sessionId">Database session handle</param>
 		/// <param name="idTable">Database cursor</param>
-		/// <param name="ccolumns">List of columns to update (should be subset of columns projected by TMap)</param>
+		/// <param name="columns">List of columns to update (should be subset of columns projected by TMap)</param>
 		/// <returns>Per-row mapping function (from type TMap instance to current cursor)</returns>
-		public Action<bool, TMap> MakeUpdater(JET_SESID sessionId, JET_TABLEID idTable, params string[] ccolumns)
+		public Action<bool, TMap> MakeUpdater(JET_SESID sessionId, JET_TABLEID idTable, params string[] columns)
 		{
 			// Each argument may hold several names split on commas or semicolons, so "a,b" and
 			// "a", "b" are the same.
-			IEnumerable<string> flattenedColumns = ccolumns.SelectMany(s => s.Split(',', ';'));
+			IEnumerable<string> flattenedColumns = columns.SelectMany(s => s.Split(',', ';'));
 			var columnNames = new HashSet<string>(flattenedColumns);
 			Predicate<string> includeColumn = columnNames.Any() 
 				? (Predicate<string>)columnNames.Contains 

@@ -39,7 +39,7 @@ namespace CaltaBex.Esent
         public Bookmark Update(T record)
         {
             CheckDisposed();
-            CheckTransation();
+            CheckTransaction();
             CheckHasCurrency();
 
             // Replaces the record under the cursor; the returned bookmark identifies the saved
@@ -50,7 +50,7 @@ namespace CaltaBex.Esent
         public Bookmark Update(UpdateAction<T> action)
         {
             CheckDisposed();
-            CheckTransation();
+            CheckTransaction();
             CheckHasCurrency();
 
             return UpdateImpl(
@@ -67,7 +67,7 @@ namespace CaltaBex.Esent
         public Bookmark UpdateWhereCurrentOf<TAny>(ICursor<T, TAny> cursor, T record)
         {
             CheckDisposed();
-            CheckTransation();
+            CheckTransaction();
 
             // Moves this cursor to the other cursor's row first, so the update acts on that row,
             // not this cursor's former position.
@@ -78,7 +78,7 @@ namespace CaltaBex.Esent
         public Bookmark UpdateWhereCurrentOf<TAny>(ICursor<T, TAny> cursor, UpdateAction<T> action)
         {
             CheckDisposed();
-            CheckTransation();
+            CheckTransaction();
 
             Goto(cursor.Bookmark);
             return UpdateImpl(
@@ -131,7 +131,7 @@ namespace CaltaBex.Esent
         public Bookmark Insert(T record)
         {
             CheckDisposed();
-            CheckTransation();
+            CheckTransaction();
 
             return UpdateImpl(JET_prep.Insert, () => _writer(true, record));
         }
@@ -140,7 +140,7 @@ namespace CaltaBex.Esent
         {
             CheckDisposed();
             CheckHasCurrency();
-            CheckTransation();
+            CheckTransaction();
 
             Api.JetDelete(_connection, _idTable);
         }
@@ -148,7 +148,7 @@ namespace CaltaBex.Esent
         public void DeleteWhereCurrentOf(ICursor<T, T> cursor)
         {
             CheckDisposed();
-            CheckTransation();
+            CheckTransaction();
 
             // Positions on the other cursor's row and deletes it; this cursor's currency is
             // checked after the move.
@@ -158,10 +158,10 @@ namespace CaltaBex.Esent
 
         private Bookmark UpdateImpl(JET_prep prep, Action action)
         {
-            // Sized to the engine maximum so any saved row's bookmark fits; only the first bmlen
+            // Sized to the engine maximum so any saved row's bookmark fits; only the first bookmarkLength
             // bytes are used.
             var bookmark = new byte[SystemParameters.BookmarkMost];
-            var bmlen = 0;
+            var bookmarkLength = 0;
 
             try
             {
@@ -170,7 +170,7 @@ namespace CaltaBex.Esent
                 using (var update = new Update(_connection, _idTable, prep))
                 {
                     action();
-                    update.Save(bookmark, bookmark.Length, out bmlen);
+                    update.Save(bookmark, bookmark.Length, out bookmarkLength);
                 }
             }
             catch (EsentErrorException exp)
@@ -185,10 +185,10 @@ namespace CaltaBex.Esent
                 throw;
             }
 
-            return new Bookmark(bookmark, bmlen);
+            return new Bookmark(bookmark, bookmarkLength);
         }
 
-        private void CheckTransation()
+        private void CheckTransaction()
         {
             if (!_connection.InTransaction)
             {

@@ -25,7 +25,7 @@ namespace CaltaBex.Esent
 		public Bookmark Update(T record)
 		{
 			CheckDisposed();
-			CheckTransation();
+			CheckTransaction();
 			CheckHasCurrency();
 			return UpdateImpl(JET_prep.Replace, () => _writer(false, record));
 		}
@@ -33,7 +33,7 @@ namespace CaltaBex.Esent
 		public Bookmark Update(UpdateAction<T> action)
 		{
 			CheckDisposed();
-			CheckTransation();
+			CheckTransaction();
 			CheckHasCurrency();
 			return UpdateImpl(JET_prep.Replace, () =>
 			{
@@ -46,7 +46,7 @@ namespace CaltaBex.Esent
 		public Bookmark UpdateWhereCurrentOf<TAny>(ICursor<T, TAny> cursor, T record)
 		{
 			CheckDisposed();
-			CheckTransation();
+			CheckTransaction();
 			Goto(cursor.Bookmark);
 			return UpdateImpl(JET_prep.Replace, () => _writer(false, record));
 		}
@@ -54,7 +54,7 @@ namespace CaltaBex.Esent
 		public Bookmark UpdateWhereCurrentOf<TAny>(ICursor<T, TAny> cursor, UpdateAction<T> action)
 		{
 			CheckDisposed();
-			CheckTransation();
+			CheckTransaction();
 			Goto(cursor.Bookmark);
 			return UpdateImpl(JET_prep.Replace, () =>
 			{
@@ -96,7 +96,7 @@ namespace CaltaBex.Esent
 		public Bookmark Insert(T record)
 		{
 			CheckDisposed();
-			CheckTransation();
+			CheckTransaction();
 			return UpdateImpl(JET_prep.Insert, () => _writer(true, record));
 		}
 
@@ -104,7 +104,7 @@ namespace CaltaBex.Esent
 		{
 			CheckDisposed();
 			CheckHasCurrency();
-			CheckTransation();
+			CheckTransaction();
 
 			Api.JetDelete(_connection, _idTable);
 		}
@@ -112,7 +112,7 @@ namespace CaltaBex.Esent
 		public void DeleteWhereCurrentOf(ICursor<T, T> cursor)
 		{
 			CheckDisposed();
-			CheckTransation();
+			CheckTransaction();
 
 			Goto(cursor.Bookmark);
 			Delete();
@@ -141,7 +141,7 @@ namespace CaltaBex.Esent
 			return new Bookmark(bookmark, bookmarkSize);
 		}
 
-		void CheckTransation()
+		void CheckTransaction()
 		{
 			if (!_connection.InTransaction)
 				throw new NotSupportedException(

@@ -96,10 +96,10 @@ namespace CaltaBex.Server
                         // unparsable content type is read as plain JSON below.
                         if (contentType.MediaType == "multipart/related")
                         {
-                            var part1 = new StreamContent(ctx.Request.Body);
-                            part1.Headers.ContentType = contentType;
+                            var requestContent = new StreamContent(ctx.Request.Body);
+                            requestContent.Headers.ContentType = contentType;
 
-                            var multipartProvider = await part1.ReadAsMultipartAsync(new MultipartRelatedStreamProvider());
+                            var multipartProvider = await requestContent.ReadAsMultipartAsync(new MultipartRelatedStreamProvider());
                             if (multipartProvider.Contents.Count == 0)
                                 throw new InvalidOperationException("No parts in multipart request");
 
@@ -109,7 +109,7 @@ namespace CaltaBex.Server
 
                             // Part one holds the JSON document and every later part is passed on
                             // as content, read synchronously with Result.
-                            var id = CreateDocument(ctx, input, multipartProvider.Contents.Skip(1).Select(content1 => content1.ReadAsStreamAsync().Result));
+                            var id = CreateDocument(ctx, input, multipartProvider.Contents.Skip(1).Select(part => part.ReadAsStreamAsync().Result));
                             ctx.Response.StatusCode = 201;
                             await ctx.WriteJson(new { id });
 
@@ -118,9 +118,9 @@ namespace CaltaBex.Server
                     }
 
                     var jdoc = ctx.ReadJToken();
-                    var id2 = CreateDocument(ctx, jdoc);
+                    var documentId = CreateDocument(ctx, jdoc);
                     ctx.Response.StatusCode = 201;
-                    await ctx.WriteJson(new { id = id2 });
+                    await ctx.WriteJson(new { id = documentId });
                 });
 
             app.Get("{collection}/count", async ctx =>
@@ -340,8 +340,8 @@ namespace CaltaBex.Server
                 foreach (var id in ids)
                 {
                     var otherEntries = AclHelpers.RetrieveAcl(session, collectionName, id).ToArray();
-                    var e2 = otherEntries.Where(e => !roles.Contains(e.Role)).Concat(acl).ToArray();
-                    AclHelpers.ReplaceAcl(session, collectionName, id, e2);
+                    var newAcl = otherEntries.Where(e => !roles.Contains(e.Role)).Concat(acl).ToArray();
+                    AclHelpers.ReplaceAcl(session, collectionName, id, newAcl);
                 }
             });
 
@@ -378,9 +378,9 @@ namespace CaltaBex.Server
                 var collection = session.GetCollection(collectionName);
                 if (input is JObject)
                 {
-                    var object1 = (JObject)input;
+                    var document = (JObject)input;
                     return collection.Add(
-                        object1,
+                        document,
                         stream =>
                         {
                             // Only the first content stream is stored with a single object; any
@@ -576,10 +576,10 @@ namespace CaltaBex.Server
             {
                 if (contentType.MediaType == "multipart/related")
                 {
-                    var part1 = new StreamContent(ctx.Request.Body);
-                    part1.Headers.ContentType = contentType;
+                    var requestContent = new StreamContent(ctx.Request.Body);
+                    requestContent.Headers.ContentType = contentType;
 
-                    var multipartProvider = await part1.ReadAsMultipartAsync(new MultipartRelatedStreamProvider());
+                    var multipartProvider = await requestContent.ReadAsMultipartAsync(new MultipartRelatedStreamProvider());
                     if (multipartProvider.Contents.Count == 0)
                         throw new InvalidOperationException("No parts in multipart request");
 
