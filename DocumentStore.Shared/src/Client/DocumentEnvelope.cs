@@ -13,7 +13,7 @@ namespace CaltaBex.Client
         public DocumentEnvelope(JObject obj, T value)
         {
             this.Value = value;
-            this.Id = (DocumentId)obj.Value<string>("_id");
+            this.Id = obj.Value<string>("_id");
             this.Version = obj.Value<int>("_version");
             // A missing "$effectivePermissions" is read as "None" rather than failing.
             this.EffectiveOps = ((obj["$effectivePermissions"] as JValue) ?? new JValue("None")).Value.ToEnum<Operations>();
