@@ -48,7 +48,7 @@ namespace CaltaBex.Documents
 				{
 					// Only version 1 records are counted, giving one per document; records the
 					// user may not read are skipped.
-					using (var k = c.FilterBetween("ixid", "", 1, "z", 1))
+					using (var k = c.FilterBetween(DocumentRecord.IdIndexName, "", 1, "z", 1))
 					{
 						while (k.MoveNext())
 						{
@@ -118,7 +118,7 @@ namespace CaltaBex.Documents
 			// Access is checked lazily per record: table-level read right is enough, otherwise
 			// each revision must grant read itself or the whole enumeration throws.
 			return ((Connection)_connection).Query<DocumentRecord>(_tableName)
-							.Between("ixid", new object[] { id, int.MaxValue }, new object[] { id, int.MinValue })
+							.Between(DocumentRecord.IdIndexName, new object[] { id, int.MaxValue }, new object[] { id, int.MinValue })
 							.ToEnumerableEnvelopes()
 							.Select(x =>
 							{
@@ -152,9 +152,9 @@ namespace CaltaBex.Documents
 			// The index range runs from id "" to "z" and, within an id, from int.MaxValue down to
 			// int.MinValue, so each id's revisions arrive newest first and the highest version is
 			// seen before version 1.
-			var query = ((Connection)_connection).Query<DocumentRecord>(_tableName).Between("ixid", new object[] { "", int.MaxValue }, new object[] { "z", int.MinValue });
+			var query = ((Connection)_connection).Query<DocumentRecord>(_tableName).Between(DocumentRecord.IdIndexName, new object[] { "", int.MaxValue }, new object[] { "z", int.MinValue });
 			if (!Can(Operations.Read))
-				query.In("_ixacl", _session.UserContext.GetAclFor(Operations.Read).Cast<object>().ToArray());
+				query.In(DocumentRecord.AclIndexName, _session.UserContext.GetAclFor(Operations.Read).Cast<object>().ToArray());
 			DocumentRecord prev = null;
 			Bookmark prevBookmark = new Bookmark();
 			string prevId = "";
@@ -357,7 +357,7 @@ namespace CaltaBex.Documents
 			var needPermission = !Can(Operations.Delete);
 			var postTriggers = new List<TriggerArgs>();
 			using (var all = _connection.Open<DocumentRecord>(_tableName))
-			using (var range = all.FilterBetween("ixid", "", int.MaxValue, "z", int.MinValue))
+			using (var range = all.FilterBetween(DocumentRecord.IdIndexName, "", int.MaxValue, "z", int.MinValue))
 			using (var writer = _connection.OpenForUpdate<DocumentRecord>(_tableName))
 			{
 				while (range.MoveNext())
@@ -420,7 +420,7 @@ namespace CaltaBex.Documents
 				if (!Can(Operations.Read) && !_session.PermissionsResolver.Can(Operations.Read, cr))
 					throw new AccessDeniedException(id);
 				var ace = ((int[])cr.Acl).Select(item => new { item, acl = (AclEntryPacked)item })
-					.Select(a => new { a, role = ((Connection)_connection).Query<RoleRecord>().Equals("ixid", a.acl.Role).ToEnumerable().SingleOrDefault() })
+					.Select(a => new { a, role = ((Connection)_connection).Query<RoleRecord>().Equals(RoleRecord.IdIndexName, a.acl.Role).ToEnumerable().SingleOrDefault() })
 					.Where(a => a.role != null)
 					.Select(a => new AccessControlEntry(a.role.Name, a.a.acl.Operations));
 				return AccessControlEntry.Merge(ace);
@@ -514,7 +514,7 @@ namespace CaltaBex.Documents
 		/// </summary>
 		static ICursor<Txm, Tx> FilterById<Txm, Tx>(ICursor<Txm, Tx> cursor, string id)
 		{
-			return cursor.FilterBetween("ixid", id, int.MaxValue, id, int.MinValue);
+			return cursor.FilterBetween(DocumentRecord.IdIndexName, id, int.MaxValue, id, int.MinValue);
 		}
 
 		TriggerArgs CreateTriggerArgs(DocumentRecord oldRecord, DocumentRecord newRecord)

@@ -83,7 +83,7 @@ namespace CaltaBex.Documents {
             /// </summary>
             public static IDocumentEnvelope<T> Create(DocumentRecord record, T value, Bookmark bookmark, Operations effectiveOps, DocumentRecord firstRecord) {
                 return new DocumentEnvelopeImpl<T> {
-                    Id = (DocumentId) record.Id,
+                    Id = record.Id,
                     Version = record.Version,
                     Created = firstRecord == null ? record.Created : firstRecord.Created,
                     CreatedBy = firstRecord == null ? record.CreatedBy : firstRecord.CreatedBy,

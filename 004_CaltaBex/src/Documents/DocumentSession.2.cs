@@ -152,8 +152,8 @@ namespace CaltaBex.Documents
 
         public Stream OpenAttachmentRead(int id)
         {
-            using (var cur = Connection.Open<AttachmentRecord>("attachments"))
-            using (var curr = cur.FilterEquals("ixid", id))
+            using (var cur = Connection.Open<AttachmentRecord>(AttachmentRecord.TableName))
+            using (var curr = cur.FilterEquals(AttachmentRecord.IdIndexName, id))
             {
                 if (curr.MoveNext())
                     return curr.OpenStream("data");

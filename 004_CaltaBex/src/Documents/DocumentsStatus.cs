@@ -38,7 +38,7 @@ namespace CaltaBex.Documents
             // Each new entry expires one hour after the local time of insertion.
             var info = new DocumentStatusRecord(id, DateTime.Now.AddHours(1));
 
-            using (var cur = connection.OpenForUpdate<DocumentStatusRecord>("documentstatus"))
+            using (var cur = connection.OpenForUpdate<DocumentStatusRecord>(DocumentStatusRecord.TableName))
                 cur.Insert(info);
         }
 
@@ -48,8 +48,8 @@ namespace CaltaBex.Documents
         public void Remove(IConnection connection, string id)
         {
             using (var all = connection.Open<DocumentStatusRecord>())
-            using (var cur = all.FilterEquals("ixid", id))
-            using (var updCur = connection.OpenForUpdate<DocumentStatusRecord>("documentstatus"))
+            using (var cur = all.FilterEquals(DocumentStatusRecord.IdIndexName, id))
+            using (var updCur = connection.OpenForUpdate<DocumentStatusRecord>(DocumentStatusRecord.TableName))
             {
                 if (cur.MoveNext())
                     updCur.DeleteWhereCurrentOf(cur);
@@ -89,8 +89,8 @@ namespace CaltaBex.Documents
                     using (var connection = _documentEngine.OpenConnection())
                     using (var tx = connection.BeginTransaction())
                     using (var all = connection.Open<DocumentStatusRecord>())
-                    using (var cur = all.FilterEquals("ixid", id))
-                    using (var updCur = connection.OpenForUpdate<DocumentStatusRecord>("documentstatus"))
+                    using (var cur = all.FilterEquals(DocumentStatusRecord.IdIndexName, id))
+                    using (var updCur = connection.OpenForUpdate<DocumentStatusRecord>(DocumentStatusRecord.TableName))
                     {
                         if (!cur.MoveNext())
                             continue;

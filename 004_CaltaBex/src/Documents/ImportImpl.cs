@@ -191,7 +191,7 @@ namespace CaltaBex.Documents
                                                     JTokenOperations(p["Ops"])).ToArray()
                                : new Operations[0];
             var bookmark = GetRoleBookmark(id, name);
-            InsertOrUpdate<RoleRecord>(bookmark, "$roles", (ref RoleRecord currentRecord) =>
+            InsertOrUpdate<RoleRecord>(bookmark, RoleRecord.TableName, (ref RoleRecord currentRecord) =>
             {
                 currentRecord.Name = name;
                 currentRecord.Type = roleType;
@@ -258,7 +258,7 @@ namespace CaltaBex.Documents
             if (string.IsNullOrEmpty(id) || id.StartsWith("$")) return Bookmark.Empty;
 
             using (var cursor = _session.Connection.Open<DocumentRecord>(collectionName))
-                using (var filtered = cursor.FilterBetween("ixid", id, Int32.MaxValue, id, Int32.MinValue))
+                using (var filtered = cursor.FilterBetween(DocumentRecord.IdIndexName, id, Int32.MaxValue, id, Int32.MinValue))
                    while (filtered.MoveNext())
                         if (!version.HasValue || filtered.Current.Version == version.Value)
                             return filtered.Bookmark;
@@ -272,13 +272,13 @@ namespace CaltaBex.Documents
 
             if (id.HasValue)
             {
-                using (var cursor = _session.Connection.Open<RoleRecord>("$roles"))
-                using (var filtered = cursor.FilterEquals("ixid", id.Value))
+                using (var cursor = _session.Connection.Open<RoleRecord>(RoleRecord.TableName))
+                using (var filtered = cursor.FilterEquals(RoleRecord.IdIndexName, id.Value))
                     if (filtered.MoveNext()) return filtered.Bookmark;
             }
 
-            using (var cursor = _session.Connection.Open<RoleRecord>("$roles"))
-            using (var filtered = cursor.FilterEquals("ixname", name))
+            using (var cursor = _session.Connection.Open<RoleRecord>(RoleRecord.TableName))
+            using (var filtered = cursor.FilterEquals(RoleRecord.NameIndexName, name))
                 return filtered.MoveNext() ? filtered.Bookmark : Bookmark.Empty;
         }
 

@@ -29,7 +29,7 @@ namespace CaltaBex.Documents
         public static void UpdateRoleName(this IConnection connection, int id, string roleName)
         {
             using (var all = connection.Open<RoleRecord>())
-            using (var cur = all.FilterEquals("ixid", id))
+            using (var cur = all.FilterEquals(RoleRecord.IdIndexName, id))
             using (var updCur = connection.OpenForUpdate<RoleRecord>())
             {
                 if (cur.MoveNext())
@@ -42,7 +42,7 @@ namespace CaltaBex.Documents
         /// </summary>
         public static RoleRecord FindUserRole(this IConnection connection, string userRoleName)
         {
-            return ((Connection) connection).Query<RoleRecord>().Equals("ixname", userRoleName).
+            return ((Connection) connection).Query<RoleRecord>().Equals(RoleRecord.NameIndexName, userRoleName).
                 ToEnumerable().FirstOrDefault(r => r.Type == RoleType.UserRoleName);
         }
 
@@ -51,13 +51,13 @@ namespace CaltaBex.Documents
         /// </summary>
         public static RoleRecord FindRoleByName(this IConnection connection, string roleName)
         {
-            return ((Connection) connection).Query<RoleRecord>().Equals("ixname", roleName).
+            return ((Connection) connection).Query<RoleRecord>().Equals(RoleRecord.NameIndexName, roleName).
                 ToEnumerable().SingleOrDefault();
         }
 
         public static RoleRecord FindRoleById(this IConnection connection, int id)
         {
-            return ((Connection) connection).Query<RoleRecord>().Equals("ixid", id).
+            return ((Connection) connection).Query<RoleRecord>().Equals(RoleRecord.IdIndexName, id).
                 ToEnumerable().SingleOrDefault();
         }
     }

@@ -96,7 +96,7 @@ namespace CaltaBex.Documents
         {
             var columns = new[] { "acl" };
             using (var allCur = Connection.Open<DocumentRecord>(collection))
-            using (var recordCur = allCur.FilterBetween("ixid", id, int.MaxValue, id, int.MinValue))
+            using (var recordCur = allCur.FilterBetween(DocumentRecord.IdIndexName, id, int.MaxValue, id, int.MinValue))
             using (var updCur = Connection.OpenForUpdate<DocumentRecord>(collection, columns))
             {
                 if (recordCur.MoveNext())

@@ -24,7 +24,7 @@ namespace CaltaBex.Documents
         internal sealed class Roles : SystemCollection<Role, RoleRecord>
         {
             public Roles(DocumentSession documentSession, IConnection c)
-                : base(documentSession, c, "$roles", "$roles", "ixid")
+                : base(documentSession, c, "$roles", RoleRecord.TableName, RoleRecord.IdIndexName)
             {
             }
 
@@ -102,7 +102,7 @@ namespace CaltaBex.Documents
         internal sealed class SysDataCollection : SystemCollection<SystemData, SystemDataRecord>
         {
             public SysDataCollection(DocumentSession documentSession, IConnection c)
-                : base(documentSession, c, "$sysdata", "$sysdata", "ixkey")
+                : base(documentSession, c, "$sysdata", SystemDataRecord.TableName, SystemDataRecord.IdIndexName)
             {
             }
 

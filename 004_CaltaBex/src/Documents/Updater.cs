@@ -41,7 +41,7 @@ namespace CaltaBex.Documents
             // The ixid index sorts id ascending and version descending, so the lower bound pairs
             // the smallest id with the highest version and the upper bound pairs "z" with the
             // lowest version. All versions of one id arrive one after another.
-            var query = ((Connection)_session.Connection).Query<DocumentRecord>(collection).Between("ixid", new object[] { "", int.MaxValue }, new object[] { "z", int.MinValue });
+            var query = ((Connection)_session.Connection).Query<DocumentRecord>(collection).Between(DocumentRecord.IdIndexName, new object[] { "", int.MaxValue }, new object[] { "z", int.MinValue });
 
             using (var updateCursor = _session.Connection.OpenForUpdate<DocumentRecord>(collection))
             {

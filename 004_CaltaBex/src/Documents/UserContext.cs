@@ -34,7 +34,7 @@ namespace CaltaBex.Documents
             string userName = user.UserRole();
             // Takes the first UserDefined role named after the user. Without one, constructing the
             // context throws.
-            var record = ((Connection)_store.Connection).Query<RoleRecord>().Equals("ixname", userName)
+            var record = ((Connection)_store.Connection).Query<RoleRecord>().Equals(RoleRecord.NameIndexName, userName)
                 .ToEnumerable().FirstOrDefault(r => r.Type == RoleType.UserDefined);
 
             if (record != null)

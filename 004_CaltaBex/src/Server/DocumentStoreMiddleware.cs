@@ -11,15 +11,15 @@ namespace CaltaBex.Server {
 	public static class DocumentStoreMiddleware {
 		public static IAppBuilder UseDocumentStore(this IAppBuilder app, IDocumentEngine db, Func<IDocumentEngine, string, IUser> auth) {
 			return app.Use(async (ctx, next) => {
-				ctx.Set("app.db", db);
-				ctx.Set("app.authprovider", auth);
+				ctx.Set(AppKeys.KeyDocumentStore, db);
+				ctx.Set(AppKeys.KeyAuthProvider, auth);
 				await next();
 			});
 		}
 
 		public static IAppBuilder UseTokenResolve(this IAppBuilder app, Func<IOwinContext, string> tokenResolve) {
 			return app.Use(async (ctx, next) => {
-				ctx.Set("app.tokenresolver", tokenResolve);
+				ctx.Set(AppKeys.KeyTokenResolver, tokenResolve);
 				await next();
 			});
 		}
@@ -29,8 +29,8 @@ namespace CaltaBex.Server {
 		}
 
 		static IUser ResolveUserImpl(this IOwinContext ctx) {
-			var db = ctx.Get<IDocumentEngine>("app.db");
-			var tokenResolver = ctx.Get<Func<IOwinContext, string>>("app.tokenresolver");
+			var db = ctx.Get<IDocumentEngine>(AppKeys.KeyDocumentStore);
+			var tokenResolver = ctx.Get<Func<IOwinContext, string>>(AppKeys.KeyTokenResolver);
 			var authToken = ctx.Request.Headers["AuthToken"] ?? tokenResolver.IfNotNull(tr => tr(ctx));
 
 			if (string.Equals(authToken, Users.LocalAdmin.Name, StringComparison.InvariantCultureIgnoreCase)) {
@@ -40,7 +40,7 @@ namespace CaltaBex.Server {
 			}
 			if (string.Equals(authToken, "$anonymous", StringComparison.InvariantCultureIgnoreCase))
 				return Users.Anonymous;
-			var getUser = ctx.Get<Func<IDocumentEngine, string, IUser>>("app.authprovider");
+			var getUser = ctx.Get<Func<IDocumentEngine, string, IUser>>(AppKeys.KeyAuthProvider);
 			if (getUser != null)
 				return getUser(db, authToken) ?? Users.Anonymous;
 			return Users.Anonymous;

@@ -7,7 +7,7 @@ using CaltaBex.Common;
 namespace CaltaBex.Server {
 	public static class OwinContextAppExtensions {
 		public static IDocumentEngine GetDocumentStore(this IOwinContext ctx) {
-			return ctx.Get<IDocumentEngine>("app.db");
+			return ctx.Get<IDocumentEngine>(AppKeys.KeyDocumentStore);
 		}
 
 		public static T OpenDocumentSession<T>(this IOwinContext ctx, Func<IDocumentSession, T> block) {
@@ -28,7 +28,7 @@ namespace CaltaBex.Server {
 				throw new ArgumentNullException("evaluator");
 
 			var user = ctx.GetCurrentUser();
-			var store = ctx.Get<IDocumentEngine>("app.db");
+			var store = ctx.Get<IDocumentEngine>(AppKeys.KeyDocumentStore);
 			using (var session = store.OpenSession<TSession>(user)) {
 				var result = evaluator(session);
 				session.ApplyChanges();
@@ -37,11 +37,11 @@ namespace CaltaBex.Server {
 		}
 
 		public static IUser GetCurrentUser(this IOwinContext ctx) {
-			var user = ctx.Get<IUser>("app.user");
+			var user = ctx.Get<IUser>(AppKeys.KeyUser);
 			if (user != null)
 				return user;
 			user = DocumentStoreMiddleware.ResolveUser(ctx) ?? Users.Anonymous;
-			ctx.Set("app.user", user);
+			ctx.Set(AppKeys.KeyUser, user);
 			return user;
 		}
 

@@ -169,7 +169,7 @@ namespace CaltaBex.Server
                 var versions = ctx.OpenDocumentSession(session =>
                 {
                     var collection = session.GetCollection(collectionName);
-                    var revs = collection.GetRevisions((DocumentId)id);
+                    var revs = collection.GetRevisions(id);
                     var json = revs.Select(v => v.ToJObject()).ToArray();
                     // An empty revision list is reported as not found, not as an empty array.
                     if (json.Length == 0)
@@ -213,7 +213,7 @@ namespace CaltaBex.Server
 
                     // Replaces the whole ACL of this one document, unlike PATCH, which merges
                     // entries into it.
-                    ctx.OpenDocumentSession(session => AclHelpers.ReplaceAcl(session, collectionName, (DocumentId)id, acl));
+                    ctx.OpenDocumentSession(session => AclHelpers.ReplaceAcl(session, collectionName, id, acl));
                     ctx.Response.StatusCode = 204;
                 })
                 .Patch(async (ctx) => await UpdateAcl(ctx, ctx.GetRouteValue("collection")));
@@ -629,11 +629,11 @@ namespace CaltaBex.Server
                 var comment = ctx.Request.Query["comment"] ?? string.Empty;
                 if (content == null)
                 {
-                    collection.Update((DocumentId)id, json, comment, newVersion(collectionName));
+                    collection.Update(id, json, comment, newVersion(collectionName));
                 }
                 else
                 {
-                    collection.Update((DocumentId)id, json, stream => content.CopyTo(stream), comment, newVersion(collectionName));
+                    collection.Update(id, json, stream => content.CopyTo(stream), comment, newVersion(collectionName));
                 }
             });
         }
