@@ -5,6 +5,7 @@ using Microsoft.Owin;
 
 using Owin;
 
+using CaltaBex.Client;
 using CaltaBex.Common;
 
 namespace CaltaBex.Server {
@@ -31,14 +32,14 @@ namespace CaltaBex.Server {
 		static IUser ResolveUserImpl(this IOwinContext ctx) {
 			var db = ctx.Get<IDocumentEngine>(AppKeys.KeyDocumentStore);
 			var tokenResolver = ctx.Get<Func<IOwinContext, string>>(AppKeys.KeyTokenResolver);
-			var authToken = ctx.Request.Headers["AuthToken"] ?? tokenResolver.IfNotNull(tr => tr(ctx));
+			var authToken = ctx.Request.Headers[HttpHeaders.AuthToken] ?? tokenResolver.IfNotNull(tr => tr(ctx));
 
 			if (string.Equals(authToken, Users.LocalAdmin.Name, StringComparison.InvariantCultureIgnoreCase)) {
 				var isAdmin = string.Equals(ctx.Request.RemoteIpAddress, ctx.Request.LocalIpAddress, StringComparison.Ordinal);
 				if (isAdmin)
 					return Users.LocalAdmin;
 			}
-			if (string.Equals(authToken, "$anonymous", StringComparison.InvariantCultureIgnoreCase))
+			if (string.Equals(authToken, Users.Anonymous.Name, StringComparison.InvariantCultureIgnoreCase))
 				return Users.Anonymous;
 			var getUser = ctx.Get<Func<IDocumentEngine, string, IUser>>(AppKeys.KeyAuthProvider);
 			if (getUser != null)

@@ -2,6 +2,7 @@ using System;
 
 using Microsoft.Owin;
 
+using CaltaBex.Client;
 using CaltaBex.Common;
 
 namespace CaltaBex.Server {
@@ -50,7 +51,7 @@ namespace CaltaBex.Server {
 				throw new ArgumentNullException("ctx");
 			if (ctx.Request == null || ctx.Request.Headers == null)
 				return null;
-			return ctx.Request.Headers["AuthToken"];
+			return ctx.Request.Headers[HttpHeaders.AuthToken];
 		}
 	}
 }
