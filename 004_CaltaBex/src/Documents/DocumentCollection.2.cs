@@ -74,7 +74,7 @@ namespace CaltaBex.Documents
 			}
 		}
 
-		[SuppressMessage("Microsoft.Design", "CA1062:Valide argumenty pre veøejné metody", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
 		public IDocumentEnvelope<T> Get(DocumentId id, int? version = null)
 		{
 			// Revisions come newest first, so the first match is the latest one wanted and the
@@ -130,7 +130,7 @@ namespace CaltaBex.Documents
 		}
 
 		[SuppressMessage("Microsoft.Design", "CA1024:UsePropertiesWhereAppropriate")]
-		[SuppressMessage("Microsoft.Design", "CA1062:Valide argumenty pre veøejné metody", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
 		public IEnumerable<IDocumentEnvelope<T>> GetRevisions(DocumentId id)
 		{
 			return GetDocumentRecords(id).Select(x => CreateEnvelope<T>(x.Value, x.Bookmark));
@@ -188,7 +188,7 @@ namespace CaltaBex.Documents
 			}
 		}
 
-		[SuppressMessage("Microsoft.Design", "CA1062:Valide argumenty pre veøejné metody", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
 		public DocumentId Add(T document, Action<Stream> writeContent, string comment, DocumentStatus status = DocumentStatus.None)
 		{
 			if (!Can(Operations.Create))
@@ -210,9 +210,9 @@ namespace CaltaBex.Documents
 			return id;
 		}
 
-		[SuppressMessage("Microsoft.Design", "CA1062:Valide argumenty pre veøejné metody", MessageId = "0")]
-		[SuppressMessage("Microsoft.Design", "CA1062:Valide argumenty pre veøejné metody", MessageId = "1")]
-		[SuppressMessage("Microsoft.Design", "CA1062:Valide argumenty pre veøejné metody", MessageId = "2")]
+		[SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "1")]
+		[SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "2")]
 		public void Update(DocumentId id, T document, Action<Stream> writeContent, string comment, bool newVersion)
 		{
 			// Adding a version inserts a full new record; an in-place edit limits the update to
@@ -263,7 +263,7 @@ namespace CaltaBex.Documents
 			}
 		}
 
-		[SuppressMessage("Microsoft.Design", "CA1062:Valide argumenty pre veøejné metody", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
 		public void Remove(DocumentId id)
 		{
 			var count = 0;
@@ -299,8 +299,8 @@ namespace CaltaBex.Documents
 			Triggers.FireTriggers(_tableName, TriggerKind.AfterDelete, trigger);
 		}
 
-		[SuppressMessage("Microsoft.Design", "CA1062:Valide argumenty pre veøejné metody", MessageId = "0")]
-		[SuppressMessage("Microsoft.Design", "CA1062:Valide argumenty pre veøejné metody", MessageId = "1")]
+		[SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "1")]
 		public IDocumentEnvelope<T>[] Find(JObject selector = null)
 		{
 			if (selector == null)
@@ -330,7 +330,7 @@ namespace CaltaBex.Documents
 			return null;
 		}
 
-		[SuppressMessage("Microsoft.Design", "CA1062:Valide argumenty pre veøejné metody", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
 		public int Remove(JObject selector)
 		{
 			if (selector == null)
@@ -408,7 +408,7 @@ namespace CaltaBex.Documents
 			return removedCount;
 		}
 
-		[SuppressMessage("Microsoft.Design", "CA1062:Valide argumenty pre veøejné metody", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
 		public IEnumerable<AccessControlEntry> RetrieveAcl(DocumentId id)
 		{
 			using (var c = _connection.Open<DocumentRecord>(_tableName))
@@ -419,7 +419,7 @@ namespace CaltaBex.Documents
 				var cr = k.Current;
 				if (!Can(Operations.Read) && !_session.PermissionsResolver.Can(Operations.Read, cr))
 					throw new AccessDeniedException(id);
-				var ace = ((int[])cr.Acl).Select(item => new { item, acl = (AclEntryPacked)item })
+				var ace = cr.Acl.Select(item => new { item, acl = (AclEntryPacked)item })
 					.Select(a => new { a, role = ((Connection)_connection).Query<RoleRecord>().Equals(RoleRecord.IdIndexName, a.acl.Role).ToEnumerable().SingleOrDefault() })
 					.Where(a => a.role != null)
 					.Select(a => new AccessControlEntry(a.role.Name, a.a.acl.Operations));
@@ -427,7 +427,7 @@ namespace CaltaBex.Documents
 			}
 		}
 
-		[SuppressMessage("Microsoft.Design", "CA1062:Valide argumenty pre veøejné metody", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
 		public void ReplaceAcl(DocumentId id, IEnumerable<AccessControlEntry> newAcl)
 		{
 			var columns = new[] { "acl" };
@@ -520,8 +520,8 @@ namespace CaltaBex.Documents
 		TriggerArgs CreateTriggerArgs(DocumentRecord oldRecord, DocumentRecord newRecord)
 		{
 			return new TriggerArgs(_session,
-				oldRecord.IfNotNull(record => (IDocumentEnvelope<JObject>)CreateEnvelope<JObject>(record, Bookmark.Empty)),
-				newRecord.IfNotNull(record => (IDocumentEnvelope<JObject>)CreateEnvelope<JObject>(record, Bookmark.Empty)),
+				oldRecord.IfNotNull(record => CreateEnvelope<JObject>(record, Bookmark.Empty)),
+				newRecord.IfNotNull(record => CreateEnvelope<JObject>(record, Bookmark.Empty)),
 				oldRecord.IfNotNull(a => (DocumentStatus)a.Status),
 				newRecord.IfNotNull(a => (DocumentStatus)a.Status));
 		}
@@ -529,8 +529,8 @@ namespace CaltaBex.Documents
 		AclTriggerArgs CreateAclTriggerArgs(DocumentRecord oldRecord, DocumentRecord newRecord)
 		{
 			return new AclTriggerArgs(_session,
-				oldRecord.IfNotNull(record => (IDocumentEnvelope<JObject>)CreateEnvelope<JObject>(record, Bookmark.Empty)),
-				newRecord.IfNotNull(record => (IDocumentEnvelope<JObject>)CreateEnvelope<JObject>(record, Bookmark.Empty)),
+				oldRecord.IfNotNull(record => CreateEnvelope<JObject>(record, Bookmark.Empty)),
+				newRecord.IfNotNull(record => CreateEnvelope<JObject>(record, Bookmark.Empty)),
 				oldRecord.IfNotNull(a => (DocumentStatus)a.Status),
 				newRecord.IfNotNull(a => (DocumentStatus)a.Status),
 				CreateAcl(oldRecord.Acl),

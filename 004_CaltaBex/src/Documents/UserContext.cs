@@ -94,13 +94,13 @@ namespace CaltaBex.Documents
                     // sorted ascending.
                     if (_roleIds != null) return _roleIds;
 
-                    var lookup = Roles.Select(d => new
+                    var ids = Roles.Select(d => new
                                                        {
                                                            d,
                                                            id = Convert.ToInt32(d.Id, CultureInfo.InvariantCulture)
                                                        })
                         .Select(a => a.id).ToList();
-                    return _roleIds = lookup.OrderBy(x => x).ToArray();
+                    return _roleIds = ids.OrderBy(x => x).ToArray();
                 }
             }
         }

@@ -12,7 +12,7 @@ namespace CaltaBex.Esent
         private readonly JET_SESID _sessionId;
         private readonly JET_TABLEID _idTable;
 
-        public new Stream Stream
+        public Stream Stream
         {
             // Each access opens a new ColumnStream on the current record, and the caller owns and
             // disposes it.

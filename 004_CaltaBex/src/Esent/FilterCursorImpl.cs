@@ -14,8 +14,8 @@ namespace CaltaBex.Esent {
 
 		public FilterCursorImpl(ICursorImpl<TMap, T> tbl, string indexName, bool isReadonly) : base(tbl.Connection, tbl.TableName, isReadonly, tbl.Mapper, tbl.MakeProjection) {
 			_index = TableMapper.GetIndex(tbl.Connection, tbl.IdTable, indexName);
-			var mkk = TableMapper.MakeMakeKey(_index);
-			_makeKey = (objects, t) => mkk(tbl.Connection, _idTable, objects, t);
+			var makeKey = TableMapper.MakeMakeKey(_index);
+			_makeKey = (objects, keyType) => makeKey(tbl.Connection, _idTable, objects, keyType);
 		}
 
 		public void SetApplyFilter(Func<JET_SESID, JET_TABLEID, Action<object[], KeyType>, bool> filter) {
