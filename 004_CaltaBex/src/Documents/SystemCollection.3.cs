@@ -1,5 +1,3 @@
-#region
-
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,8 +7,6 @@ using Newtonsoft.Json.Linq;
 using CaltaBex.Common;
 using CaltaBex.Esent;
 using CaltaBex.Impl;
-
-#endregion
 
 namespace CaltaBex.Documents
 {

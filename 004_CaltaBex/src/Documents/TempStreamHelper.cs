@@ -1,9 +1,5 @@
-#region
-
 using System;
 using System.IO;
-
-#endregion
 
 namespace CaltaBex.Documents
 {
